@@ -1,0 +1,453 @@
+/*
+ * Hosts the writing studio's form logic for self-update handoff, the Naver post queue panel,
+ * Coupang deal import and batch auto-scheduling of discovered deals, plus the form's change and
+ * close handlers. A 2-second timer polls the lazily created Naver dispatcher and pushes a JSON
+ * state snapshot to the WebView2 studio only when that snapshot changes. Batch scheduling runs in
+ * a fixed order: BeginDiscoveryBatch checks accounts and snapshots the draft,
+ * ExecuteDiscoveryBatch fills, grades and saves each item, and EndDiscoveryBatch releases the busy
+ * state. Most edit handlers skip work while `loading` is set, so loading a draft in code does not
+ * mark it dirty.
+ */
+using System;
+using System.Diagnostics;
+using System.Drawing.Text;
+using System.IO;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Web.WebView2.Core;
+using ThreadsWriter.Updates;
+
+namespace ThreadsWriter {
+    public partial class MainForm : Form {
+        async Task LaunchUpdate(string job) {
+            // The token source cancels the request after five minutes and is disposed when the
+            // using statement ends.
+            UpdateJob.Check(job); using (var c = new CancellationTokenSource(TimeSpan.FromMinutes(5))) new UpdateGateway().Request(job, c.Token);
+        }
+        /// <summary>
+        /// The draft is saved inside the validated job folder, so ShowUpdateResult can find it
+        /// there after the update and reload it.
+        /// </summary>
+        void SaveUpdateRecovery(string job) { UpdateJob.Check(job); Logic.Save(Path.Combine(job, "recovery-draft.json"), Current()); }
+        /// <summary>
+        /// The receipt is read from result.json in the job folder. The saved draft is reloaded only
+        /// when Recovery returns a non-empty path. Any failure while reading or loading is reported
+        /// in the status bar and is not thrown.
+        /// </summary>
+        public void ShowUpdateResult(string job) { try { UpdateJob.Check(job); var r = UpdateCore.Json.Deserialize<UpdateReceipt>(File.ReadAllText(Path.Combine(job, "result.json"))); var recovery = UpdateJob.Recovery(job); if (recovery != "") LoadFile(recovery, true); status.Text = r.status == "applied" ? "v" + r.version + " 업데이트 성공 · 작성 중이던 글을 복원했어요." : "업데이트 실패 · " + r.message; PublishWebState(true); } catch (Exception e) { status.Text = "업데이트 결과 확인: " + e.Message; } }
+        /// <summary>
+        /// Reads the previous instance's process id from parent.pid. That process is closed only if
+        /// it is a different process with the same name whose executable folder matches the job
+        /// path. It gets 10 seconds to exit before it is killed. An ArgumentException from
+        /// GetProcessById, meaning no such process is running, also counts as exited, and in either
+        /// case this form then closes itself.
+        /// </summary>
+        public async void ExitForExternalUpdate(string job) { try { UpdateJob.Check(job); int pid = int.Parse(File.ReadAllText(Path.Combine(job, "parent.pid"))); var self = Process.GetCurrentProcess(); bool exit = false; try { var old = Process.GetProcessById(pid); if (old.Id != self.Id && old.ProcessName.Equals(self.ProcessName, StringComparison.OrdinalIgnoreCase) && SameUpdateFolder(old, job)) { old.CloseMainWindow(); if (!old.WaitForExit(10000)) { old.Kill(); old.WaitForExit(); } exit = true; } } catch (ArgumentException) { exit = true; } if (exit && !IsDisposed) Close(); } catch (Exception e) { status.Text = "업데이트 종료: " + e.Message; } }
+        /// <summary>
+        /// Compares the folder of the process's main module with the job path, ignoring case. If
+        /// reading the module throws, this returns true, so that process still counts as a match.
+        /// </summary>
+        static bool SameUpdateFolder(Process p, string path) { try { return Path.GetDirectoryName(p.MainModule.FileName).Equals(path, StringComparison.OrdinalIgnoreCase); } catch { return true; } }
+        void SetupNaver(bool resume) {
+            // On resume, the dispatcher is created up front only when a factory exists or a saved
+            // naver-queue.json is present, so a queue left from an earlier run resumes without the
+            // panel being opened.
+            if (resume && (naverFactory != null || File.Exists(Path.Combine(DiscordSettingsStore.Root, "naver-queue.json")))) {
+                try { EnsureNaver(); } catch (Exception e) { status.Text = e.Message; }
+            }
+            naverTimer = new System.Windows.Forms.Timer { Interval = 2000 };
+            // The field is copied into a local before awaiting, so the whole tick uses one
+            // dispatcher instance. Nothing is done while no dispatcher has been created yet.
+            naverTimer.Tick += async (s, e) => { var dispatcher = naver; if (dispatcher == null) return; try { bool ready = await dispatcher.CheckAccountAsync(); PublishNaver(false); if (ready) status.Text = dispatcher.Notice; } catch (Exception x) { status.Text = x.Message; } };
+            naverTimer.Start();
+            // Cleanup is attached to both FormClosed and Disposed. Setting the timer field to null
+            // means only the first call stops and disposes the timer.
+            Action cleanup = () => { if (naverTimer != null) { naverTimer.Stop(); naverTimer.Dispose(); naverTimer = null; } if (naver != null) naver.Dispose(); };
+            FormClosed += (s, e) => cleanup(); Disposed += (s, e) => cleanup();
+        }
+        /// <summary>
+        /// Creates the dispatcher lazily, preferring the injected factory. Otherwise the gateway is
+        /// built first so its Reserve can be given to the dispatcher, and then the gateway's
+        /// Progress is pointed back at the dispatcher's ReportProgress.
+        /// </summary>
+        NaverDispatcher EnsureNaver() { if (naver == null) { if (naverFactory != null) naver = naverFactory(); else { var g = new NaverGateway(); naver = new NaverDispatcher(g.Reserve, null, null, null); g.Progress = naver.ReportProgress; } } return naver; }
+        void PublishNaver(bool force) {
+            // Nothing is posted until the panel is open, the web view is ready and the form is
+            // visible and not disposed.
+            if (!naverPanelOpen || !webReady || IsDisposed || !Visible) return;
+            try {
+                var n = EnsureNaver(); string id = NaverText.BlogId(siteLinkSettings.NaverUrl);
+                string error = ""; NaverPublication preview = null;
+                // A preview that fails to compose does not stop the update: its message is sent as
+                // previewError and preview stays null.
+                try { preview = NaverText.Compose(Current(), naverPreviewLink); }
+                catch (Exception e) { error = e.Message; }
+                // Reverses the job list and keeps at most 200 entries, projecting only the fields
+                // the panel shows.
+                var jobs = Enumerable.Reverse(n.Jobs).Take(200).Select(j => new { id = j.id, status = j.status, stage = j.stage, title = j.publication.title, at = j.scheduledFor, error = j.error, visibility = j.visibility, verifiedAt = j.verifiedAt, reservationLabel = j.reservationLabel }).ToArray();
+                // When the dispatcher has no FirstAt, a first slot computed by NaverText.First
+                // from the current UTC time is shown. nowKst is the current time shifted to UTC+9
+                // in the same minute-precision format.
+                string json = Logic.Json.Serialize(new { kind = "naverState", blogId = id, armed = n.Armed, sending = n.Sending, safetyStopped = n.SafetyStopped, firstAt = n.FirstAt == "" ? NaverText.First(DateTimeOffset.UtcNow).ToString("yyyy-MM-ddTHH:mm") : n.FirstAt, nowKst = DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(9)).ToString("yyyy-MM-ddTHH:mm"), notice = n.Notice, preview = preview, previewError = error, rows = jobs });
+                // The serialized state is compared with the last one sent, so repeated timer ticks
+                // post nothing unless something changed or force is set.
+                if (force || json != naverLastState) { naverLastState = json; webStudio.CoreWebView2.PostWebMessageAsJson(json); }
+            } catch (Exception e) { WebPost(new { kind = "naverError", message = e.Message }); }
+        }
+        /// <summary>
+        /// Runs the studio's Naver actions by name, and each branch republishes the panel with
+        /// force so the page sees the result even when the state is unchanged. Action names that
+        /// match no branch are ignored.
+        /// </summary>
+        async Task HandleNaver(string action, Dictionary<string, object> m) {
+            var n = EnsureNaver();
+            if (action == "naverNow") { await n.CheckAccountAsync(); PublishNaver(true); }
+            else if (action == "naverSave") {
+                string first = N(m, "first"); n.SaveIndividualSchedule(ArmInput(m), first);
+                // The forced account check is started without being awaited, so the panel is
+                // republished at once with the saved schedule.
+                _ = n.CheckAccountAsync(true); PublishNaver(true);
+            }
+            else if (action == "naverAdvanced") await RunNaverAdvanced(m);
+            else if (action == "naverSpecial") await RunNaverSpecial(m);
+            else if (action == "naverPreview") { naverPreviewLink = !string.IsNullOrWhiteSpace(N(m, "link")); PublishNaver(true); }
+            else if (action == "naverResume") { n.ResumeAfterSafetyStop(ArmInput(m)); PublishNaver(true); }
+            else if (action == "naverRetry") { n.Retry(ArmInput(m), Logic.Text(N(m, "id"))); PublishNaver(true); }
+            else if (action == "naverRemove") { n.Remove(ArmInput(m), Logic.Text(N(m, "id"))); PublishNaver(true); }
+        }
+        void PublishCoupangBrowser(string message = "", CoupangBrowserResult issued = null) {
+            // Messages are dropped while the Coupang panel is closed.
+            if (!coupangBrowserPanelOpen) return;
+            WebPost(new { kind = "coupangBrowserState", account = coupangBrowserAccount, message = message, issued = issued });
+        }
+        void OpenCoupangBrowser() {
+            coupangBrowserPanelOpen = true;
+            try {
+                // The stored account is read only while the in-memory label is still empty.
+                if (coupangBrowserAccount == "") coupangBrowserAccount = CoupangBrowserStore.Load();
+                // If the product link is not a valid Coupang product URL, the panel opens with an
+                // empty original URL.
+                string url = ""; try { url = CoupangBrowserPolicy.ProductUrl(link.Text); } catch { }
+                WebPost(new { kind = "coupangBrowserOpen", account = coupangBrowserAccount, originalUrl = url });
+            } catch (Exception e) { WebPost(new { kind = "coupangBrowserOpen", account = "", originalUrl = "" }); PublishCoupangBrowser(e.Message); }
+        }
+        async Task CheckCoupangBrowser() {
+            string label = coupangBrowserAccount;
+            try {
+                // Validates the link first, so an invalid URL is reported before any external
+                // check is started.
+                CoupangBrowserPolicy.ProductUrl(link.Text);
+                PublishCoupangBrowser();
+                var result = await CoupangBrowserNative(link.Text, label, true, CancellationToken.None);
+                if (!result.account.Confirmed) throw new InvalidOperationException("설치한 앱의 쿠팡 로그인을 확인하지 못했어요. 로그인 뒤 다시 확인해 주세요.");
+                // When the check reports a different account, the new one is saved and the Discord
+                // and Telegram panels are republished, since they show the connected account too.
+                if (result.account.Account != coupangBrowserAccount) {
+                    coupangBrowserAccount = result.account.Account; CoupangBrowserStore.Save(coupangBrowserAccount);
+                    PublishCoupangBrowser("연결된 앱 계정: " + coupangBrowserAccount); PublishDiscord(true); PublishTelegram(true);
+                } else PublishCoupangBrowser("연결된 앱 계정: " + coupangBrowserAccount);
+            } catch (Exception e) { PublishCoupangBrowser(e.Message, null); }
+        }
+        async Task CreateCoupangDeal(string original) {
+            await CreateCoupangDealCore(original, "클립보드 쿠팡 링크", false);
+        }
+        async Task CreateCoupangDealCore(string original, string sourceLabel, bool automatic) {
+            busyState = "market";
+            // A new CancellationTokenSource is stored in `work`, which other code treats as "a job
+            // is running". Both the success path and the catch path dispose it and set it back to
+            // null.
+            Busy(true); work = new CancellationTokenSource();
+            status.Text = "쿠팡 제품 페이지를 읽는 중이에요. 화면은 사람이 조작합니다.";
+            try {
+                CoupangBrowserPolicy.ProductUrl(original);
+                var account = coupangBrowserAccount;
+                // Automatic imports number themselves from the references already in the body,
+                // with line endings normalized to "\n". Manual imports always use 1.
+                int sequence = automatic ? NextReferenceSequence(body.Text.Replace("\r\n", "\n"), null) : 1;
+                string label = StableDealLabel(Commerce.CoupangPartnersProvider.DisplayName, original, DateTimeOffset.Now.Year, sequence);
+                // For example, a sequence of 2 turns the label into "label (2)", while the first
+                // reference keeps the plain label.
+                if (sequence > 1) label += " (" + sequence + ")";
+                var result = await CoupangBrowserNative(original, account, false, work.Token);
+                // Only a confirmed account that differs from the one captured before the call
+                // replaces the stored account.
+                if (result.account.Confirmed && result.account.Account != account) {
+                    coupangBrowserAccount = result.account.Account; CoupangBrowserStore.Save(coupangBrowserAccount); PublishDiscord(true); PublishTelegram(true);
+                }
+                var facts = CoupangBrowserAdapter.Product(result.product, label);
+                ProductInfo info;
+                if (automatic) {
+                    string group = DiscoveryGroupMarker(original);
+                    // Automatic entries need a discovery group marker for the link. An empty
+                    // marker stops the import here, before any draft is opened.
+                    if (group == "") throw new InvalidOperationException("자동 등록 정보를 다시 확인해 주세요.");
+                    info = new ProductInfo("쿠팡 파트너스", group,
+                        StableDealLabel(Commerce.CoupangPartnersProvider.DisplayName, original, DateTimeOffset.Now.Year, sequence), "",
+                        facts.productName, original, facts.productName, facts.productFacts, facts.priceText, "",
+                        new CommercePublisherFacts(facts.commerce, account), true);
+                } else {
+                    info = new ProductInfo("쿠팡 파트너스", StableProductKey("Coupang Partners", original),
+                        facts.productName, "", facts.productName, original, facts.productName, facts.productFacts,
+                        facts.priceText, "", new CommercePublisherFacts(facts.commerce, account));
+                }
+                // The source product id is URL-decoded before it is stored in the reference,
+                // matching the value later put in the link box.
+                var reference = new CommerceReference(new CommerceReference.Source(
+                    CommerceReference.Kind.Coupang, "쿠팡 파트너스", label,
+                    info.sourceGroupKey, WebUtility.UrlDecode(info.sourceProductId),
+                    account, result.product.recipientKey, original, result.product.checkedAt));
+                // The deal is opened through NotifyRecovery, which is given the message to show if
+                // the step fails after the draft was kept.
+                await ProductCore.Work(str => NotifyRecovery(() => OpenSeparateCommerceDeal(reference, info), "쿠팡 동행인이 사라졌어요. 방금 입력한 초안을 보존해 두었어요."));
+                status.Text = (automatic ? "쿠팡 새 출발 글을 목록에 보관했어요: " : "쿠팡 클릭 근거를 양식 아래에 표(");
+                // Mode index 2 is selected, and the link box receives the decoded product id.
+                contentMode.SelectedIndex = 2; link.Text = WebUtility.UrlDecode(info.sourceProductId); work.Dispose(); work = null; Busy(false); PublishWebState(true);
+            } catch (Exception x) {
+                Busy(false); if (work != null) work.Dispose(); work = null; status.Text = x.Message;
+            }
+        }
+        void ConfigureDiscoveryBatch(FallcentBrowserForm dialog) {
+            // Passes the three batch stages and a getter for the pre-batch draft to the dialog,
+            // which calls them in order for each run.
+            dialog.ConfigureBatch(BeginDiscoveryBatch, ExecuteDiscoveryBatch, EndDiscoveryBatch, () => discoveryBatchBefore);
+        }
+        async Task<bool> BeginDiscoveryBatch(Form owner, CancellationToken ct) {
+            var dstore = new DiscordSettingsStore(); var d = dstore.Load();
+            // The stored settings source must equal the source computed from the startup folder
+            // and the site origin and host; otherwise automatic scheduling is refused.
+            if (d.source != dstore.SourceFor(Path.Combine(Application.StartupPath, Logic.SiteOrigin + "," + Logic.SiteHost), new[] { Application.StartupPath })) throw new InvalidOperationException("정식 설치 앱에서만 자동 예약할 수 있어요.");
+            var nstore = new NaverSettingsStore(); var ns = nstore.Load();
+            if (!nstore.IsTrustedFallcent(ns)) throw new InvalidOperationException("최신 정식 설치 앱에서만 자동 예약할 수 있어요.");
+            bool testMode = ns.account == NaverSettings.TestAccount;
+            var resolved = await new NaverGateway().ResolveAccountAsync(ns.expectedId, false, ensureInstalled: false, ct);
+            if (!resolved.account.Confirmed || resolved.account.Account == "") throw new InvalidOperationException(testMode ? "테스트 계정을 확인하지 못했어요." : "연결된 네이버 계정을 확인하지 못했어요.");
+            string ca = CoupangBrowserStore.Load();
+            // If no Coupang account is stored yet, the store is polled every 250 ms for up to 20
+            // seconds. The delay takes the token, so a cancellation ends the wait with an
+            // exception.
+            if (ca == "") for (var end = DateTime.UtcNow.AddSeconds(20); ca == "" && DateTime.UtcNow < end && !ct.IsCancellationRequested; ca = CoupangBrowserStore.Load()) await Task.Delay(250, ct);
+            bool publish = true;
+            // Message boxes are owned by this form when it is visible, and by the calling dialog
+            // otherwise.
+            Form host = FindForm(); if (host == null || host.IsDisposed || !host.Visible) host = owner;
+            string testNotice = testMode ? "쿠팡 테스트 계정이 연결되어 있어요. 테스트 계정은 정산 대상 클릭이 아니에요. 실제 승인 계정과 분리된, 동일 조건의 새 상품 1개(총 2개) 글로 예약할게요. 이 테스트 예약은 승인 계정의 예약 유입 공개 개수와 정산에 반영되지 않아요." : "";
+            // Without a Coupang account, Cancel returns false and nothing is prepared, while OK
+            // continues with publish set to false. In test mode, any answer but Yes cancels the
+            // whole batch.
+            if (ca == "") { if (MessageBox.Show(host, testNotice + "쿠팡 계정을 아직 확인하지 못했어요. 네이버 글만 예약하고 쿠팡 표·클릭 보고는 생략할까요?", "자동 예약", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return false; publish = false; }
+            else if (testMode && MessageBox.Show(host, testNotice + "쿠팡 테스트 계정은 원클릭 추적에 넣으면 안 돼요. 네이버에는 첫 글을 예약하고, 쿠팡 둘째 글은 네이버 첫 글 보기가 확인된 뒤에 예약할까요?\n\n‘아니요’를 선택하면 확인할 때까지 두 글 모두 예약하지 않아요.", "자동 예약", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) throw new OperationCanceledException();
+            // Keeps the current draft to restore after the batch. If any deal box has text, a
+            // freshly applied empty draft is kept instead.
+            discoveryBatchBefore = Current(); if (DealBoxes().Any(x => x.Text != "")) { var preview = new Draft(); Apply(preview, ""); discoveryBatchBefore = preview; }
+            // The linked token source ends when the caller's token is cancelled. EndDiscoveryBatch
+            // disposes it and clears the busy state.
+            discoveryBatchWork = CancellationTokenSource.CreateLinkedTokenSource(ct); busyState = "discovery"; Busy(true); contentMode.SelectedIndex = 2; Show(); WindowState = FormWindowState.Normal; Activate();
+            return publish;
+        }
+        async Task ExecuteDiscoveryBatch(DiscoveryBatchItem item, string original, CancellationToken ct) {
+            var selection = item as FallcentSelection; if (selection == null) throw new InvalidOperationException("선택 항목을 다시 확인해 주세요.");
+            // An unparsable URL gives an empty host, which fails the supported-host check below,
+            // so `u` is always set when it is used afterwards.
+            string host = Uri.TryCreate(original, UriKind.Absolute, out var u) ? u.Host.ToLowerInvariant() : "";
+            if (host.StartsWith("www.", StringComparison.OrdinalIgnoreCase)) host = host.Substring(4);
+            bool naverDeal = host == "smartstore.naver.com" || host == "m.smartstore.naver.com" || host == "brand.naver.com" || host == "m.brand.naver.com";
+            bool coupang = host == "coupang.com" || host.EndsWith(".coupang.com", StringComparison.OrdinalIgnoreCase) || host == "link.coupang.com";
+            if (!naverDeal && !coupang) throw new InvalidOperationException("지원하는 특가 링크가 아니에요.");
+            string label = "", note = "";
+            // Takes the last path segment that is not just "/", trimmed and URL-decoded. For
+            // example, ".../products/123" gives "123". Any failure leaves the label empty.
+            try { label = WebUtility.UrlDecode(u.Segments.Last(y => y != "/").Trim('/')) ?? ""; } catch { }
+            string error = null;
+            string group = "";
+            // Naver posts are published with their commerce parts only when a Coupang account
+            // label is present.
+            bool publish = !string.IsNullOrEmpty(coupangBrowserAccount);
+            try {
+                if (coupang) {
+                    await CreateCoupangDealCore(original, "", true); group = DiscoveryGroupMarker(original); note = "쿠팡 클릭 보고와 새 출발 글 예약을 마쳤어요.";
+                } else {
+                    await ProductCore.Work(str => NotifyRecovery(() => CreateDiscoveryDeal(selection, original, ""), "초안을 보존했어요. 입력창을 다시 보내 주세요.")); note = "네이버 상품 정보를 바탕으로 예약 초안을 채웠어요.";
+                }
+            } catch (Exception e) { error = e.Message; }
+            try {
+                // For Coupang items the method returns here, so the draft restore and
+                // EndDiscoveryBatch further down run only for Naver deals.
+                if (!naverDeal) return;
+                // Runs twice when a pre-batch draft was saved and once otherwise. Each pass grades
+                // the draft, runs its review, and saves one Naver slot.
+                for (int i = 0; i < (discoveryBatchBefore == null ? 1 : 2); i++) {
+                    // On the second pass of a successful "새 제품 소개 (선택)" import, the body is
+                    // reviewed without the supplement. Otherwise ApplyReviewed gets null.
+                    ApplyReviewed(error == null && selection.option == "새 제품 소개 (선택)" && i == 1 ? BodyBeforeDiscoverySup(body.Text.Replace("\r\n", "\n")) : null); PublishWebState(true); await GradeOnly(ct);
+                    // Any review issue stops the batch, and at most the first three issues are
+                    // shown.
+                    var prepared = Current(); var issues = ProductFields.ReviewIssues(prepared); if (issues.Length > 0) throw new InvalidOperationException("예약 전에 고칠 점: " + string.Join(" / ", issues.Take(3)));
+                    // Searches for a tracked link whose group is unused. Each round tries up to 50
+                    // numbers from gbase, feeding each result back in; a clash after 50 throws. A
+                    // found link is applied and graded, and remaining review issues move gbase on
+                    // by 2 for another round. For example, with sequence 1, numbers 1, 2 and so on
+                    // are tried until one is free.
+                    if (error != null) { int sequence = group == "" ? 1 : NextReferenceSequence(prepared.body, null), gbase = sequence + (error == null && selection.option == "새 제품 소개 (선택)" ? 1 : 0), gi = 0; for (string sub = LinkOnly(original); ; gbase += 2, gi = 0) { do sub = DiscoveryTrackedLink(sub, gbase + gi, false); while (GroupUsed(sub, group) && ++gi < 50); if (GroupUsed(sub, group)) throw new InvalidOperationException("연결된 클릭 보고와 겹치지 않는 자동 링크를 찾지 못했어요."); prepared.product = link.Text = product.Text = sub; prepared.ingredients = ""; Apply(prepared, ""); Load(prepared); try { CommerceReferenceApplication.Apply(body, WebUtility.UrlDecode(selection.url)); if (ProductFields.ReviewIssues(Current()).Length != 0) continue; prepared = Current(); PublishWebState(true); await GradeOnly(ct); if (ProductFields.ReviewIssues(Current()).Length == 0) break; } catch (Exception e) { error = "쿠팡 클릭 보고를 반영하지 못해서 스마트스토어 새 초안은 예약하지 않았어요: " + e.Message; note = ""; break; } } }
+                    if (error != null) break;
+                    var naver = EnsureNaver(); await naver.CheckAccountAsync();
+                    // The saved slot is tagged with the discovery group and its automatic marker.
+                    // The Naver panel is then opened so the new row shows.
+                    var slot = naver.Save(ArmInput(null), prepared, label, publish, Array.Empty<string>(), naverTarget(selection), false, group, DiscordGroupAutomaticMarker(group)); naverPanelOpen = true; PublishNaver(true);
+                    // Save reports its outcome through the slot state, and any state other than
+                    // "pending" means no slot was taken.
+                    if (slot.state != "pending") throw new InvalidOperationException("슬롯이 찼어요. 이전 글 예약이 끝난 뒤 다시 시도해 주세요.");
+                }
+            } catch (Exception e) { error = e.Message; }
+            try {
+                // Restores the pre-batch draft, or a fresh Transparency-mode draft when none was
+                // saved, then reloads settings so the panels match.
+                Load(discoveryBatchBefore ?? new Draft() { mode = CompositionMode.Transparency }); PublishWebState(true);
+                ChangeDraft(); await ReloadSettingsAsync();
+                PublishDiscord(true);
+            } catch (Exception e) { error = (error == null ? "" : error + " ") + "예약 완료 뒤 초안을 초기화하지 못했어요: " + e.Message; }
+            EndDiscoveryBatch(error == null ? "선택한 특가 글과 예약을 반영했어요. 표시된 내용을 확인해 주세요." : error + (note == "" ? "" : " " + note));
+        }
+        static async Task<T> DiscoveryReadRetry<T>(Func<Task<T>> read, CancellationToken ct) {
+            for (int i = 0; ; i++) {
+                // Makes up to four attempts. After a timeout, invalid-operation, Win32 or
+                // missing-method error, or a message containing "현재 창 또는", it waits 500, 1000 and
+                // then 1500 ms before the next try, and the fourth failure is passed on.
+                try { return await read(); }
+                catch (Exception e) when (i < 3 && (e is TimeoutException || e is InvalidOperationException || e is System.ComponentModel.Win32Exception || e is MissingMethodException || e.Message.Contains("현재 창 또는"))) { await Task.Delay(500 * (i + 1), ct); ct.ThrowIfCancellationRequested(); }
+            }
+        }
+        void EndDiscoveryBatch(string message) {
+            // Setting the field to null makes a second call skip the dispose and Busy(false).
+            if (discoveryBatchWork != null) { discoveryBatchWork.Dispose(); discoveryBatchWork = null; if (!IsDisposed) Busy(false); }
+            if (!IsDisposed) { status.Text = message; PublishWebState(true); PublishDiscord(true); }
+        }
+        static Task<CoupangBrowserResult> CoupangBrowserNative(string url, string account, bool check, CancellationToken ct) {
+            // A new gateway is created for every call, so no browser state is kept on the form
+            // between calls.
+            return new CoupangBrowserGateway().Run(url, account, check, ct);
+        }
+        public void ActivateExisting(string[] args) {
+            if (IsDisposed) return; RestoreFromTray();
+            // Forwarded command lines take exactly two arguments. The update switches are handled
+            // before --open, and each one returns at once.
+            if (args.Length == 2 && args[0] == "--update-exit") { ExitForExternalUpdate(args[1]); return; }
+            if (args.Length == 2 && args[0] == "--update-result") { ShowUpdateResult(args[1]); return; }
+            if (args.Length == 2 && args[0] == "--open") {
+                // Opening a document is refused while a job is running or Naver posts are being
+                // saved, so an in-flight draft is not replaced.
+                if (work != null || (naver != null && naver.Sending)) { status.Text = "진행 중인 작업을 마친 뒤 문서를 열어 주세요."; return; }
+                if (dirty && MessageBox.Show(this, "현재 내용을 바꾸고 전달받은 글을 불러올까요?", "불러오기", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+                // Files over 1 MB (1,048,576 bytes) are rejected before loading, and any load
+                // error is shown in a message box instead of being thrown.
+                try { if (new FileInfo(args[1]).Length > 1024 * 1024) throw new Exception("문서가 너무 커요."); LoadFile(args[1], false); } catch (Exception e) { MessageBox.Show(this, e.Message, "불러오기"); }
+            }
+        }
+        /// <summary>
+        /// The rich-text styling is remapped onto the body text with "\n" line endings after each
+        /// edit.
+        /// </summary>
+        void RemapBodyStyle(object sender, EventArgs e) { string text = body.Text.Replace("\r\n", "\n"); bodyStyle = RichBody.Remap(bodyStyle, text); }
+        /// <summary>
+        /// The ingredients box is enabled only when no job is running and the category is "냉장고에 남은
+        /// 재료 활용".
+        /// </summary>
+        void OnCategoryChanged(object sender, EventArgs e) { ingredients.Enabled = work == null && category.Text == "냉장고에 남은 재료 활용"; if (!loading) { dirty = true; ClearWritingState(); } }
+        void OnDraftSettingChanged(object sender, EventArgs e) { if (!loading) { dirty = true; ClearWritingState(); } }
+        void OnBodyTextChanged(object sender, EventArgs e) { UpdateTitleVisibility(); Counts(); if (!loading) dirty = true; }
+        void OnTextEdited(object sender, EventArgs e) { if (!loading) dirty = true; }
+        /// <summary>
+        /// Switching mode marks the draft dirty and rebuilds the reply and hashtags. The UI layout
+        /// is updated even while loading.
+        /// </summary>
+        void OnContentModeChanged(object sender, EventArgs e) {
+            if (!loading) {
+                bool conversationMode = contentMode.SelectedIndex == 1;
+                // Mode index 2 forces format index 1.
+                if (contentMode.SelectedIndex == 2) format.SelectedIndex = 1;
+                hashtags.Clear();
+                if (conversationMode || contentMode.SelectedIndex == 2) reply.Clear();
+                else { try { reply.Text = Logic.Link(link.Text) == null ? "" : Logic.Reply(Current()); } catch { reply.Clear(); } }
+                dirty = true; ClearWritingState();
+            }
+            UpdateModeUI();
+        }
+        void OnDraftOptionChanged(object sender, EventArgs e) { if (!loading) { dirty = true; ClearWritingState(); } }
+        void OnCountedTextChanged(object sender, EventArgs e) { Counts(); if (!loading) dirty = true; }
+        void OnFieldEdited(object sender, EventArgs e) { if (!loading) dirty = true; }
+        void OnWritingInputChanged(object sender, EventArgs e) { if (!loading) ClearWritingState(); }
+        void OnWritingOptionChanged(object sender, EventArgs e) { if (!loading) ClearWritingState(); }
+        void OnWritingSourceChanged(object sender, EventArgs e) { if (!loading) ClearWritingState(); }
+        void OnImageSourceChanged(object sender, EventArgs e) { if (!loading) { ClearWritingState(); imageAddress.Clear(); imageKind = ""; } }
+        void OnLinkChanged(object sender, EventArgs e) {
+            if (loading) return;
+            try {
+                // If Logic.Link gives a different canonical URL, the box is rewritten and the
+                // method returns. That change raises this handler again, and on the second pass
+                // the text already matches, so the fields are cleared then. A parse failure skips
+                // the rewrite and clears the fields.
+                string clean = Logic.Link(link.Text).AbsoluteUri;
+                if (clean != link.Text) { link.Text = clean; link.SelectionStart = link.Text.Length; status.Text = "공유 문구에서 상품 링크만 가져왔어요."; return; }
+            } catch { }
+            ClearWritingState(); commerceStatus = ""; commerceCheckedAt = ""; source = ""; sourceLink = "";
+            // A new link wipes every product-specific field, so nothing from the previous product
+            // is left in the draft.
+            imageAddress.Clear(); imageKind = ""; product.Clear(); facts.Clear(); recommendedTitle.Clear(); body.Clear(); conversation.Clear(); hashtags.Clear(); reply.Text = "";
+            foreach (TextBox box in DealBoxes()) box.Clear();
+        }
+        void OnDraftSourceChanged(object sender, EventArgs e) { if (!loading) { dirty = true; ClearWritingState(); } }
+        void OnImageAddressChanged(object sender, EventArgs e) { imagePreview.SetUrl(imageAddress.Text); }
+        async void OnCheckAccountClick(object sender, EventArgs e) { await CheckAccount(); }
+        async void OnMainFormClosing(object sender, FormClosingEventArgs e) {
+            // When the form only hides to the tray, nothing below runs.
+            if (HideToTray(e)) return;
+            // Closing is refused while Naver posts are being saved, and the tray exit request is
+            // reset so a later close does not exit.
+            if (naver != null && naver.Sending) { e.Cancel = true; trayExitRequested = false; status.Text = "네이버 예약 저장이 끝난 뒤 완전 종료해 주세요."; return; }
+            // The unsaved-changes prompt is skipped when a close is already pending, so the second
+            // close after cancelling work does not ask again.
+            if (!closePending && dirty && MessageBox.Show("저장하지 않은 내용이 있어요. 닫을까요?", "닫기", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { e.Cancel = true; trayExitRequested = false; return; }
+            // Background senders are suspended before any pending work is cancelled.
+            if (discord != null) discord.Suspend();
+            if (discordBlog != null) discordBlog.Suspend();
+            if (telegram != null) telegram.Suspend();
+            if (naver != null) naver.Suspend();
+            // Running work is cancelled and this close attempt is cancelled. closePending marks
+            // that a later close should go through without the prompt.
+            if (work != null) { closePending = true; e.Cancel = true; work.Cancel(); return; }
+            if (!imagePreview.IsLoading) return;
+            closePending = true; e.Cancel = true;
+            // Waits for the image preview to stop, then closes again. That second close skips the
+            // prompt because closePending is now set.
+            await imagePreview.StopAsync();
+            if (!IsDisposed) Close();
+        }
+        void OnTagInputChanged(object sender, EventArgs e) { MarkTagsStale(); }
+        void OnTagContextChanged(object sender, EventArgs e) { MarkTagsStale(); }
+        void OnHashtagsRefreshed(object sender, EventArgs e) { tagsNeedRefresh = false; UpdateHashtagHint(); }
+        void OnDetailEdited(object sender, EventArgs e) { if (!loading) dirty = true; }
+        /// <summary>
+        /// The studio may only navigate to StudioUrl. New windows are swallowed, permission
+        /// requests are denied and downloads are cancelled.
+        /// </summary>
+        static void OnStudioNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e) { if (e.Uri != StudioUrl) e.Cancel = true; }
+        static void OnStudioNewWindowRequested(object sender, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; }
+        static void OnStudioPermissionRequested(object sender, CoreWebView2PermissionRequestedEventArgs e) { e.State = CoreWebView2PermissionState.Deny; }
+        static void OnStudioDownloadStarting(object sender, CoreWebView2DownloadStartingEventArgs e) { e.Cancel = true; }
+        void OnStudioStateRefresh(object sender, EventArgs e) { PublishWebState(false); }
+        static bool HasText(string x) { return !string.IsNullOrWhiteSpace(x); }
+        /// <summary>
+        /// Product lookups go through the productFetch delegate, and discovery lookups use the same
+        /// delegate.
+        /// </summary>
+        Task<ProductInfo> FetchProduct(string url, CancellationToken ct) { return productFetch(url, ct); }
+        static void OpenExternal(string url) { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        Task<ProductInfo> FetchDiscoveryProduct(string url, CancellationToken ct) { return productFetch(url, ct); }
+        bool ImportHotDealProduct(FallcentSelection item, string url, ProductInfo info) { return ImportDiscoveryProduct(item, url, info, "핫딜집"); }
+        static void OpenDiscoveryPage(string url) { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        static bool IsFilled(string s) { return !string.IsNullOrWhiteSpace(s); }
+    }
+}
