@@ -18,7 +18,7 @@ using System.Threading;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Logic;
+using static ThreadsWriter.Logic;
  
 namespace ThreadsWriter {
   public static class DiscordBotApi {

@@ -132,34 +132,10 @@ public partial class MainForm : Form
         };
         foreach (var deal in DealBoxes()) deal.TextChanged += (_, _) => { if (!loading) { dirty = true; ClearWritingState(); } };
         imageAddress.TextChanged += (_, _) => imagePreview.SetUrl(imageAddress.Text);
-        // Each web view is initialised only if present and in sequence; platform status is
-        // refreshed after all of them have finished.
-        Shown += async (_, _) =>
-        {
-            if (coupangWebView is not null)
-                await coupangWebView.EnsureCoreWebView2Async();
-            if (naverWebView is not null)
-                await naverWebView.EnsureCoreWebView2Async();
-            if (discoveryWebView is not null)
-                await discoveryWebView.EnsureCoreWebView2Async();
-            await UpdatePlatformStatus();
-        };
-        // The async handler returns to the caller at its first await, so Cancel must be set before
-        // then. After confirmation the window hides and running work is awaited with failures
-        // ignored. AllowClose then lets the second Close pass straight through.
-        FormClosing += async (sender, e) =>
-        {
-            if (AllowClose) return;
-            e.Cancel = true;
-            var choice = MessageBox.Show(dirty ? "저장하지 않은 변경이 있어요. 종료할까요?" : "Studio를 종료할까요?", "종료 확인", MessageBoxButtons.OKCancel);
-            if (choice != DialogResult.OK) return;
-            Visible = false;
-            trayIcon.Visible = false;
-            try { if (work is not null) await work; }
-            catch { }
-            AllowClose = true;
-            Close();
-        };
+        // The account is checked once the window is shown.
+        Shown += async (_, _) => await CheckAccount();
+        // Closing hides to the tray, or asks about unsaved changes and stops running work first.
+        FormClosing += OnMainFormClosing;
         // Inputs that shape the post call MarkTagsStale, while a direct edit of the hashtag box
         // resets tagsNeedRefresh and updates the hint.
         foreach (var box in new[] { body, product, facts, empathyTopic, ingredients })

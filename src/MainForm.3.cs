@@ -63,126 +63,8 @@ namespace ThreadsWriter {
     /// name is built from the product name and that same extension.
     /// </summary>
     public static SaveFileDialog CreateImageSaveDialog(ProductImage image,string name){ return new SaveFileDialog{Title="상품 이미지 저장", Filter=image.Extension.TrimStart('.').ToUpperInvariant()+" 이미지 (*"+image.Extension+")|*"+image.Extension, DefaultExt=image.Extension.TrimStart('.'), AddExtension=true, OverwritePrompt=true, RestoreDirectory=true, InitialDirectory=ImageSaveLocation.InitialDirectory(), FileName=ProductImages.FileName(name,image.Extension)}; }
-    /// <summary>
-    /// Saves the last fetched image bytes under a user-chosen path. The content type and the final
-    /// (post-redirect) address are passed along, and the image-address box is used when no final
-    /// address was recorded.
-    /// </summary>
-    async Task SaveProductImage(){
-      if(imageBytes==null || imageBytes.Length==0){ MessageBox.Show("저장할 이미지가 없어요. 조회한 옵션으로 URL을 만든 뒤 저장하세요."); return; }
-      ProductImage image=new ProductImage(imageBytes,imageContentType,imageFinalAddress??imageAddress.Text);
-      // A declared type of "." is accepted as "no declaration". Any other declared extension must
-      // match the one detected from the bytes, or the save is refused.
-      if(image.Declared!="." && image.Declared!=image.Extension) throw new InvalidDataException("이미지 종류를 확인할 수 없어요");
-      string path=ChooseImageDestination(image,product.Text); if(path==null) return;
-      await Task.FromResult(0); ImageFiles.CreateNoClobber(path,image.Bytes); status.Text="이미지를 저장했어요: "+Path.GetFileName(path);
-    }
 
-    /// <summary>
-    /// Fills the form from a pasted link. A deal result switches to deal mode and copies prices,
-    /// shipping and image. A non-deal result keeps what the user typed and only picks a mode.
-    /// </summary>
-    async Task Lookup() {
-      string address=(link.Text+"").Trim(); if(address.Length==0){ status.Text="상품 링크를 먼저 붙여 넣어 주세요."; return; }
-      // Re-reading is skipped when nothing is running, the current draft is a deal draft for
-      // exactly this link and it already has an image kind or URL. In that case the linked image
-      // is reapplied instead of being fetched again.
-      Draft current=Current(); bool preserve = work==null && DealPost.Applies(current) && current.source==address && (!string.IsNullOrEmpty(imageKind) || !string.IsNullOrEmpty(current.imageUrl));
-      // The source is assigned to `work` so Cancel and the busy checks see this lookup. The
-      // finally block's Busy(false) always returns the form to idle, including on the early return
-      // for a preserved image.
-      using (var cancellation = work = new CancellationTokenSource()) try {
-        Busy(true); status.Text=preserve?"현재 옵션에 연결된 사진을 확인하고 있어요...":"상품 정보를 읽는 중이에요...";
-        if(preserve){ ApplyDealImage(current); status.Text="연결된 사진을 그대로 사용해요. 옵션을 바꾸면 새 옵션을 조회해 주세요."; return; }
-        var data=await SharedDeal.Read(address,cancellation.Token);
-        // `loading` stays raised while fields are overwritten from the fetched data and is lowered
-        // afterwards, followed by marking the document dirty.
-        loading=true; source=data.source; sourceLink=address; marketIdentity=data.identity; product.Text=data.name; link.Text=data.link;
-        // Deal data selects mode index 2. A supplied unit price records its source, including the
-        // basis when present, and clears unitPriceAuto because the value came from the data rather
-        // than a calculation. The image is marked "direct" and needs no attribution.
-        if(DealPost.Applies(data)){ contentMode.SelectedIndex=2; regularPrice.Text=data.regularPrice; salePrice.Text=data.salePrice; discountRate.Text=data.discountRate; unitPrice.Text=data.unitPrice; if(!string.IsNullOrWhiteSpace(data.unitPrice)){unitPriceSource = string.IsNullOrWhiteSpace(data.unitPriceBasis) ? "네이버 공식 API 표시 단가" : "네이버 공식 API 표시 단가 (" + data.unitPriceBasis + ")"; unitPriceAuto=false;} shippingInfo.Text=data.shippingInfo; commerceStatus=data.status; commerceCheckedAt=data.checkedAt; imageAddress.Text=data.imageUrl; imageKind="direct"; imageAttributionNeeded=false; ApplyDealImage(Current()); }
-        else { contentMode.SelectedIndex = facts.Text.Trim().Length==0 ? 1 : 0; if(facts.Text.Trim().Length==0) empathyTopic.Text=data.name; }
-        loading=false; dirty=true; status.Text=DealPost.Applies(data)?"네이버 공식 API와 제품 이미지를 저장했어요.":(data.usedModel?"비어 있는 칸만 AI로 보충했고, 사용자가 입력한 내용은 유지했어요.":"사용자가 입력한 내용을 유지했어요. 비어 있는 칸만 확인했어요.");
-      } catch(Exception error){ MessageBox.Show(error.Message); status.Text="상품 정보를 가져오지 못했어요."; }
-      finally { Busy(false); }
-    }
 
-    /// <summary>
-    /// Produces one draft. It validates the inputs, refreshes product data, generates through the
-    /// temporary-style path or the writing service, rejects the result if the document changed,
-    /// applies checks for the mode, and then writes the result into the fields.
-    /// </summary>
-    async Task Generate() {
-      using(var cancellation=work=new CancellationTokenSource()) try {
-        // A deal draft with no product name gets one derived from the link before validation, so
-        // validation does not fail on the empty name.
-        if (DealPost.Applies(Current()) && string.IsNullOrWhiteSpace(product.Text)) {
-          Draft dealDraft=Current(); dealDraft.source=link.Text.Trim(); loading=true; product.Text=DealCode.ProductName(dealDraft.source); loading=false; dirty=true;
-        }
-        // These checks throw before Busy(true). The catch shows the message, and the finally block
-        // still calls Busy(false).
-        string error = Logic.Validate(Current()); if(error.Length>0) throw new Exception(error);
-        string linkError = Logic.LinkErrorAfterUse(link.Text.Trim()); if(linkError.Length>0) throw new Exception(linkError);
-        if(DealPost.Applies(Current()) && !imageVerified) throw new Exception("식별된 상품과 저장된 본문 이미지를 확인할 수 없어요. 상품 연결을 다시 확인해 주세요.");
-        // Empathy posts are refused here and must use the three-candidate flow.
-        if(Logic.IsEmpathy(Current())) throw new Exception("공감글은 '후보 3개 생성'만 사용해 주세요. 긴 후보 선택 작업 중에는 편집 위험이 있는 한 번 생성을 차단합니다.");
-        Busy(true);
-        // Progress reports are routed to the status label. When a report arrives off the UI
-        // thread, it is posted back through BeginInvoke on the link box.
-        var progress=new Progress<string>(message=>{ if(link.InvokeRequired) link.BeginInvoke(new Action(()=>status.Text=message)); else status.Text=message; });
-        Draft draft=Current();
-        // For deal drafts, the attempt topic is a hash of the serialized price, shipping and
-        // hashtag fields plus the style signature. Other modes use an empty topic.
-        string topic=DealPost.Applies(draft)?((Logic.Json.Serialize(new { product=product.Text, link=link.Text, regularPrice=regularPrice.Text, salePrice=salePrice.Text, discountRate=discountRate.Text, unitPrice=unitPrice.Text, shippingInfo=shippingInfo.Text, hashtags=hashtags.Text })+TempStyle.Apply(draft,random).Signature).GetHashCode().ToString()):"";
-        // This snapshot is compared with the live document after generation (see the check below)
-        // to detect edits made while waiting.
-        Logic.Snapshot generation=Logic.RememberAttempt(draft.contentMode,topic,draft.category,draft.format);
-        // When the catalog update returns false and a refresh is still needed, the linked product
-        // is reloaded and its name is copied into the product box.
-        if(!await WritingService.UpdateCatalog(draft,progress,cancellation.Token) && WritingService.CatalogRefreshNeeded(draft)){ status.Text="제품 기본을 다시 확인하고 있어요..."; await ProductMemory.RefreshLinkedProduct(draft,progress,cancellation.Token); loading=true; product.Text=draft.product; loading=false; dirty=true; }
-        // The temporary-style path is taken only for deal-mode drafts whose link yields at least
-        // one domain.
-        bool temporary = draft.contentMode=="deal" && Logic.LinkDomains(draft.link).Length>0;
-        // Links rejected by DealCode.IsNaver need at least one hashtag suggestion. The suggestions
-        // are merged with the existing hashtags before generation.
-        if(!DealCode.IsNaver(draft.link)){ if(HashtagGenerator.Suggest(draft).Count==0) throw new Exception(temporary?"오늘 재료와 이 글의 소재를 함께 넣어 주세요":"#ThreadsWriter는 제품군 이름이 아니라 제품명, 브랜드, 기종, 용량, 성분, 색상 등 구체적 키워드가 필요해요."); SetHashtags(HashtagGenerator.Add(HashtagGenerator.Suggest(draft),draft.hashtags)); }
-        // Picks the status line. For example, a body of 400 characters against a limit of 1000
-        // gives 0.4 < 0.8, so the product-condition message is shown. It is also shown when the
-        // body does not contain the product name.
-        if(temporary ? TempStyle.Missing(draft).Length>0 : WritingApi.FactsMissing(draft)) status.Text=temporary ? "오늘 글감에 필요한 재료와 소재를 확인하고 있어요..." : ((float)draft.body.Length/Logic.BodyLimit(draft)<.8 || !WritingApi.ContainsAny(draft.body,draft.product) ? "제품 조건과 건강 표현을 확인하고 있어요..." : "구매 고지·가격 표현을 확인하고 있어요...");
-        WritingResult result=temporary ? await TempStyle.Generate(draft,random,progress,cancellation.Token) : await WritingService.Generate(draft,progress,cancellation.Token);
-        // Drops the result if it was cancelled or if the remembered snapshot no longer matches the
-        // form. This keeps edits made during the wait.
-        if(cancellation.IsCancellationRequested || !Logic.SnapshotUnchanged(generation,Current())) throw new Exception("생성 도중 문서가 바뀌어 결과를 버렸어요. 현재 입력을 유지했어요.");
-        bool deal=DealPost.Applies(Current());
-        // Temporary deal output must meet TempStyle's exact requirements. Other deal output must
-        // carry the purchase disclosure in the link reply. Non-deal output goes through the
-        // general writing validation.
-        if(deal && temporary){
-          TempStyle.RequireExact(draft,result);
-        } else if(deal){
-          if(Logic.PurchaseDisclosureMissing(result.LinkReply)) throw new Exception("제휴 고지가 확인되지 않은 글은 표시할 수 없어요. 다시 생성해 주세요.");
-        } else {
-          Logic.ValidateWriting(Current(),result);
-        }
-        // Fields are filled while `loading` is raised, and the finally block always lowers it.
-        // Highlight ranges are cleared for non-deal drafts before the body style is built. Empathy
-        // drafts get no hashtags, and any earlier link suggestion is reset before a new one is
-        // offered.
-        loading=true; try { WritingResult display=AutoBodyFormatting.PreserveReviewedHighlights(result,Current()); if(!deal){display.HypeHighlights=new RangeMark[0]; display.BodyHighlights=new RangeMark[0];} recommendedTitle.Text=display.Title; body.Text=display.Body; bodyStyle=AutoBodyFormatting.Apply(display.Body,display.BodyHighlights,Logic.IsBlog(Current())); reply.Text=result.LinkReply; conversation.Text=result.ConversationReply; SetHashtags(Logic.IsEmpathy(Current())?"":result.Hashtags); linkSuggestion=string.Empty; OfferLinkSuggestion(result.NeedsNewLink, result.RecommendedSite, result.RecommendationReason, result.ConversationReply); } finally { loading=false; }
-        // For temporary deal output, the hashtag target is clamped to 19–30, for example a limit
-        // of 12 becomes 19. Empathy drafts hide the hashtag group. When the panel scrolls, the
-        // view moves to the hashtags.
-        dirty=true; if(deal && temporary){ TempStyle.EnsureOutput(Current()); hashtags.Text=Current().hashtags; hashtagTarget.Value=Math.Max(19,Math.Min(30,Current().hashtagLimit)); tagsNeedRefresh=false; } else if(Logic.IsEmpathy(Current())) hashtagGroup.Visible=false; else if(HashtagGenerator.TargetRequired(Current())) status.Text="본문 생성 완료. #ThreadsWriter가 숫자만 변경됐어요. 해시태그 목표 개수를 선택해 주세요."; UpdateModeUI(); status.Text=(linkSuggestion.Length==0?"생성을 마쳤어요.":"생성을 마쳤어요. 링크 보강 제안이 있어요.")+(deal?"":"본문은 후보 중 채택한 문안입니다. 최종 표현을 확인해 주세요."); if(split.Panel2.VerticalScroll.Visible) split.Panel2.ScrollControlIntoView(hashtags);
-      } catch (OperationCanceledException) {
-        // The cancel message is written only while the form still exists, because cancellation can
-        // arrive during closing.
-        if (!IsDisposed && !Disposing) status.Text = "생성을 취소했어요.";
-      }
-      catch(Exception error){ MessageBox.Show(error.Message); }
-      finally{ Busy(false); }
-    }
 
     /// <summary>
     /// Does nothing while an operation runs. After the dialog closes, a missing LastStatus is shown
@@ -195,26 +77,6 @@ namespace ThreadsWriter {
       }
     }
 
-    /// <summary>
-    /// Checks the account with CancellationToken.None, so the Cancel button cannot stop this check.
-    /// A failure is shown as an Error status with the exception message.
-    /// </summary>
-    async Task CheckAccount() {
-      if(work!=null) return;
-      Busy(true);
-      status.Text="ChatGPT 또는 API 키 연동을 확인하고 있어요...";
-      try {
-        AccountStatus account=await Auth.CheckAccount(CancellationToken.None);
-        if(IsDisposed) return;
-        ShowConnection(account);
-        status.Text=account.Message;
-      } catch(Exception error) {
-        ShowConnection(new AccountStatus{Kind=AccountKind.Error, Message=error.Message});
-        status.Text="연동을 확인하지 못했어요. Codex CLI와 오프라인 환경을 확인해 주세요.";
-      } finally {
-        Busy(false);
-      }
-    }
 
     /// <summary>
     /// Validates the draft, then saves it as JSON or plain text in the drafts folder under the data
@@ -399,42 +261,10 @@ namespace ThreadsWriter {
     /// </summary>
     void ApplyCandidate(WritingCandidate selected) { undoWriting=Current(); Draft draft=WritingService.Clone(undoWriting); draft.title=selected.title; draft.body=UnitPricing.Include(selected.body,draft); draft.bodyStyle=AutoBodyFormatting.Apply(draft.body,selected.bodyHighlights,Logic.IsBlog(draft)); draft.conversationReply=selected.conversationReply; draft.linkReply=Logic.IsEmpathy(draft)?selected.linkReply:Logic.Reply(draft); draft.hashtags=string.IsNullOrWhiteSpace(selected.hashtags)?HashtagSuggestions.Suggest(draft):HashtagSuggestions.Clean(selected.hashtags,draft); draft.hashtagsNeedRefresh=false; ApplyWriting(draft); undoAppliedKey=TextKey(Current()); WritingBusy(false); status.Text=selected.label+" 후보를 적용했어요. 직접 수정·복사·저장할 수 있어요."; }
     /// <summary>
-    /// Validation or link errors only set the status, and no busy state starts.
-    /// </summary>
-    async Task GenerateCandidates() { if(work!=null) return; Draft draft=Current(); string mode=ContextKey(draft); string error=Logic.Validate(draft); string linkError=Logic.LinkErrorAfterUse(link.Text.Trim()); if(error.Length>0||linkError.Length>0){ status.Text=error.Length>0?error:linkError; return; }
-      using(var cancellation=work=new CancellationTokenSource()) { try { Busy(true); var progress=new Progress<string>(message=>{ if(link.InvokeRequired) link.BeginInvoke(new Action(()=>status.Text=message)); else status.Text=message; });
-          if(!await WritingService.UpdateCatalog(draft,progress,cancellation.Token) && WritingService.CatalogRefreshNeeded(draft)){ status.Text="제품 기본을 다시 확인하고 있어요..."; await ProductMemory.RefreshLinkedProduct(draft,progress,cancellation.Token); loading=true; product.Text=draft.product; loading=false; dirty=true; }
-        // Candidates are discarded if the context key changed while waiting. The status reports
-        // how many candidates were replaced by fallback text.
-        CandidateBatchResult result=Logic.IsEmpathy(draft)?await WritingService.GenerateEmpathyCandidates(draft,progress,cancellation.Token):await WritingService.GenerateCandidates(draft,progress,cancellation.Token); if(cancellation.IsCancellationRequested || ContextKey(Current())!=mode) throw new Exception("생성 중 내용이 바뀌어 후보를 버렸어요."); candidateChoices=result.Candidates; WritingBusy(false); status.Text=result.FallbackCount>0?"후보 "+result.UsableCount+"개를 만들었고 "+result.FallbackCount+"개는 안전문으로 대체했어요.":"후보 3개를 만들었어요. 비교해서 선택해 주세요.";
-      } catch(OperationCanceledException){ if(!IsDisposed && !Disposing) status.Text="후보 생성을 취소했어요."; } catch(Exception failure){ MessageBox.Show(failure.Message); } finally { Busy(false); } }
-    }
-    /// <summary>
     /// Edit target index 1 is the title, index 2 is the conversation reply and any other index is
     /// the body.
     /// </summary>
     TextBox TargetBox() { return editTarget.SelectedIndex==1? recommendedTitle : (editTarget.SelectedIndex==2? conversation : body); }
-    /// <summary>
-    /// Rewrites the selected range, or the whole target field, through the writing service. The
-    /// result is applied only if the context, the target, its text and the selection are all
-    /// unchanged.
-    /// </summary>
-    async Task EditWriting(string operation) {
-      if(work!=null) return; WritingBusy(true);
-      using(var cancellation=work=new CancellationTokenSource()) { string mode=ContextKey(Current()); undoWriting=Current();
-        try { var progress=new Progress<string>(message=>{ if(link.InvokeRequired) link.BeginInvoke(new Action(()=>status.Text=message)); else status.Text=message; });
-          if(!await WritingService.UpdateCatalog(Current(),progress,cancellation.Token) && WritingService.CatalogRefreshNeeded(Current())){ status.Text="제품 기본을 다시 확인하고 있어요..."; await ProductMemory.RefreshLinkedProduct(Current(),progress,cancellation.Token); loading=true; product.Text=Current().product; loading=false; dirty=true; }
-            TextBox target=TargetBox(); int start=target.SelectionStart, length=target.SelectionLength; string original=target.Text; string targetName=target==recommendedTitle?"제목":(target==conversation?"댓글2":"본문");
-            // The result is validated in place. If validation fails, the saved draft is restored
-            // and the undo state cleared. The recommended site is read from the first suggestion
-            // line after its first three characters.
-            string revised = await WritingService.Edit(Current(),operation,target.Text,start,length,progress,cancellation.Token); if(cancellation.IsCancellationRequested||ContextKey(Current())!=mode||(TargetBox()!=target)||target.Text!=original||target.SelectionStart!=start||target.SelectionLength!=length) throw new Exception("수정 중 선택 위치나 문서가 바뀌어 결과를 적용하지 않았어요."); loading=true; try { target.Text=revised; target.SelectionStart=Math.Min(start,target.TextLength); target.SelectionLength=0; string error=Logic.ValidateWriting(Current(),new WritingResult{Title=recommendedTitle.Text,Body=body.Text,LinkReply=reply.Text,ConversationReply=conversation.Text,NeedsNewLink=linkSuggestion.Length>0,RecommendedSite=linkSuggestion.Length>0?linkSuggestion.Split('\n')[0].Substring(3):""}); if(error.Length>0){ ApplyWriting(undoWriting); undoWriting=null; undoAppliedKey=""; throw new Exception("수정은 취소했어요. "+error); } } finally { loading=false; }
-            // The text key is recorded after a successful edit, so a later manual edit blocks
-            // undo.
-            Counts(); dirty=true; undoAppliedKey=TextKey(Current()); status.Text=targetName+" 수정 적용됨 · 되돌리기 가능";
-        } catch(OperationCanceledException){ if(!IsDisposed && !Disposing) status.Text="수정을 취소했어요."; undoWriting=null; } catch(Exception error){ undoWriting=null; MessageBox.Show(error.Message); } finally { work=null; WritingBusy(false); }
-      }
-    }
     /// <summary>
     /// Undo restores the pre-apply draft only while the output text still matches what was applied.
     /// Otherwise the user's direct edits are left alone.

@@ -4,7 +4,7 @@
  * controls, a right card with an editing toolbar and body, comment and hashtag tabs, and a footer
  * with status, progress and save and copy buttons. Many controls used here, such as link, product,
  * status and reply, are created outside this method, so this code only configures them, places
- * them and wires their handlers. The handlers call LookupProduct, GenerateBody, SaveDraft and
+ * them and wires their handlers. The handlers call LookupProduct, Generate, SaveDraft and
  * similar methods. Layout is suspended for the whole build and resumed once at the end.
  */
 using System;
@@ -49,7 +49,7 @@ namespace ThreadsWriter {
       // login, false for install guidance.
       loginButton = Button("ChatGPT 로그인", delegate { ShowAccountSetup(true); }); loginButton.Width = 166;
       installButton = Button("Codex 설치 안내", delegate { ShowAccountSetup(false); }); installButton.Width = 146;
-      accountButton = Button("계정 확인", async delegate { await RefreshConnection(true); }); accountButton.Width = 114;
+      accountButton = Button("계정 확인", async delegate { await CheckAccount(); }); accountButton.Width = 114;
       header.Controls.Add(ButtonRow(loginButton, installButton, accountButton), 1, 0);
       connectionState.Dock = DockStyle.Fill; connectionState.AccessibleName = "ChatGPT 연동 상태"; connectionState.AutoEllipsis = true; connectionState.TextAlign = ContentAlignment.MiddleRight; connectionState.Font = new Font("맑은 고딕", 9);
       // The settings must be loaded before the site buttons are built further down, because each
@@ -121,7 +121,7 @@ namespace ThreadsWriter {
       }); openImageButton.Width = 122;
       // The save button is built here but placed in the footer further down. The hint label beside
       // the open button points the user there.
-      imageSave = Button("이미지 PC에 저장", async delegate { await SaveCurrentImage(false); });
+      imageSave = Button("이미지 PC에 저장", async delegate { await SaveProductImage(); });
       imageSave.AccessibleName = "이미지 저장"; imageSave.AccessibleDescription = "불러온 원본 상품 이미지를 저장하며, 마지막으로 저장한 폴더를 기억합니다."; imageSave.Width = 160; imageSave.BackColor = StudioTheme.Soft; imageSave.ForeColor = accent; imageSave.FlatAppearance.BorderColor = accent; imageSave.Font = new Font("맑은 고딕", 9, FontStyle.Bold);
       TableLayoutPanel imageButtons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = new Padding(0) };
       imageButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 122));
@@ -155,7 +155,7 @@ namespace ThreadsWriter {
       settingsFields.Controls.Add(settingsHint,0,5);
       // Cancel forwards to work.Cancel() only when a task object exists. The button starts
       // disabled until generation begins.
-      generate = Button("본문 + 댓글 2개 생성", async delegate { await GenerateBody(); }); cancel = Button("중단", delegate { if (work != null) work.Cancel(); }); cancel.Enabled = false;
+      generate = Button("본문 + 댓글 2개 생성", async delegate { await Generate(); }); cancel = Button("중단", delegate { if (work != null) work.Cancel(); }); cancel.Enabled = false;
       // The drafts folder is created first so that Explorer is never given a missing path. The
       // path is passed through Logic.Quote so that spaces in it survive as one argument.
       Button folder = Button("저장 폴더", delegate { Directory.CreateDirectory(Path.Combine(Logic.DataDir, "drafts")); System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", Logic.Quote(Path.Combine(Logic.DataDir, "drafts"))) { UseShellExecute=true }); });

@@ -25,7 +25,7 @@ using System.Web.Script.Serialization;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
-using Logic = ThreadsWriterLogic;
+using Logic = ThreadsWriter.Logic;
 
 namespace ThreadsWriter
 {
@@ -60,11 +60,6 @@ namespace ThreadsWriter
             ApplyProduct(new ProductInfo { Name = item.name, Source = item.productUrl, ImageUrl = item.image, ImageSourceType = "토스 인기상품 API 제공 썸네일", Description = "", RegularPrice = item.regularPrice, SalePrice = item.salePrice, DiscountRate = item.discount, UnitPrice = item.unitPrice, UnitPriceSource = item.unitPriceSource, SelectedOption = item.id, CheckedAt = item.checkedAt, CommerceSource = "토스 인기상품 API", PriceConditions = "목록 표시 가격 · 옵션 ID " + item.id, CommerceStatus = "선택한 옵션의 상품 정보와 본인 발급 링크를 가져왔어요. 가격은 게시 전 다시 확인해 주세요." });
             status.Text = "글 작성창으로 가져왔어요. 상품의 특징을 확인한 뒤 글을 생성하세요."; WebPost(new { kind = "tossImported" });
         }
-        /// <summary>
-        /// The browser window receives ImportTossItem and UseTossItem as callbacks and calls back
-        /// into this form when the user picks an item.
-        /// </summary>
-        async void OpenTossRanking() { await TossBrowser.Open(this, ImportTossItem, UseTossItem); }
 
         /// <summary>
         /// A direct edit of unitPrice marks the value as user-owned (not automatic, with no
@@ -105,7 +100,6 @@ namespace ThreadsWriter
             finally { unitPriceUpdating = false; }
         }
 
-        async void OpenFallcentBrowser() { await FallcentBrowser.Open(this, ImportFallcentProduct); }
 
 
         /// <summary>
@@ -138,7 +132,6 @@ namespace ThreadsWriter
             return true;
         }
 
-        async void OpenHotdealBrowser() { await HotdealBrowser.Open(this, ImportFallcentProduct); }
 
         /// <summary>
         /// Does nothing while work runs, while the dialog is already open or after disposal. The
@@ -249,23 +242,6 @@ namespace ThreadsWriter
                 if (force || json != telegramLastState) { telegramLastState = json; webStudio.CoreWebView2.PostWebMessageAsJson(json); }
             } catch (Exception exception) { WebPost(new { kind = "telegramError", message = exception.Message }); }
         }
-        /// <summary>
-        /// Each branch except cancel catches its own error, shows it in the status bar, forwards it
-        /// through WebError and republishes. An error thrown during cancel propagates to the
-        /// caller.
-        /// </summary>
-        async Task HandleTelegram(string action, Dictionary<string, object> m) {
-            switch (action) {
-                case "telegramSettings": PublishTelegram(true); break;
-                // Arming requires a saved token. Pausing needs no check.
-                case "telegramArmToggle": try { TelegramDispatcher engine = EnsureTelegram(); if (engine.Armed) engine.Pause(); else { if (TelegramSettingsStore.Load().token == "") throw new Exception("먼저 텔레그램 봇·채널 연결을 저장하세요."); engine.Arm(true); } status.Text = engine.Notice; } catch (Exception ex) { status.Text = ex.Message; WebError(ex); } PublishWebState(true); PublishTelegram(true); break;
-                // Both actions queue the current draft, and the time comes from the message's
-                // scheduledAt field.
-                case "telegramDraft": case "telegramScheduled": try { EnsureTelegram().Enqueue(Current(), Str(m, "scheduledAt")); status.Text = "선택한 텔레그램 채널로 발송 예약을 추가했어요."; } catch (Exception ex) { status.Text = ex.Message; WebError(ex); } PublishWebState(true); PublishTelegram(true); break;
-                case "telegramTest": try { await EnsureTelegram().Test(); status.Text = "텔레그램 선택 채널에 테스트 글을 보냈어요."; } catch (Exception ex) { status.Text = ex.Message; WebError(ex); } PublishWebState(true); PublishTelegram(true); break;
-                case "telegramCancel": EnsureTelegram().Cancel(Str(m, "id")); status.Text = "선택한 텔레그램 예약을 삭제했어요."; PublishTelegram(true); break;
-            }
-        }
 
         /// <summary>
         /// Reloads the shared Discord settings on every call, so a saved bot or token change takes
@@ -320,23 +296,6 @@ namespace ThreadsWriter
             finally { if (!IsDisposed) PublishDiscord(true); }
             return result;
         }
-        /// <summary>
-        /// Has the same contract as RegisterHashtagDeal but adds the job through AddAutomaticAsync.
-        /// A cancellation via ct ends up in result.error like any other exception.
-        /// </summary>
-        async Task<HashtagAutoResult> RegisterHashtagDealWithImage(Draft draft, ProductImage image, string key, string imageWarning, CancellationToken ct) {
-            HashtagAutoResult result = new HashtagAutoResult { imageWarning = imageWarning };
-            try {
-                string isolationKey = HashtagAutoKey(draft, key);
-                DiscordDispatcher engine = EnsureBlogDiscord();
-                DiscordJob existing = engine.FindAutomatic(draft, isolationKey);
-                if (existing != null) { result.duplicate = true; result.jobId = existing.id; result.scheduledAt = existing.scheduledAt; return result; }
-                DiscordJob job = await engine.AddAutomaticAsync(draft, image, isolationKey, ct);
-                result.queued = true; result.jobId = job.id; result.scheduledAt = job.scheduledAt;
-            } catch (Exception exception) { result.error = exception.Message; }
-            finally { if (!IsDisposed) PublishDiscord(true); }
-            return result;
-        }
 
         /// <summary>
         /// The profile "blog" selects the hashtag queue and any other value selects the main queue.
@@ -367,14 +326,6 @@ namespace ThreadsWriter
             };
             FormClosed += delegate { cleanup(); };
             Disposed += delegate { cleanup(); };
-        }
-        /// <summary>
-        /// Catching here lets one queue's failure leave the other queue's tick and the panel update
-        /// running.
-        /// </summary>
-        async Task TickDiscordSafely(DiscordDispatcher engine) {
-            try { await engine.Tick(); }
-            catch (Exception ex) { discordUiError = ex.Message; status.Text = ex.Message; }
         }
         DiscordDispatcher EnsureDiscord() { if (discord == null) discord = discordFactory != null ? discordFactory() : new DiscordDispatcher(null, null, null, null, null, null, null); return discord; }
         /// <summary>
@@ -419,24 +370,6 @@ namespace ThreadsWriter
                 });
                 if (force || json != discordLastState) { discordLastState=json; webStudio.CoreWebView2.PostWebMessageAsJson(json); }
             } catch (Exception ex) { WebPost(new { kind = "discordError", message = ex.Message }); }
-        }
-        async Task HandleDiscord(string action, Dictionary<string, object> m) {
-            switch (action) {
-                case "discordSettings": PublishDiscord(true); break;
-                case "discordArmToggle": try { DiscordDispatcher engine=ActiveDiscord(); if (engine.Armed) engine.Pause(); else { if (ActiveDiscordSettings().token=="") throw new Exception("먼저 디스코드 봇 설정을 저장하세요."); engine.Arm(true); } status.Text=engine.Notice; } catch (Exception ex) { status.Text=ex.Message; WebError(ex);} PublishWebState(true); PublishDiscord(true); break;
-                // A missing minutes field falls back to 30.
-                case "discordIntervalSave": try { ActiveDiscord().IntervalMinutes=IntVal(m,"minutes",30); status.Text=Disc("업로드 간격을 조정했습니다."); } catch(Exception ex){status.Text=ex.Message;WebError(ex);} PublishDiscord(true); break;
-                // Missing fields fall back to 0, 10 and 1.
-                case "discordPolicy": try { ActiveDiscord().UpdatePolicy(true, IntVal(m, "daytimeStart", 0), IntVal(m, "daytimeEnd", 10), IntVal(m, "interval", 1)); status.Text = "주간 공동구매 발송 예약 설정을 시작했어요. 겹치는 예약이 있는지 확인해 주세요."; } catch (Exception ex) { status.Text = ex.Message; WebError(ex); } PublishDiscord(true); break;
-                case "discordAddDraft": try { ActiveDiscord().Enqueue(Current(), Str(m,"scheduledAt")); status.Text=Disc("현재 글을 전송 예약에 추가했어요."); } catch(Exception ex){status.Text=ex.Message;WebError(ex);} PublishDiscord(true); break;
-                // Queues a draft built from the message's draft field, not the draft on screen.
-                case "discordAddScheduled": try{ActiveDiscord().Enqueue(App(m,"draft"),Str(m,"scheduledAt"));status.Text=Disc("예약한 날짜에 순서대로 전송합니다.");}catch(Exception ex){status.Text=ex.Message;WebError(ex);} PublishDiscord(true); break;
-                case "discordTestDraft": try { status.Text = await ActiveDiscord().TestDraft(Current()); } catch (Exception ex) { status.Text=ex.Message; WebError(ex); } PublishDiscord(true); break;
-                case "discordCancel": ActiveDiscord().Cancel(Str(m,"id")); status.Text=Disc("선택한 전송 예약을 삭제했어요."); PublishDiscord(true); break;
-                // An empty note from RetryNow means the retry went through, and the default
-                // message is shown.
-                case "discordRetry": try{string note=await ActiveDiscord().RetryNow(Str(m,"id"));status.Text=note==""?Disc("실패한 부분만 다시 시도했어요."):note;}catch(Exception ex){status.Text=ex.Message;WebError(ex);} PublishDiscord(true); break;
-            }
         }
         /// <summary>
         /// Does nothing unless the current draft is a deal post. With tags, it copies DealFooter
@@ -511,7 +444,7 @@ namespace ThreadsWriter
             try {
                 // UpdateBlockReason is passed so the dialog can check it before applying an
                 // update.
-                using (AppUpdateForm form = updateDialogFactory != null ? updateDialogFactory() : new AppUpdateForm(LaunchUpdate, null, null, UpdateBlockReason, null, null))
+                using (AppUpdateForm form = updateDialogFactory != null ? updateDialogFactory() : new AppUpdateForm(InstallUpdateAsync, null, null, UpdateBlockReason, null, null))
                     form.ShowDialog(this);
             }
             finally { updateDialogOpen = false; }

@@ -3,9 +3,9 @@
  * Coupang deal import and batch auto-scheduling of discovered deals, plus the form's change and
  * close handlers. A 2-second timer polls the lazily created Naver dispatcher and pushes a JSON
  * state snapshot to the WebView2 studio only when that snapshot changes. Batch scheduling runs in
- * a fixed order: BeginDiscoveryBatch checks accounts and snapshots the draft,
- * ExecuteDiscoveryBatch fills, grades and saves each item, and EndDiscoveryBatch releases the busy
- * state. Most edit handlers skip work while `loading` is set, so loading a draft in code does not
+ * a fixed order: EnsureDiscoveryBatchAccount checks accounts and snapshots the draft,
+ * CompleteDiscoveryBatchItem fills and schedules each item, and EndDiscoveryBatch releases the
+ * busy state. Most edit handlers skip work while `loading` is set, so loading a draft in code does not
  * mark it dirty.
  */
 using System;
@@ -23,11 +23,6 @@ using ThreadsWriter.Updates;
 
 namespace ThreadsWriter {
     public partial class MainForm : Form {
-        async Task LaunchUpdate(string job) {
-            // The token source cancels the request after five minutes and is disposed when the
-            // using statement ends.
-            UpdateJob.Check(job); using (var c = new CancellationTokenSource(TimeSpan.FromMinutes(5))) new UpdateGateway().Request(job, c.Token);
-        }
         /// <summary>
         /// The draft is saved inside the validated job folder, so ShowUpdateResult can find it
         /// there after the update and reload it.
@@ -60,9 +55,8 @@ namespace ThreadsWriter {
                 try { EnsureNaver(); } catch (Exception e) { status.Text = e.Message; }
             }
             naverTimer = new System.Windows.Forms.Timer { Interval = 2000 };
-            // The field is copied into a local before awaiting, so the whole tick uses one
-            // dispatcher instance. Nothing is done while no dispatcher has been created yet.
-            naverTimer.Tick += async (s, e) => { var dispatcher = naver; if (dispatcher == null) return; try { bool ready = await dispatcher.CheckAccountAsync(); PublishNaver(false); if (ready) status.Text = dispatcher.Notice; } catch (Exception x) { status.Text = x.Message; } };
+            // Each tick runs the dispatcher's Tick; nothing is done while no dispatcher exists yet.
+            naverTimer.Tick += (s, e) => RunNaverTick();
             naverTimer.Start();
             // Cleanup is attached to both FormClosed and Disposed. Setting the timer field to null
             // means only the first call stops and disposes the timer.
@@ -98,27 +92,6 @@ namespace ThreadsWriter {
                 if (force || json != naverLastState) { naverLastState = json; webStudio.CoreWebView2.PostWebMessageAsJson(json); }
             } catch (Exception e) { WebPost(new { kind = "naverError", message = e.Message }); }
         }
-        /// <summary>
-        /// Runs the studio's Naver actions by name, and each branch republishes the panel with
-        /// force so the page sees the result even when the state is unchanged. Action names that
-        /// match no branch are ignored.
-        /// </summary>
-        async Task HandleNaver(string action, Dictionary<string, object> m) {
-            var n = EnsureNaver();
-            if (action == "naverNow") { await n.CheckAccountAsync(); PublishNaver(true); }
-            else if (action == "naverSave") {
-                string first = N(m, "first"); n.SaveIndividualSchedule(ArmInput(m), first);
-                // The forced account check is started without being awaited, so the panel is
-                // republished at once with the saved schedule.
-                _ = n.CheckAccountAsync(true); PublishNaver(true);
-            }
-            else if (action == "naverAdvanced") await RunNaverAdvanced(m);
-            else if (action == "naverSpecial") await RunNaverSpecial(m);
-            else if (action == "naverPreview") { naverPreviewLink = !string.IsNullOrWhiteSpace(N(m, "link")); PublishNaver(true); }
-            else if (action == "naverResume") { n.ResumeAfterSafetyStop(ArmInput(m)); PublishNaver(true); }
-            else if (action == "naverRetry") { n.Retry(ArmInput(m), Logic.Text(N(m, "id"))); PublishNaver(true); }
-            else if (action == "naverRemove") { n.Remove(ArmInput(m), Logic.Text(N(m, "id"))); PublishNaver(true); }
-        }
         void PublishCoupangBrowser(string message = "", CoupangBrowserResult issued = null) {
             // Messages are dropped while the Coupang panel is closed.
             if (!coupangBrowserPanelOpen) return;
@@ -143,173 +116,22 @@ namespace ThreadsWriter {
                 CoupangBrowserPolicy.ProductUrl(link.Text);
                 PublishCoupangBrowser();
                 var result = await CoupangBrowserNative(link.Text, label, true, CancellationToken.None);
-                if (!result.account.Confirmed) throw new InvalidOperationException("설치한 앱의 쿠팡 로그인을 확인하지 못했어요. 로그인 뒤 다시 확인해 주세요.");
+                if (!result.accountVerified) throw new InvalidOperationException("설치한 앱의 쿠팡 로그인을 확인하지 못했어요. 로그인 뒤 다시 확인해 주세요.");
                 // When the check reports a different account, the new one is saved and the Discord
                 // and Telegram panels are republished, since they show the connected account too.
-                if (result.account.Account != coupangBrowserAccount) {
-                    coupangBrowserAccount = result.account.Account; CoupangBrowserStore.Save(coupangBrowserAccount);
+                if (result.account != coupangBrowserAccount) {
+                    coupangBrowserAccount = result.account; CoupangBrowserStore.Save(coupangBrowserAccount);
                     PublishCoupangBrowser("연결된 앱 계정: " + coupangBrowserAccount); PublishDiscord(true); PublishTelegram(true);
                 } else PublishCoupangBrowser("연결된 앱 계정: " + coupangBrowserAccount);
             } catch (Exception e) { PublishCoupangBrowser(e.Message, null); }
         }
         async Task CreateCoupangDeal(string original) {
-            await CreateCoupangDealCore(original, "클립보드 쿠팡 링크", false);
-        }
-        async Task CreateCoupangDealCore(string original, string sourceLabel, bool automatic) {
-            busyState = "market";
-            // A new CancellationTokenSource is stored in `work`, which other code treats as "a job
-            // is running". Both the success path and the catch path dispose it and set it back to
-            // null.
-            Busy(true); work = new CancellationTokenSource();
-            status.Text = "쿠팡 제품 페이지를 읽는 중이에요. 화면은 사람이 조작합니다.";
-            try {
-                CoupangBrowserPolicy.ProductUrl(original);
-                var account = coupangBrowserAccount;
-                // Automatic imports number themselves from the references already in the body,
-                // with line endings normalized to "\n". Manual imports always use 1.
-                int sequence = automatic ? NextReferenceSequence(body.Text.Replace("\r\n", "\n"), null) : 1;
-                string label = StableDealLabel(Commerce.CoupangPartnersProvider.DisplayName, original, DateTimeOffset.Now.Year, sequence);
-                // For example, a sequence of 2 turns the label into "label (2)", while the first
-                // reference keeps the plain label.
-                if (sequence > 1) label += " (" + sequence + ")";
-                var result = await CoupangBrowserNative(original, account, false, work.Token);
-                // Only a confirmed account that differs from the one captured before the call
-                // replaces the stored account.
-                if (result.account.Confirmed && result.account.Account != account) {
-                    coupangBrowserAccount = result.account.Account; CoupangBrowserStore.Save(coupangBrowserAccount); PublishDiscord(true); PublishTelegram(true);
-                }
-                var facts = CoupangBrowserAdapter.Product(result.product, label);
-                ProductInfo info;
-                if (automatic) {
-                    string group = DiscoveryGroupMarker(original);
-                    // Automatic entries need a discovery group marker for the link. An empty
-                    // marker stops the import here, before any draft is opened.
-                    if (group == "") throw new InvalidOperationException("자동 등록 정보를 다시 확인해 주세요.");
-                    info = new ProductInfo("쿠팡 파트너스", group,
-                        StableDealLabel(Commerce.CoupangPartnersProvider.DisplayName, original, DateTimeOffset.Now.Year, sequence), "",
-                        facts.productName, original, facts.productName, facts.productFacts, facts.priceText, "",
-                        new CommercePublisherFacts(facts.commerce, account), true);
-                } else {
-                    info = new ProductInfo("쿠팡 파트너스", StableProductKey("Coupang Partners", original),
-                        facts.productName, "", facts.productName, original, facts.productName, facts.productFacts,
-                        facts.priceText, "", new CommercePublisherFacts(facts.commerce, account));
-                }
-                // The source product id is URL-decoded before it is stored in the reference,
-                // matching the value later put in the link box.
-                var reference = new CommerceReference(new CommerceReference.Source(
-                    CommerceReference.Kind.Coupang, "쿠팡 파트너스", label,
-                    info.sourceGroupKey, WebUtility.UrlDecode(info.sourceProductId),
-                    account, result.product.recipientKey, original, result.product.checkedAt));
-                // The deal is opened through NotifyRecovery, which is given the message to show if
-                // the step fails after the draft was kept.
-                await ProductCore.Work(str => NotifyRecovery(() => OpenSeparateCommerceDeal(reference, info), "쿠팡 동행인이 사라졌어요. 방금 입력한 초안을 보존해 두었어요."));
-                status.Text = (automatic ? "쿠팡 새 출발 글을 목록에 보관했어요: " : "쿠팡 클릭 근거를 양식 아래에 표(");
-                // Mode index 2 is selected, and the link box receives the decoded product id.
-                contentMode.SelectedIndex = 2; link.Text = WebUtility.UrlDecode(info.sourceProductId); work.Dispose(); work = null; Busy(false); PublishWebState(true);
-            } catch (Exception x) {
-                Busy(false); if (work != null) work.Dispose(); work = null; status.Text = x.Message;
-            }
+            await StartCoupangBrowser(original, "클립보드 쿠팡 링크");
         }
         void ConfigureDiscoveryBatch(FallcentBrowserForm dialog) {
             // Passes the three batch stages and a getter for the pre-batch draft to the dialog,
             // which calls them in order for each run.
-            dialog.ConfigureBatch(BeginDiscoveryBatch, ExecuteDiscoveryBatch, EndDiscoveryBatch, () => discoveryBatchBefore);
-        }
-        async Task<bool> BeginDiscoveryBatch(Form owner, CancellationToken ct) {
-            var dstore = new DiscordSettingsStore(); var d = dstore.Load();
-            // The stored settings source must equal the source computed from the startup folder
-            // and the site origin and host; otherwise automatic scheduling is refused.
-            if (d.source != dstore.SourceFor(Path.Combine(Application.StartupPath, Logic.SiteOrigin + "," + Logic.SiteHost), new[] { Application.StartupPath })) throw new InvalidOperationException("정식 설치 앱에서만 자동 예약할 수 있어요.");
-            var nstore = new NaverSettingsStore(); var ns = nstore.Load();
-            if (!nstore.IsTrustedFallcent(ns)) throw new InvalidOperationException("최신 정식 설치 앱에서만 자동 예약할 수 있어요.");
-            bool testMode = ns.account == NaverSettings.TestAccount;
-            var resolved = await new NaverGateway().ResolveAccountAsync(ns.expectedId, false, ensureInstalled: false, ct);
-            if (!resolved.account.Confirmed || resolved.account.Account == "") throw new InvalidOperationException(testMode ? "테스트 계정을 확인하지 못했어요." : "연결된 네이버 계정을 확인하지 못했어요.");
-            string ca = CoupangBrowserStore.Load();
-            // If no Coupang account is stored yet, the store is polled every 250 ms for up to 20
-            // seconds. The delay takes the token, so a cancellation ends the wait with an
-            // exception.
-            if (ca == "") for (var end = DateTime.UtcNow.AddSeconds(20); ca == "" && DateTime.UtcNow < end && !ct.IsCancellationRequested; ca = CoupangBrowserStore.Load()) await Task.Delay(250, ct);
-            bool publish = true;
-            // Message boxes are owned by this form when it is visible, and by the calling dialog
-            // otherwise.
-            Form host = FindForm(); if (host == null || host.IsDisposed || !host.Visible) host = owner;
-            string testNotice = testMode ? "쿠팡 테스트 계정이 연결되어 있어요. 테스트 계정은 정산 대상 클릭이 아니에요. 실제 승인 계정과 분리된, 동일 조건의 새 상품 1개(총 2개) 글로 예약할게요. 이 테스트 예약은 승인 계정의 예약 유입 공개 개수와 정산에 반영되지 않아요." : "";
-            // Without a Coupang account, Cancel returns false and nothing is prepared, while OK
-            // continues with publish set to false. In test mode, any answer but Yes cancels the
-            // whole batch.
-            if (ca == "") { if (MessageBox.Show(host, testNotice + "쿠팡 계정을 아직 확인하지 못했어요. 네이버 글만 예약하고 쿠팡 표·클릭 보고는 생략할까요?", "자동 예약", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return false; publish = false; }
-            else if (testMode && MessageBox.Show(host, testNotice + "쿠팡 테스트 계정은 원클릭 추적에 넣으면 안 돼요. 네이버에는 첫 글을 예약하고, 쿠팡 둘째 글은 네이버 첫 글 보기가 확인된 뒤에 예약할까요?\n\n‘아니요’를 선택하면 확인할 때까지 두 글 모두 예약하지 않아요.", "자동 예약", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) throw new OperationCanceledException();
-            // Keeps the current draft to restore after the batch. If any deal box has text, a
-            // freshly applied empty draft is kept instead.
-            discoveryBatchBefore = Current(); if (DealBoxes().Any(x => x.Text != "")) { var preview = new Draft(); Apply(preview, ""); discoveryBatchBefore = preview; }
-            // The linked token source ends when the caller's token is cancelled. EndDiscoveryBatch
-            // disposes it and clears the busy state.
-            discoveryBatchWork = CancellationTokenSource.CreateLinkedTokenSource(ct); busyState = "discovery"; Busy(true); contentMode.SelectedIndex = 2; Show(); WindowState = FormWindowState.Normal; Activate();
-            return publish;
-        }
-        async Task ExecuteDiscoveryBatch(DiscoveryBatchItem item, string original, CancellationToken ct) {
-            var selection = item as FallcentSelection; if (selection == null) throw new InvalidOperationException("선택 항목을 다시 확인해 주세요.");
-            // An unparsable URL gives an empty host, which fails the supported-host check below,
-            // so `u` is always set when it is used afterwards.
-            string host = Uri.TryCreate(original, UriKind.Absolute, out var u) ? u.Host.ToLowerInvariant() : "";
-            if (host.StartsWith("www.", StringComparison.OrdinalIgnoreCase)) host = host.Substring(4);
-            bool naverDeal = host == "smartstore.naver.com" || host == "m.smartstore.naver.com" || host == "brand.naver.com" || host == "m.brand.naver.com";
-            bool coupang = host == "coupang.com" || host.EndsWith(".coupang.com", StringComparison.OrdinalIgnoreCase) || host == "link.coupang.com";
-            if (!naverDeal && !coupang) throw new InvalidOperationException("지원하는 특가 링크가 아니에요.");
-            string label = "", note = "";
-            // Takes the last path segment that is not just "/", trimmed and URL-decoded. For
-            // example, ".../products/123" gives "123". Any failure leaves the label empty.
-            try { label = WebUtility.UrlDecode(u.Segments.Last(y => y != "/").Trim('/')) ?? ""; } catch { }
-            string error = null;
-            string group = "";
-            // Naver posts are published with their commerce parts only when a Coupang account
-            // label is present.
-            bool publish = !string.IsNullOrEmpty(coupangBrowserAccount);
-            try {
-                if (coupang) {
-                    await CreateCoupangDealCore(original, "", true); group = DiscoveryGroupMarker(original); note = "쿠팡 클릭 보고와 새 출발 글 예약을 마쳤어요.";
-                } else {
-                    await ProductCore.Work(str => NotifyRecovery(() => CreateDiscoveryDeal(selection, original, ""), "초안을 보존했어요. 입력창을 다시 보내 주세요.")); note = "네이버 상품 정보를 바탕으로 예약 초안을 채웠어요.";
-                }
-            } catch (Exception e) { error = e.Message; }
-            try {
-                // For Coupang items the method returns here, so the draft restore and
-                // EndDiscoveryBatch further down run only for Naver deals.
-                if (!naverDeal) return;
-                // Runs twice when a pre-batch draft was saved and once otherwise. Each pass grades
-                // the draft, runs its review, and saves one Naver slot.
-                for (int i = 0; i < (discoveryBatchBefore == null ? 1 : 2); i++) {
-                    // On the second pass of a successful "새 제품 소개 (선택)" import, the body is
-                    // reviewed without the supplement. Otherwise ApplyReviewed gets null.
-                    ApplyReviewed(error == null && selection.option == "새 제품 소개 (선택)" && i == 1 ? BodyBeforeDiscoverySup(body.Text.Replace("\r\n", "\n")) : null); PublishWebState(true); await GradeOnly(ct);
-                    // Any review issue stops the batch, and at most the first three issues are
-                    // shown.
-                    var prepared = Current(); var issues = ProductFields.ReviewIssues(prepared); if (issues.Length > 0) throw new InvalidOperationException("예약 전에 고칠 점: " + string.Join(" / ", issues.Take(3)));
-                    // Searches for a tracked link whose group is unused. Each round tries up to 50
-                    // numbers from gbase, feeding each result back in; a clash after 50 throws. A
-                    // found link is applied and graded, and remaining review issues move gbase on
-                    // by 2 for another round. For example, with sequence 1, numbers 1, 2 and so on
-                    // are tried until one is free.
-                    if (error != null) { int sequence = group == "" ? 1 : NextReferenceSequence(prepared.body, null), gbase = sequence + (error == null && selection.option == "새 제품 소개 (선택)" ? 1 : 0), gi = 0; for (string sub = LinkOnly(original); ; gbase += 2, gi = 0) { do sub = DiscoveryTrackedLink(sub, gbase + gi, false); while (GroupUsed(sub, group) && ++gi < 50); if (GroupUsed(sub, group)) throw new InvalidOperationException("연결된 클릭 보고와 겹치지 않는 자동 링크를 찾지 못했어요."); prepared.product = link.Text = product.Text = sub; prepared.ingredients = ""; Apply(prepared, ""); Load(prepared); try { CommerceReferenceApplication.Apply(body, WebUtility.UrlDecode(selection.url)); if (ProductFields.ReviewIssues(Current()).Length != 0) continue; prepared = Current(); PublishWebState(true); await GradeOnly(ct); if (ProductFields.ReviewIssues(Current()).Length == 0) break; } catch (Exception e) { error = "쿠팡 클릭 보고를 반영하지 못해서 스마트스토어 새 초안은 예약하지 않았어요: " + e.Message; note = ""; break; } } }
-                    if (error != null) break;
-                    var naver = EnsureNaver(); await naver.CheckAccountAsync();
-                    // The saved slot is tagged with the discovery group and its automatic marker.
-                    // The Naver panel is then opened so the new row shows.
-                    var slot = naver.Save(ArmInput(null), prepared, label, publish, Array.Empty<string>(), naverTarget(selection), false, group, DiscordGroupAutomaticMarker(group)); naverPanelOpen = true; PublishNaver(true);
-                    // Save reports its outcome through the slot state, and any state other than
-                    // "pending" means no slot was taken.
-                    if (slot.state != "pending") throw new InvalidOperationException("슬롯이 찼어요. 이전 글 예약이 끝난 뒤 다시 시도해 주세요.");
-                }
-            } catch (Exception e) { error = e.Message; }
-            try {
-                // Restores the pre-batch draft, or a fresh Transparency-mode draft when none was
-                // saved, then reloads settings so the panels match.
-                Load(discoveryBatchBefore ?? new Draft() { mode = CompositionMode.Transparency }); PublishWebState(true);
-                ChangeDraft(); await ReloadSettingsAsync();
-                PublishDiscord(true);
-            } catch (Exception e) { error = (error == null ? "" : error + " ") + "예약 완료 뒤 초안을 초기화하지 못했어요: " + e.Message; }
-            EndDiscoveryBatch(error == null ? "선택한 특가 글과 예약을 반영했어요. 표시된 내용을 확인해 주세요." : error + (note == "" ? "" : " " + note));
+            dialog.ConfigureBatch(EnsureDiscoveryBatchAccount, (item, original, ct) => CompleteDiscoveryBatchItem(item, original), EndDiscoveryBatch, () => discoveryBatchBefore);
         }
         static async Task<T> DiscoveryReadRetry<T>(Func<Task<T>> read, CancellationToken ct) {
             for (int i = 0; ; i++) {

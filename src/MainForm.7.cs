@@ -2,7 +2,7 @@
  * Runs the form's three long operations: rewriting part of a post, generating hashtags, and
  * hosting the local web studio. The two async editors share the same pattern. A non-null work
  * blocks a second call, and Busy(true) starts the run. Before applying a result, each one checks
- * work.Token again and re-reads Current(). Web messages reach HandleWebMessage, and state goes
+ * work.Token again and re-reads Current(). Web messages reach OnWebMessage, and state goes
  * back through PublishWebState. That happens after every message and also on a 200 ms timer.
  */
 using System;
@@ -22,7 +22,7 @@ namespace ThreadsWriter
         /// Sends one field and its selection to writing.Edit. It then splices the reply in with
         /// WritingService.Merge and applies it to a copy of the draft taken before the await.
         /// </summary>
-        private async Task EditSelection(string operation)
+        private async Task EditWriting(string operation)
         {
             // A running task leaves work set, so a second click returns here before any state
             // changes.
@@ -168,7 +168,7 @@ namespace ThreadsWriter
                     // characters fail before JSON parsing.
                     if (e.Source != StudioUrl) return;
                     // Return web state even if a local operation fails; otherwise the UI can wait forever after a bad command.
-                    try { if (e.WebMessageAsJson.Length > 150000) throw new ArgumentException("입력이 너무 길어요."); await HandleWebMessage(Logic.Json.Deserialize<Dictionary<string,object>>(e.WebMessageAsJson)); }
+                    try { if (e.WebMessageAsJson.Length > 150000) throw new ArgumentException("입력이 너무 길어요."); await OnWebMessage(Logic.Json.Deserialize<Dictionary<string,object>>(e.WebMessageAsJson)); }
                     catch (Exception ex) { status.Text = "요청을 처리하지 못했어요: " + ex.Message; }
                     finally { PublishWebState(true); }
                 };
@@ -186,7 +186,7 @@ namespace ThreadsWriter
                 core.Navigate(StudioUrl);
                 // The timer publishes state every 200 ms. It catches changes that don't come from
                 // a web message.
-                webPulse = new Timer { Interval = 200 }; webPulse.Tick += (_, __) => PublishWebState(); webPulse.Start();
+                webPulse = new Timer { Interval = 200 }; webPulse.Tick += (_, __) => PublishWebState(false); webPulse.Start();
             }
             catch (Exception ex) { if (!IsDisposed) ShowWebFallback(ex.Message); }
         }

@@ -46,21 +46,21 @@ namespace ThreadsWriter {
           // Pause and close pass straight through. Other discord actions are dropped while busy or
           // while either the Discord or Telegram settings are open, and they run with webCommand
           // set. The finally block clears it even when the handler throws.
-          if(action=="discordPause"||action=="discordClose"){await HandleDiscord(action,m);return;}
+          if(action=="discordPause"||action=="discordClose"){await HandleDiscordAction(action,m);return;}
           if(webCommand||work!=null||discordSettingsOpen||telegramSettingsOpen)return;
-          webCommand=true;try{await HandleDiscord(action,m);}finally{webCommand=false;}return;
+          webCommand=true;try{await HandleDiscordAction(action,m);}finally{webCommand=false;}return;
         }
         if(action.StartsWith("telegram",StringComparison.Ordinal)){
-          if(action=="telegramPause"||action=="telegramClose"){await HandleTelegram(action,m);return;}
+          if(action=="telegramPause"||action=="telegramClose"){await HandleTelegramAction(action,m);return;}
           if(webCommand||work!=null||telegramSettingsOpen||discordSettingsOpen)return;
-          webCommand=true;try{await HandleTelegram(action,m);}finally{webCommand=false;}return;
+          webCommand=true;try{await HandleTelegramAction(action,m);}finally{webCommand=false;}return;
         }
         if(action.StartsWith("naver",StringComparison.Ordinal)){
-          if(action=="naverPause"||action=="naverClose"){await HandleNaver(action,m);return;}
+          if(action=="naverPause"||action=="naverClose"){await HandleNaverMessage(action,m);return;}
           // Unlike the discord and telegram branches, naver actions only check webCommand and
           // work, not the settings-open flags.
           if(webCommand||work!=null)return;
-          webCommand=true;try{await HandleNaver(action,m);}finally{webCommand=false;}return;
+          webCommand=true;try{await HandleNaverMessage(action,m);}finally{webCommand=false;}return;
         }
         // This is the gate for all other actions. They are silently dropped, with no error, while
         // a command or work runs or while any listed settings or browser window is open.
@@ -74,8 +74,8 @@ namespace ThreadsWriter {
           // Copies only after a link has been issued. The stored link is passed through Logic.Link
           // and its AbsoluteUri is copied.
           case "coupangBrowserCopy": if(!string.IsNullOrEmpty(coupangBrowserLastLink)){Clipboard.SetText(Logic.Link(coupangBrowserLastLink).AbsoluteUri);status.Text="발급한 본인 쿠팡 링크를 복사했어요.";} break;
-          case "plannerGenerate": await GeneratePlanner(WebText(m,"input")); break;
-          case "plannerLookup": await LookupPlanner(WebText(m,"link")); break;
+          case "plannerGenerate": await GeneratePlan(WebText(m,"input")); break;
+          case "plannerLookup": await LoadTossPlanner(WebText(m,"link")); break;
           case "plannerCopy": PlannerCopy(WebText(m,"document"),WebNumber(m,"index")); break;
           case "plannerSave": PlannerSave(WebText(m,"document")); break;
           case "plannerOpen": PlannerOpen(); break;
@@ -95,14 +95,14 @@ namespace ThreadsWriter {
           case "fallcentOpen": BeginInvoke(new Action(OpenFallcentBrowser)); break;
           case "hotdealOpen": BeginInvoke(new Action(OpenHotdealBrowser)); break;
           case "coupangApiSettings": BeginInvoke(new Action(ConfigureCoupangApi)); break;
-          case "tossPopular": await LoadTossPopular(WebText(m,"cursor")); break;
-          case "tossCategories": await LoadTossCategories(); break;
-          case "tossCategory": await LoadTossCategory(WebText(m,"category"),WebText(m,"cursor")); break;
-          case "tossRankingSite": BeginInvoke(new Action(OpenTossRanking)); break;
-          case "tossIssue": await IssueTossLink(WebText(m,"itemId")); break;
+          case "tossPopular": await FetchTossPopular(WebText(m,"cursor")); break;
+          case "tossCategories": await FetchTossCategories(); break;
+          case "tossCategory": await FetchCategoryPopular(WebText(m,"category"),WebText(m,"cursor")); break;
+          case "tossRankingSite": BeginInvoke(new Action(OpenTossRankingBrowser)); break;
+          case "tossIssue": await RegisterTossItem(WebText(m,"itemId"),WebText(m,"name")); break;
           case "tossCopy": UseTossItem(WebText(m,"itemId"),true); break;
           case "tossImport": UseTossItem(WebText(m,"itemId"),false); break;
-          case "lookup": await Lookup(); break;
+          case "lookup": await LookupProduct(); break;
           case "tossApiSettings": BeginInvoke(new Action(ConfigureTossApi)); break;
           case "tags": await GenerateHashtags(); break;
           case "copyDealNotice": CopyDealNotice(false); break;

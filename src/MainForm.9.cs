@@ -20,7 +20,7 @@ namespace ThreadsWriter
 {
     public partial class MainForm : Form
     {
-        private async Task Generate()
+        private async Task GenerateDealPost()
         {
             // Set only after DealPost.Build succeeds, so the finally block clears only a busy
             // state this method actually set.
@@ -64,7 +64,7 @@ namespace ThreadsWriter
                 WritingBusy(false);
                 // Current() is read after ApplyWriting, so registration sees the new body and
                 // hashtags.
-                var reg = await RegisterHashtagDealWithImage(Current(), null, "", "", work.Token);
+                var reg = await RegisterHashtagDealAsync(Current(), null, "", "", work.Token);
                 status.Text = "본문을 만들었어요. 품절 안내와 해시태그는 ‘안내·해시태그’ 탭에서 따로 복사하세요." + reg.Note();
             }
             catch (OperationCanceledException) { status.Text = "생성을 중단했어요. 기존 내용은 유지돼요."; }

@@ -70,14 +70,6 @@ namespace ThreadsWriter {
   /// </summary>
   public void EnableWebStudio(bool resumeDiscord=true,bool resumeTelegram=true,bool resumeNaver=true){Text="꿀팁 글공방 v1.76";MinimumSize=new Size(1040,720);ClientSize=new Size(1424,900);var area=Screen.FromControl(this).WorkingArea;Size=new Size(Math.Min(Width,area.Width),Math.Min(Height,area.Height));SetupDiscord(resumeDiscord);SetupTelegram(resumeTelegram);SetupTray();foreach(Control control in Controls)control.Visible=false;webLoading=new Panel{Dock=DockStyle.Fill,BackColor=Color.FromArgb(247,247,250)};var message=new Label{Text="글공방을 열고 있어요…",Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleCenter,Font=new Font("맑은 고딕",16)};webLoading.Controls.Add(message);Controls.Add(webLoading);imagePreview.LoadWhenHidden=true;Shown+=async delegate{await StartWebStudio();};Action cleanup=delegate{if(webPulse!=null){webPulse.Stop();webPulse.Dispose();webPulse=null;}if(webStudio!=null&&!webStudio.IsDisposed)webStudio.Dispose();};FormClosed+=delegate{cleanup();};Disposed+=delegate{cleanup();};}
   /// <summary>
-  /// The environment is first created with extra browser arguments; if that throws, it is retried
-  /// without them, using the same data folder. Any navigation that is not absolute HTTPS to the one
-  /// studio host is cancelled. A failed initialization or navigation shows the fallback.
-  /// ObjectDisposedException is ignored for events that arrive after the form is gone. Source is
-  /// set last, so every handler is attached before navigation starts.
-  /// </summary>
-  async Task StartWebStudio(){try{string dataDir=Path.Combine(Logic.DataDir,"WebView2");Directory.CreateDirectory(dataDir);CoreWebView2Environment browserEnv;try{var options=new CoreWebView2EnvironmentOptions("--disable-features=msWebOOUI,msPdfOOUI");browserEnv=await CoreWebView2Environment.CreateAsync(null,dataDir,options);}catch{browserEnv=await CoreWebView2Environment.CreateAsync(null,dataDir);}webStudio=new WebView2{Dock=DockStyle.Fill,CreationProperties=new CoreWebView2CreationProperties{UserDataFolder=dataDir},Visible=false,DefaultBackgroundColor=Color.FromArgb(247,247,250),AccessibleName="꿀팁 글공방"};webStudio.NavigationStarting+=delegate(object sender,CoreWebView2NavigationStartingEventArgs e){Uri uri;if(!Uri.TryCreate(e.Uri,UriKind.Absolute,out uri)||uri.Scheme!=Uri.UriSchemeHttps||!uri.Host.Equals("studio.threads-writer.example",StringComparison.OrdinalIgnoreCase))e.Cancel=true;};webStudio.CoreWebView2InitializationCompleted+=delegate(object sender,CoreWebView2InitializationCompletedEventArgs e){try{if(!e.IsSuccess)ShowWebFallback("새 화면 구성 요소를 시작하지 못했어요.");}catch(ObjectDisposedException){}};webStudio.NavigationCompleted+=delegate(object sender,CoreWebView2NavigationCompletedEventArgs e){try{if(e.IsSuccess)webStudio.CoreWebView2.PostWebMessageAsJson("{\"kind\":\"ready\"}");else ShowWebFallback("새 화면을 불러오지 못했어요.");}catch(ObjectDisposedException){}};webStudio.WebMessageReceived+=async delegate(object sender,CoreWebView2WebMessageReceivedEventArgs e){try{await HandleWebMessage(Logic.Json.Deserialize<Dictionary<string,object>>(e.WebMessageAsJson));}catch(Exception ex){PostWebError("work",ex);}};Controls.Add(webStudio);webPulse=new Timer{Interval=250};webPulse.Tick+=delegate{try{PublishWebState(false);}catch{}};webPulse.Start();webStudio.Source=new Uri(StudioUrl);}catch(Exception ex){ShowWebFallback(ex.Message);}}
-  /// <summary>
   /// Clearing webReady stops WebPost and PublishWebState from sending. The loading panel is reused
   /// with new contents. The continue button hides it and shows every control except the panel and
   /// the web view, restoring the classic form.
@@ -120,14 +112,6 @@ namespace ThreadsWriter {
   /// </summary>
   void SelectFromWeb(Dictionary<string,object> m){string target=WebText(m,"target");editTarget.SelectedIndex=target=="title"?1:target=="conversationReply"?2:0;var box=TargetBox();int start=NativeOffset(box.Text,WebNumber(m,"start"));int end=NativeOffset(box.Text,WebNumber(m,"end"));box.Select(start,Math.Max(0,end-start));}
   /// <summary>
-  /// The ack is recorded before dispatch so the next published state echoes it. Messages whose
-  /// window is naverNews go only to the collection handler. Naver action results echo the request's
-  /// token back to the page. The "open" case rejects resources that NaverMenuCatalog does not
-  /// allow, and only "naver" opens anything here. Any exception, including an unknown type, goes
-  /// back to the page through PostWebError as a "work" error.
-  /// </summary>
-  async Task HandleWebMessage(Dictionary<string,object> m){try{int value;if(Int32.TryParse(WebText(m,"ack"),out value))webAck=value;if(WebText(m,"window")=="naverNews"){await HandleCollectionWeb(m);return;}switch(WebText(m,"type")){case "field":SetWebField(WebText(m,"field"),WebText(m,"value"));break;case "selection":SelectFromWeb(m);break;case "generate":Generate();break;case "refine":await Refine(WebText(m,"target"),WebText(m,"action"));break;case "expand":await Expand(WebText(m,"target"),WebText(m,"direction"));break;case "hashtags":await GenerateHashtags();break;case "loadProduct":LoadProduct();break;case "commerce":LookupDealDetails();break;case "generateDeal":GenerateDealPost();break;case "fetchImage":FetchImage();break;case "clearImage":ClearImage();break;case "pasteImage":PasteImage();break;case "chooseImage":ChooseImage();break;case "discord":SaveDiscord(m);break;case "discordTest":await TestDiscord(false);break;case "discordPost":await ManualDiscordPost();break;case "discordPause":discord.SetPause(WebText(m,"mode"));PublishWebState(true);break;case "telegram":SaveTelegram(m);break;case "telegramConnect":await ConnectTelegram(WebText(m,"token"));break;case "telegramTest":await TestTelegram();break;case "telegramDisconnect":DisconnectTelegram();break;case "telegramRefresh":await RefreshTelegram();break;case "telegramCommand":await SendTelegramCommand(WebText(m,"command"));break;case "plannerLookup":LookupPlanner(WebText(m,"link"));break;case "plannerGenerate":GeneratePlanner(WebText(m,"input"));break;case "plannerTemplate":ChoosePlannerTemplate(WebText(m,"template"));break;case "plannerCopy":PlannerCopy(WebText(m,"document"),WebNumber(m,"index"));break;case "plannerSave":PlannerSave(WebText(m,"document"));break;case "plannerOpen":PlannerOpen();break;case "generateSchedule":GenerateSchedule();break;case "saveDraft":SaveDraft();break;case "saveDraftForce":SaveDraft(true);break;case "openDraft":OpenDraft();break;case "setAi":SetAi(WebText(m,"provider"),WebText(m,"apiKey"));break;case "testAi":TestAi();break;case "discard":DiscardChanges();break;case "undoWriting":UndoWriting();break;case "chooseCandidate":ChooseCandidate(WebNumber(m,"index"));break;case "productCandidate":DetailedProduct(WebNumber(m,"index"));break;case "naverPayload":var raw=Logic.Json.Serialize(m["payload"]);await AcceptNaverPayload(raw);WebPost(new {kind="naverActionResult",action="payload",message="상품 정보를 가져왔어요.",token=WebText(m,"token")});break;case "naverConnect":ConfigureNaver(true);WebPost(new {kind="naverActionResult",action="connect",message="네이버 연결창을 열었어요.",token=WebText(m,"token")});break;case "naverConnectReady":status.Text="네이버 화면이 준비됐어요. 상품 링크 또는 상품명으로 검색해 주세요.";AnnounceStatus();break;case "naverDisconnect":Disconnect();WebPost(new {kind="naverActionResult",action="disconnect",message="네이버 연결을 해제했어요.",token=WebText(m,"token")});break;case "open":string resource=WebText(m,"resource");if(!NaverMenuCatalog.Allowed(resource))throw new ArgumentException("SRW가 지원하는 도구 목록에 있는 화면만 열 수 있어요.");if(resource=="naver")ConfigureNaver();break;default:throw new ArgumentException("요청을 처리할 수 없어요.");}PublishWebState(false);}catch(Exception ex){PostWebError("work",ex);}}
-  /// <summary>
   /// Nothing is sent unless the page is ready, the view is alive and the loaded page is exactly
   /// StudioUrl, so messages never reach any other page.
   /// </summary>
@@ -159,36 +143,7 @@ namespace ThreadsWriter {
    }
    return layout;
   }
-  async Task GenerateDealPost()
-  {
-   await Run("카페 게시글 작성",async()=>{
-    string s=SourceData();
-    // Each deal box is appended on its own line, even when empty, so blank fields add blank lines
-    // to the source text.
-    foreach(TextBox box in DealBoxes())s+="\n"+box.Text.Trim();
-    Draft current=Current();
-    // The tone falls back to a default phrase when nothing is selected, and the content mode falls
-    // back to "product".
-    var r=await GeminiClient.GenerateDraftAsync(s,ToneCombo.SelectedItem as string??"편한 사용자 톤","카페 게시글",contentMode.SelectedItem as string??"product",current.Format,GetToken());
-    // Applying the result, saving and completing all happen on the UI thread after generation
-    // returns.
-    await Logic.CallUi(this,delegate(){Apply(Logic.FinishGeneration(current,r,"카페 게시글"));SaveDraft();Complete("카페 게시글 초안을 완성했어요.");});
-   });
-  }
 
-  /// <summary>
-  /// The link is normalized first, so an invalid link throws inside Run before any busy message is
-  /// posted. When collection is not allowed, a cached planner product for the same URL replaces the
-  /// result and is marked local and collected. Products whose source starts with "AI " are only
-  /// shown. Other products update the alerts and the collection state, and are recorded through
-  /// ProductSaved when they were collected. The page and status messages also branch on r.Source.
-  /// </summary>
-  async Task LookupPlanner(string link){await Run("기획 도구 조회",async()=>{string url=Logic.Link(link).AbsoluteUri;await Logic.CallUi(this,delegate(){WebPost(new{kind="plannerBusy",busy=true,message="상품 정보를 가져오고 있어요…",token=Logic.New().Replace("-","")});});var r=await GeminiClient.LookupPlannerAsync(url,Logic.DataDir);await Logic.CallUi(this,delegate(){if(!r.CollectionAllowed){var cached=new DataClient().PlannerProduct(url,PlannerTool.Collection);if(cached!=null){r.Product=cached;r.Source="local";r.Collected=true;r.Detail="최근 저장한 수집 결과로 다시 계산했어요.";}}if(!r.Product.Source.StartsWith("AI ")){alerts.Merge(new[]{NaverNewsClient.Alert(r.Product)});alerts.Select(url);collectionProduct=r.Product;collectionHighlight=null;UpdateCollectionControls();if(r.Collected)ProductSaved("local",r.Product);}WebPost(new{kind="plannerProduct",token=Logic.New().Replace("-",""),product=r.Product,source=r.Source,message=r.Source.StartsWith("AI ")?"상품명을 찾았어요. 상세 혜택이 필요하면 조회를 눌러 주세요.":r.Collected?"상품 정보와 네이버 수집 상태를 업데이트했어요.":r.Detail});status.Text=r.Source.StartsWith("AI ")?"상품명을 찾았어요. 상세 혜택이 필요하면 조회를 눌러 주세요.":r.Collected?"기획 도구의 상품 정보와 네이버 수집 상태를 업데이트했어요.":r.Detail;});});}
-  /// <summary>
-  /// CheckDocument runs before the UI step, so an invalid result throws inside Run and
-  /// plannerDocument keeps its old value.
-  /// </summary>
-  async Task GeneratePlanner(string input){await Run("기획 도구 작성",async()=>{var spec=Logic.Json.Deserialize<PlannerInput>(input);var r=await GeminiClient.GeneratePlannerAsync(spec,GetToken());var doc=new PlannerDocument{date=AppDate.Today(),input=spec,result=r};ThreadsPlanner.CheckDocument(doc);await Logic.CallUi(this,delegate(){plannerDocument=doc;WebPost(new{kind="plannerResult",document=doc});Complete(doc.input.tool==PlannerTool.Performance?"성과 + 준비도 전략을 완성했어요.":"기획 도구 초안을 완성했어요.");});});}
   /// <summary>
   /// A negative index copies the full export, an index in range copies one item, and an index out
   /// of range gives empty text. The explicit check turns empty text into a readable error before
@@ -220,32 +175,15 @@ namespace ThreadsWriter {
    // and the page is told to reset its copies.
    if(work!=null||tossApiSettingsOpen||IsDisposed)return;tossApiSettingsOpen=true;try{using(TossApiSettingsForm settings=new TossApiSettingsForm()){settings.ShowDialog(this);if(settings.WasSaved){tossLinks.Clear();WebPost(new{kind="tossResetLinks"});status.Text="토스 API 설정을 저장했어요. 인기상품을 조회하거나 내 링크를 발급해 주세요.";}}}finally{tossApiSettingsOpen=false;if(!IsDisposed)PublishWebState(true);}
   }
-  async Task LoadTossPopular(string cursor)
-  {
-   // requestCursor is echoed so the page can tell which page of results arrived. An empty list
-   // still completes, with a no-products message.
-   await Run("토스 인기상품 조회",async()=>{var result=await TossPartnersClient.PopularProductsAsync(cursor);await Logic.CallUi(this,delegate(){WebPost(new{kind="tossProducts",requestCursor=cursor,items=result.Items,next=result.NextCursor,message=result.Items.Length==0?"표시할 상품이 없어요.":"상품을 불러왔어요. 원하는 상품을 선택해 주세요."});Complete("토스 인기상품을 불러왔어요.");},suppressError:true);});
-  }
-  async Task LoadTossCategories()
-  {
-   await Run("토스 분류 조회",async()=>{var cats=await TossPartnersClient.ClickCategoriesAsync();await Logic.CallUi(this,delegate(){WebPost(new{kind="tossCategories",items=cats,message=cats.Length==0?"분류가 없어요.":"분류별 상품을 고를 수 있어요."});Complete("토스 분류를 불러왔어요.");},suppressError:true);});
-  }
-  async Task LoadTossCategory(string category,string cursor)
-  {
-   // The category is sent back alongside the cursor so results can be matched to the category that
-   // was asked for.
-   await Run("토스 분류 상품 조회",async()=>{var r=await TossPartnersClient.CategoryProductsAsync(category,cursor);await Logic.CallUi(this,delegate(){WebPost(new{kind="tossProducts",requestCursor=cursor,category=category,items=r.Items,next=r.NextCursor,message=r.Items.Length==0?"표시할 상품이 없어요.":"선택한 분류의 상품을 불러왔어요."});Complete("토스 분류 상품을 불러왔어요.");},suppressError:true);});
-  }
-  async Task ImportTossVisible(string id,string name)
-  {
-   // The imported product goes through ApplyProduct and is then saved with SaveDraft(false).
-   await Run("토스 상품 가져오기",async()=>{var p=await TossPartnersClient.FromIdAsync(id,name);await Logic.CallUi(this,delegate(){ApplyProduct(p);SaveDraft(false);Complete("토스 상품을 가져왔어요: "+p.Name);});});
-  }
   async Task IssueTossLink(string id)
   {
-   // The issued link is stored under the product id with a UTC time, replacing any earlier link
-   // for that id. ConfigureTossApi clears this map when settings change.
-   await Run("토스 내 링크 발급",async()=>{string issued=await TossPartnersClient.IssueLinkAsync(id);await Logic.CallUi(this,delegate(){tossLinks[id]=new TossIssuedLink(issued,DateTime.UtcNow);WebPost(new{kind="tossIssued",id=id,link=issued});Complete("토스 내 링크를 발급했어요.");});},suppressError:true);
+   // The issued link is stored under the product id, replacing any earlier link for that id.
+   // ConfigureTossApi clears this map when settings change.
+   Busy(true);
+   try{var issued=await tossLinkIssue(id,work.Token);work.Token.ThrowIfCancellationRequested();tossLinks[id]=issued;WebPost(new{kind="tossIssued",id=id,link=issued.url});status.Text="토스 내 링크를 발급했어요.";}
+   catch(OperationCanceledException){status.Text="링크 발급을 중단했어요.";}
+   catch(Exception ex){status.Text=ex.Message;WebPost(new{kind="tossError",message=ex.Message});}
+   finally{if(!IsDisposed)Busy(false);}
   }
 }
 }

@@ -99,7 +99,7 @@ var discord=EnsureDiscord().AddAutomatic(Current(),productImage,"");discordMessa
 }
 catch(Exception exception){discordMessage=" 디스코드 자동 예약을 추가하지 못했어요: "+exception.Message+" 디스코드 발송 목록에서 확인해 주세요.";}
 // Runs even when the image is missing, and receives imageWarning.
-var hashtagAuto=await RegisterHashtagDealWithImage(Current(),productImage,"",imageWarning,work.Token);
+var hashtagAuto=await RegisterHashtagDealAsync(Current(),productImage,"",imageWarning,work.Token);
 status.Text="간단 상품 게시글을 만들었어요."+discordMessage+hashtagAuto.Note()+" "+selected.CommerceStatus+hashtagWarning;PublishDiscord(true);WebPost(new{kind="tossImported"});
 }catch(OperationCanceledException){status.Text="자동 작성을 중단했어요. 기존 글은 유지했어요.";}catch(Exception exception){status.Text=exception.Message;WebPost(new{kind="tossError",message=exception.Message});}finally{if(!IsDisposed)Busy(false);}
 }
@@ -112,7 +112,7 @@ if(tossRankingOpen||IsDisposed)return;tossRankingOpen=true;string selectedId="",
 try{using(var dialog=new TossRankingBrowserForm()){if(dialog.ShowDialog(this)==DialogResult.OK){selectedId=dialog.SelectedId;selectedName=dialog.SelectedName;}}}
 finally{tossRankingOpen=false;}
 // An import runs only when the dialog returned OK with a non-empty id.
-if(!IsDisposed&&selectedId!="")await ImportTossVisible(selectedId,selectedName);
+if(!IsDisposed&&selectedId!=""){await RegisterTossItem(selectedId,selectedName);if(tossLinks.ContainsKey(selectedId))UseTossItem(selectedId,false);}
 }
 /// <summary>
 /// Refuses while a work job exists. It shares fallcentBrowserOpen with OpenHotdealBrowser, so only
@@ -125,12 +125,12 @@ try{
 string sourceText=null;FallcentSelection fallcentSelection=null;
 // A factory-made dialog is used as returned. Automatic selection is enabled only on the
 // default-built one.
-using(var dialog=fallcentFactory==null?new FallcentBrowserForm(FetchFallcentProduct,ImportFallcentProduct,message=>MessageBox.Show(message,"폴센트 핫딜",MessageBoxButtons.OK,MessageBoxIcon.Information)):fallcentFactory()){if(fallcentFactory==null)dialog.EnableAutomaticSelection();ConfigureDiscoveryBatch(dialog);dialog.ShowDialog(this);
+using(var dialog=fallcentFactory==null?new FallcentBrowserForm(FetchDiscoveryProduct,ImportFallcentProduct,message=>MessageBox.Show(message,"폴센트 핫딜",MessageBoxButtons.OK,MessageBoxIcon.Information)):fallcentFactory()){if(fallcentFactory==null)dialog.EnableAutomaticSelection();ConfigureDiscoveryBatch(dialog);dialog.ShowDialog(this);
 // The results are read after the dialog closes but before it is disposed.
 sourceText=dialog.AutomaticOriginal;fallcentSelection=dialog.AutomaticSelection;
 }
 // A null sourceText means no automatic selection was made, so nothing is created.
-if(sourceText!=null&&!IsDisposed)await CreateDiscoveryDeal(fallcentSelection,sourceText,"폴센트");
+if(sourceText!=null&&!IsDisposed)await BeginDiscoveryApiDealFlowAsync(sourceText,fallcentSelection,"폴센트");
 }
 catch(Exception exception){if(!IsDisposed)status.Text="폴센트 자동 작업 실패: "+exception.Message;}
 finally{fallcentBrowserOpen=false;if(!IsDisposed)PublishWebState(true);}
@@ -142,10 +142,10 @@ finally{fallcentBrowserOpen=false;if(!IsDisposed)PublishWebState(true);}
 async void OpenHotdealBrowser(){
 if(work!=null||fallcentBrowserOpen||IsDisposed)return;fallcentBrowserOpen=true;
 try{string sourceText=null;FallcentSelection selection=null;
-using(var dialog=hotdealFactory==null?new FallcentBrowserForm(FetchHotdealProduct,ImportHotdealProduct,message=>MessageBox.Show(message,"핫딜집",MessageBoxButtons.OK,MessageBoxIcon.Information),null,null,true):hotdealFactory()){if(hotdealFactory==null)dialog.EnableAutomaticSelection();ConfigureDiscoveryBatch(dialog);dialog.ShowDialog(this);
+using(var dialog=hotdealFactory==null?new FallcentBrowserForm(FetchDiscoveryProduct,ImportHotDealProduct,message=>MessageBox.Show(message,"핫딜집",MessageBoxButtons.OK,MessageBoxIcon.Information),null,null,true):hotdealFactory()){if(hotdealFactory==null)dialog.EnableAutomaticSelection();ConfigureDiscoveryBatch(dialog);dialog.ShowDialog(this);
 sourceText=dialog.AutomaticOriginal;selection=dialog.AutomaticSelection;
 }
-if(sourceText!=null&&!IsDisposed)await CreateDiscoveryDeal(selection,sourceText,"핫딜집");
+if(sourceText!=null&&!IsDisposed)await BeginDiscoveryApiDealFlowAsync(sourceText,selection,"핫딜집");
 }
 catch(Exception exception){if(!IsDisposed)status.Text="핫딜집 자동 작업 실패: "+exception.Message;}
 finally{fallcentBrowserOpen=false;if(!IsDisposed)PublishWebState(true);}

@@ -142,7 +142,7 @@ namespace ThreadsWriter
                     PublishDiscord(true);
                 }
                 // 쿠팡 딜을 해시태그 딜 예약으로 등록한다.
-                HashtagAutoResult hashtagDeal = await RegisterHashtagDealWithImage(Current(), automaticImage, automaticKey,
+                HashtagAutoResult hashtagDeal = await RegisterHashtagDealAsync(Current(), automaticImage, automaticKey,
                     automatic ? automaticImageReason : "", work.Token);
                 status.Text = (automatic ? sourceLabel + " 선택 상품으로 " : "") +
                     "내 쿠팡 링크와 상품정보로 간단 게시글을 만들었어요. " + (info.CommerceStatus ?? "") + dealTagNote + discordNote + hashtagDeal.Note();

@@ -25,7 +25,6 @@ using System.Web.Script.Serialization;
 using System.IO.Compression;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using ThreadsWriter.Safety;
 using ThreadsWriter.Updates;
 
 namespace ThreadsWriter {
@@ -274,7 +273,7 @@ namespace ThreadsWriter {
             }
             // The awaits above may outlast the form, so the deal is created only while it is still
             // open.
-            if (!IsDisposed) await CreateCoupangDealCore(original, sourceLabel, true);
+            if (!IsDisposed) await StartCoupangBrowser(original, sourceLabel, true);
         }
 
         /// <summary>
@@ -302,12 +301,5 @@ namespace ThreadsWriter {
             }
         }
 
-        /// <summary>
-        /// This is the plain entry point: it passes an empty source label and false, where the
-        /// discovery flow passes its label and true.
-        /// </summary>
-        private async Task CreateCoupangDeal(string original) {
-            await CreateCoupangDealCore(original, "", false);
-        }
     }
 }

@@ -28,30 +28,23 @@ namespace ThreadsWriter
         /// </summary>
         private const string StudioUrl = "https://studio.threads-writer.example/index.html";
         private RichDocument bodyStyle;
-        private TextBox imageAddress;
-        private TextBox link;
-        private TextBox product;
-        private TextBox facts;
-        private TextBox empathyTopic;
-        private TextBox recommendedTitle;
-        private TextBox body;
-        private TextBox reply;
-        private TextBox conversation;
+        private TextBox imageAddress = new();
+        private TextBox link = new();
+        private TextBox product = new();
+        private TextBox facts = new();
+        private TextBox empathyTopic = new();
+        private TextBox recommendedTitle = new();
+        private TextBox body = new();
+        private TextBox reply = new();
+        private TextBox conversation = new();
         private TableLayoutPanel titlePanel;
         private RowStyle titleRow;
         private ProductPreview imagePreview;
-        private ComboBox category;
-        private ComboBox format;
-        private ComboBox tone;
-        private ComboBox contentMode;
-        private TextBox ingredients;
-        private Label status;
-        private Label bodyCount;
-        private Label replyCount;
-        private Label conversationCount;
-        private Label connectionState;
-        private Label commentsHint;
-        private Label replyTitle;
+        private ComboBox category = new();
+        private ComboBox format = new();
+        private ComboBox tone = new();
+        private ComboBox contentMode = new();
+        private TextBox ingredients = new();
         private Button generate;
         private Button lookup;
         private Button cancel;
@@ -66,9 +59,6 @@ namespace ThreadsWriter
         /// reachable from other members of the form, not only from the method that started it.
         /// </summary>
         private CancellationTokenSource work;
-        private string source;
-        private string sourceLink;
-        private string imageKind;
         private bool dirty;
         private bool loading;
         private bool closePending;
@@ -82,31 +72,17 @@ namespace ThreadsWriter
         private readonly Func<string, CancellationToken, Task<ProductImage>> downloadImage;
         private readonly Func<ProductImage, string, string> chooseImagePath;
         private readonly IWritingService writing;
-        private WritingCandidate[] candidateChoices;
         private Draft undoWriting;
-        private string undoAppliedKey;
         private ComboBox editTarget;
         private Button batchButton;
         private Button compareButton;
         private Button undoButton;
-        /// <summary>
-        /// Readonly here fixes only the list reference. Buttons can still be added to or removed
-        /// from the list at any time.
-        /// </summary>
-        private readonly List<Button> editButtons;
         private readonly Func<WritingCandidate[], bool, WritingCandidate> chooseCandidate;
         private ToolTip componentsForWriting;
-        private readonly List<Button> formattingButtons;
         private FlowLayoutPanel formatTools;
         private RowStyle formatToolsRow;
         private Button formatToggle;
         private bool formatExpanded;
-        /// <summary>
-        /// Being readonly, these colors must be assigned during construction and stay the same
-        /// afterwards.
-        /// </summary>
-        private readonly Color ink;
-        private readonly Color accent;
         private TabControl writingPages;
         private TabControl inputTabs;
         private TabPage productTab;
@@ -119,11 +95,8 @@ namespace ThreadsWriter
         private Label settingsHint;
         private SiteLinkSettings siteLinkSettings;
         private Button[] siteLinkButtons;
-        private TextBox hashtags;
-        private Label hashtagCount;
         private Button hashtagGenerate;
         private Button hashtagCopy;
-        private NumericUpDown hashtagTarget;
         private ProgressBar activity;
         private Label hashtagHint;
         private bool tagsNeedRefresh;
@@ -133,46 +106,14 @@ namespace ThreadsWriter
         private bool webReady;
         private bool webCommand;
         private long webAck;
-        private string webLastState;
-        private TextBox regularPrice;
-        private TextBox salePrice;
-        private TextBox discountRate;
-        private TextBox unitPrice;
-        private TextBox shippingInfo;
-        private TextBox dealNote;
         private TableLayoutPanel productFieldsLayout;
         private Control dealFieldsPanel;
-        /// <summary>
-        /// Unlike the readonly delegates above, this and the other non-readonly delegate fields
-        /// below can be reassigned after the form is built, for example to swap in a different
-        /// fetch routine.
-        /// </summary>
-        private Func<Draft, CancellationToken, Task<string>> dealTagFetch;
         private PlannerDocument plannerDocument;
-        private Func<string, CancellationToken, Task<ProductInfo>> plannerFetch;
-        private Func<string, CancellationToken, Task<ProductInfo>> productFetch;
-        private string commerceStatus;
-        private string commerceCheckedAt;
         private bool tossApiSettingsOpen;
-        private Func<string, CancellationToken, Task<TossPopularPage>> tossPopularFetch;
-        private Func<CancellationToken, Task<TossCategory[]>> tossCategoriesFetch;
-        private Func<string, string, CancellationToken, Task<TossPopularPage>> tossCategoryFetch;
-        private Func<string, string, CancellationToken, Task<TossPopularItem>> tossVisibleResolve;
-        private Func<string, CancellationToken, Task<TossIssuedLink>> tossLinkIssue;
-        private Func<TossIssuedLink, bool> tossOwnLinkCheck;
-        private Func<string, CancellationToken, Task<ProductImage>> tossImageDownload;
         private Func<bool> tossReplaceConfirm;
-        /// <summary>
-        /// The dictionary references are fixed, but their entries stay mutable. Adding a key that
-        /// is already present with Add throws, while assigning through the indexer overwrites the
-        /// old entry.
-        /// </summary>
-        private readonly Dictionary<string, TossPopularItem> tossItems;
-        private readonly Dictionary<string, TossIssuedLink> tossLinks;
         private bool tossRankingOpen;
         private bool unitPriceAuto;
         private bool unitPriceUpdating;
-        private string unitPriceSource;
         private bool fallcentBrowserOpen;
         private Func<FallcentBrowserForm> fallcentFactory;
         private Func<FallcentBrowserForm> hotdealFactory;
@@ -181,8 +122,6 @@ namespace ThreadsWriter
         private System.Windows.Forms.Timer telegramTimer;
         private bool telegramPanelOpen;
         private bool telegramSettingsOpen;
-        private string telegramLastState;
-        private string telegramUiError;
         private Func<TelegramDispatcher> telegramFactory;
         private Func<TelegramSettingsForm> telegramSettingsFactory;
         private Func<bool> confirmTelegramTest;
@@ -190,15 +129,11 @@ namespace ThreadsWriter
         private System.Windows.Forms.Timer discordTimer;
         private bool discordPanelOpen;
         private bool discordSettingsOpen;
-        private string discordLastState;
-        private string discordUiError;
         private DiscordDispatcher discordBlog;
-        private string discordProfile;
         private Func<DiscordDispatcher> discordBlogFactory;
         private Func<DiscordDispatcher> discordFactory;
         private Func<DiscordBotSettingsForm> discordSettingsFactory;
         private Func<bool> confirmDiscordTest;
-        private TextBox dealNotice;
         private NotifyIcon trayIcon;
         private ContextMenuStrip trayMenu;
         private ToolStripMenuItem trayPause;
@@ -206,28 +141,19 @@ namespace ThreadsWriter
         private ToolStripMenuItem naverTrayPause;
         private bool trayExitRequested;
         private bool trayNoticeShown;
-        private bool trayNotifications;
         private bool trayCleaned;
         private bool updateDialogOpen;
         private Func<AppUpdateForm> updateDialogFactory;
         private NaverDispatcher naver;
         private System.Windows.Forms.Timer naverTimer;
         private bool naverPanelOpen;
-        private bool naverPreviewLink;
-        private string naverLastState;
         private Func<NaverDispatcher> naverFactory;
         private Func<bool> confirmNaverAbsent;
-        private string coupangBrowserAccount;
-        private string coupangBrowserLastLink;
         private bool coupangBrowserPanelOpen;
         private Func<bool> coupangBrowserReplaceConfirm;
-        private Func<string, string, bool, CancellationToken, Task<CoupangBrowserResult>> coupangBrowserRun;
-        private Action<string> coupangBrowserSaveAccount;
         private Func<string, bool> discoveryAccountConfirm;
         private CancellationTokenSource discoveryBatchWork;
         private Draft discoveryBatchBefore;
-        private string discoveryBatchAccount;
-        private string discoveryBatchAppliedKey;
 
         /// <summary>
         /// Uses CodexSetup.CheckAsync and Logic.OpenImage as method-group defaults. The full path

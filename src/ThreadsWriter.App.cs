@@ -21,7 +21,7 @@ namespace ThreadsWriter
 {
     public partial class MainForm : Form
     {
-        async Task Save()
+        async Task SaveProductImage()
         {
             // A non-null work means another action is running, so this returns at once and only
             // one action runs at a time.
@@ -54,7 +54,7 @@ namespace ThreadsWriter
             catch (Exception error) { status.Text = error.Message; }
             finally { if (!IsDisposed) Busy(false); }
         }
-        async Task Fetch()
+        async Task LookupProduct()
         {
             if (contentMode.SelectedIndex == 1) { status.Text = "공감글 모드에서는 상품 정보를 조회하지 않아요."; return; }
             Busy(true);
@@ -154,7 +154,7 @@ namespace ThreadsWriter
             // waiting to close.
             if (generated && !IsDisposed && !closePending) PickCandidate();
         }
-        async Task Connect()
+        async Task CheckAccount()
         {
             if (work != null) return;
             // The connection display switches to checking before the await, and every failure path

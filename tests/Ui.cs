@@ -1,0 +1,42 @@
+// Helpers for driving the program's own windows from the tests (under Mono and Xvfb).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ThreadsWriter.Tests
+{
+    static class Ui
+    {
+        /// Runs body on an STA thread with its own message loop, rethrowing its failure.
+        public static void Run(Action body)
+        {
+            Exception error = null;
+            var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start(); thread.Join();
+            if (error != null) throw new Exception(error.Message, error);
+        }
+
+        /// Pumps window messages until the condition holds (or the time runs out).
+        public static void Pump(Func<bool> until, int ms = 15000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!until() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+            Assert.True(until(), "condition not reached in time");
+        }
+
+        public static T Field<T>(object o, string name) =>
+            (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        public static object Call(object o, string name, params object[] args) =>
+            o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(o, args);
+
+        public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+        public static Button ButtonNamed(Control c, string text) => All(c).OfType<Button>().FirstOrDefault(b => b.Text == text);
+    }
+}

@@ -1,0 +1,18 @@
+#!/bin/bash
+# Builds the program, its stand-ins and the tests, then runs the tests under Mono on a virtual display.
+# Prints the runner's summary as "N passed, N failed".
+set -eo pipefail
+cd "$(dirname "$0")/.."
+dotnet build tests/ThreadsWriter.Tests.csproj -c Release -nologo -v q
+runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+out=tests/bin/Release/net48
+export HOME="$(mktemp -d)" MONO_IOMAP=all
+set +e
+xvfb-run -a -s "-screen 0 1400x900x24" mono "$runner" "$out/ThreadsWriter.Tests.dll" -noshadow -parallel none "$@" 2>&1 | tee "$out/test-log.txt"
+code=${PIPESTATUS[0]}
+set -e
+line=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$out/test-log.txt" | tail -1)
+total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$line"); failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$line")
+errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$line"); skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$line")
+echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
+exit $code
