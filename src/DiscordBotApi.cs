@@ -26,7 +26,7 @@ namespace ThreadsWriter {
     /// When set, each request gets its handler from this factory. Otherwise a plain handler with
     /// automatic redirects turned off is used.
     /// </summary>
-    static Func<HttpMessageHandler> handlerFactory;
+    static Func<HttpMessageHandler> handlerFactory = OutsideHosts.Factory();
     /// <summary>
     /// Returns an empty string for a null map, a missing key or a null value, so callers compare
     /// strings without null checks.

@@ -135,7 +135,7 @@ namespace ThreadsWriter {
     }
     public static async Task<ProductImage> DownloadAsync(string value, CancellationToken ct) {
       // Automatic redirects are off so that CheckedUrl can check each hop.
-      using (HttpClientHandler handler=new HttpClientHandler()) { handler.AllowAutoRedirect=false; handler.UseCookies=false; handler.AutomaticDecompression=DecompressionMethods.GZip|DecompressionMethods.Deflate; return await DownloadAsync(value, handler, ct); }
+      using (HttpClientHandler handler=new HttpClientHandler()) { handler.AllowAutoRedirect=false; handler.UseCookies=false; handler.AutomaticDecompression=DecompressionMethods.GZip|DecompressionMethods.Deflate; return await DownloadAsync(value, OutsideHosts.Wrap(handler), ct); }
     }
     public static async Task<ProductImage> DownloadAsync(string value, HttpMessageHandler handler, CancellationToken ct) {
       string current=CheckedUrl(value);

@@ -43,7 +43,7 @@ namespace ThreadsWriter {
  /// </summary>
  public sealed class TelegramChatChoice{public string id="";public string name="";public string type="";public override string ToString(){return (name==""?type:name)+" · "+id+" ("+type+")";}}
  public static class TelegramApi{
-  static Func<HttpMessageHandler> handlerFactory;
+  static Func<HttpMessageHandler> handlerFactory = OutsideHosts.Factory();
   /// <summary>
   /// Null dictionary, missing key or null value all give "", so callers compare with "".
   /// </summary>

@@ -34,7 +34,7 @@ public static class TossShareLinkApi {
     /// When set, every client is built on the handler it returns; when null, the default handler is
     /// used.
     /// </summary>
-    static Func<HttpMessageHandler> handlerFactory = null;
+    static Func<HttpMessageHandler> handlerFactory = OutsideHosts.Factory();
     /// <summary>
     /// Builds a new client with a 20-second timeout on every call; each caller disposes it with a
     /// using block.

@@ -140,7 +140,7 @@ namespace ThreadsWriter
     public static class CoupangPartnersApi
     {
         public const string PathName = "/v2/providers/affiliate_open_api/apis/openapi/v1/deeplink";
-        static Func<HttpMessageHandler> handlerFactory;
+        static Func<HttpMessageHandler> handlerFactory = OutsideHosts.Factory();
         public static string Query(string uri, string key)
         {
             Uri value;

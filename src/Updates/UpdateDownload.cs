@@ -32,7 +32,7 @@ namespace ThreadsWriter.Updates {
                     // Redirects are off, so a response cannot move the request to a host the
                     // address check never saw.
                     using(var handler=new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false,AutomaticDecompression=DecompressionMethods.GZip|DecompressionMethods.Deflate})
-                    using(HttpClient c=new HttpClient(handler)) {
+                    using(HttpClient c=new HttpClient(OutsideHosts.Wrap(handler))) {
                         c.Timeout=TimeSpan.FromSeconds(90);c.DefaultRequestHeaders.UserAgent.ParseAdd("GeulgongbangUpdater/"+CurrentVersion);
                         c.DefaultRequestHeaders.CacheControl=new System.Net.Http.Headers.CacheControlHeaderValue{NoCache=true};
                         using(HttpResponseMessage r=await c.GetAsync(u,HttpCompletionOption.ResponseHeadersRead,timeout.Token)) {

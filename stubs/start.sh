@@ -1,0 +1,16 @@
+#!/bin/bash
+# Starts ThreadsWriter on this machine with its stand-ins (none of them is the product): the
+# stand-in server for outside hosts (stubs/server, sample data stubs/server/data.json) and the
+# setting that points the program at it. Arguments go to ThreadsWriter.exe. Without a display it
+# runs on Xvfb.
+set -e
+root="$(cd "$(dirname "$0")/.." && pwd)"
+dotnet build "$root/src/ThreadsWriter.csproj" -nologo -v q >/dev/null
+export MONO_IOMAP=all
+run="$(mktemp -d)"
+python3 "$root/stubs/server/server.py" --data "$root/stubs/server/data.json" --origin-file "$run/origin" >/dev/null &
+server=$!; trap 'kill $server 2>/dev/null' EXIT
+for i in $(seq 50); do [ -s "$run/origin" ] && break; sleep 0.1; done
+export THREADS_WRITER_OUTSIDE="$(cat "$run/origin")"
+exe="$root/src/bin/Debug/net48/ThreadsWriter.exe"
+if [ -n "$DISPLAY" ]; then mono "$exe" "$@"; else xvfb-run -a -s "-screen 0 1400x900x24" mono "$exe" "$@"; fi
