@@ -50,6 +50,8 @@ def redirect(location, status=302):
 
 
 class Server:
+    reply, html, redirect = staticmethod(reply), staticmethod(html), staticmethod(redirect)
+
     def __init__(self, data):
         self.data, self.lock, self.hosts = data, threading.RLock(), {}
         folder = os.path.join(os.path.dirname(os.path.abspath(__file__)), "hosts")
