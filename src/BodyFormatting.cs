@@ -173,8 +173,9 @@ namespace ThreadsWriter
                     bool emoji = char.IsHighSurrogate(match.Value[0]);
                     // Emoji pieces use Segoe UI Emoji at the box's size. Other pieces use the
                     // box's own font name, and the style is the run's bold and italic flags
-                    // combined.
-                    using (Font rich = new Font(emoji ? "Segoe UI Emoji" : box.Font.Name, box.Font.Size, (run.Bold ? FontStyle.Bold : 0) | (run.Italic ? FontStyle.Italic : 0))) box.SelectionFont = rich;
+                    // combined. The font is not disposed: Mono's RichTextBox keeps the Font object
+                    // itself for the text, where Windows copies it.
+                    box.SelectionFont = new Font(emoji ? "Segoe UI Emoji" : box.Font.Name, box.Font.Size, (run.Bold ? FontStyle.Bold : 0) | (run.Italic ? FontStyle.Italic : 0));
                     box.AppendText(match.Value);
                 }
             }
@@ -200,8 +201,9 @@ namespace ThreadsWriter
             Controls.Add(root);
             root.Controls.Add(new Label { Dock = DockStyle.Fill, Text = "굵게·기울임과 줄바꿈을 확인하세요. 실제 블로그의 글꼴·간격은 편집기와 스킨에 따라 달라질 수 있어요." }, 0, 0);
             RichTextBox preview = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, DetectUrls = false, BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Font = new Font("맑은 고딕", 12f), AccessibleName = "본문 서식 미리보기 내용" };
-            // Render only uses the box itself, so filling it before adding it to the layout works.
-            BodyFormatting.Render(preview, text); root.Controls.Add(preview, 0, 1);
+            // Filled on Load, once the box has its handle: Mono's RichTextBox drops the runs'
+            // fonts set before that.
+            root.Controls.Add(preview, 0, 1); Load += delegate { BodyFormatting.Render(preview, text); };
             Button close = new Button { Text = "닫기", DialogResult = DialogResult.OK, Dock = DockStyle.Right, Width = 100 };
             // The close button returns OK, and as CancelButton it also closes the dialog on Esc.
             root.Controls.Add(close, 0, 2); CancelButton = close;

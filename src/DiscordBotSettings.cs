@@ -68,11 +68,16 @@ namespace ThreadsWriter
                 throw new Exception("봇 토큰과 서버·채널 ID를 입력하고 연결을 확인해 주세요.");
         }
 
-        public static DiscordBotSettings Load()
+        public static DiscordBotSettings Load() { return Load(FilePath); }
+        public static void Save(DiscordBotSettings s) { Save(s, FilePath); }
+        /// <summary>
+        /// file may name another settings file of the same form, such as the hashtag channel's.
+        /// </summary>
+        public static DiscordBotSettings Load(string file)
         {
             // A missing file yields default settings, which are returned without validation.
-            if (!File.Exists(FilePath)) return new DiscordBotSettings();
-            byte[] protectedBytes = File.ReadAllBytes(FilePath);
+            if (!File.Exists(file)) return new DiscordBotSettings();
+            byte[] protectedBytes = File.ReadAllBytes(file);
             // Decryption happens before the try, so a file from another user or a corrupt file
             // throws with no plain buffer to clear.
             byte[] plain = ProtectedData.Unprotect(protectedBytes, entropy, DataProtectionScope.CurrentUser);
@@ -87,7 +92,7 @@ namespace ThreadsWriter
             finally { Array.Clear(plain, 0, plain.Length); }
         }
 
-        public static void Save(DiscordBotSettings s)
+        public static void Save(DiscordBotSettings s, string file)
         {
             // Validating first means invalid settings are never written.
             Validate(s, true);
@@ -96,7 +101,7 @@ namespace ThreadsWriter
             {
                 byte[] protectedBytes = ProtectedData.Protect(plain, entropy,
                     DataProtectionScope.CurrentUser);
-                DiscordFiles.Atomic(FilePath, protectedBytes);
+                DiscordFiles.Atomic(file, protectedBytes);
             }
             finally { Array.Clear(plain, 0, plain.Length); }
         }

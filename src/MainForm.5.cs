@@ -103,8 +103,8 @@ namespace ThreadsWriter
 
 
         /// <summary>
-        /// Fixes the label used in the prompt title and status text. HotdealBrowser also passes
-        /// this method, so its imports carry the same label.
+        /// Fixes the label used in the prompt title and status text; the hotdeal window passes
+        /// ImportHotDealProduct, whose imports carry its own label.
         /// </summary>
         bool ImportFallcentProduct(FallcentSelection selection, string ownLink, ProductInfo info) {
             return ImportDiscoveryProduct(selection, ownLink, info, "폴센트");
@@ -161,14 +161,8 @@ namespace ThreadsWriter
                 try { EnsureTelegram(); }
                 catch (Exception ex) { telegramUiError = ex.Message; status.Text = ex.Message; }
             telegramTimer = new System.Windows.Forms.Timer { Interval = 1000 };
-            // The tick copies telegram into a local so that the same engine is awaited and used
-            // throughout. The tick never creates a dispatcher; until one exists it does nothing.
-            telegramTimer.Tick += async delegate {
-                TelegramDispatcher engine = telegram;
-                if (engine == null) return;
-                await engine.Tick();
-                PublishTelegram(false);
-            };
+            // The tick never creates a dispatcher; until one exists it does nothing.
+            telegramTimer.Tick += delegate { TickTelegramSafelyAsync(); };
             telegramTimer.Start();
             // Cleanup is hooked to both FormClosed and Disposed, so it can run twice. The null
             // check on the timer makes the timer teardown happen only once, and clearing
@@ -244,15 +238,17 @@ namespace ThreadsWriter
         }
 
         /// <summary>
-        /// Reloads the shared Discord settings on every call, so a saved bot or token change takes
-        /// effect. It then overrides the guild, channel and channel name, so hashtag posts use the
-        /// same bot in a fixed channel.
+        /// Reloads on every call, so a saved change takes effect. The hashtag channel has its own
+        /// checked settings, saved from the panel's blog profile; until then it has the shared bot
+        /// and no channel, which Validate refuses.
         /// </summary>
         public static DiscordBotSettings BlogDiscordSettings() {
+            if (File.Exists(BlogDiscordFile)) return DiscordSettingsStore.Load(BlogDiscordFile);
             DiscordBotSettings settings = DiscordSettingsStore.Load();
-            settings.guildId = "DISCORD_GUILD_ID"; settings.channelId = "DISCORD_CHANNEL_ID"; settings.channelName = "해시태그 채널";
+            settings.guildId = ""; settings.channelId = ""; settings.channelName = "해시태그 채널";
             return settings;
         }
+        static string BlogDiscordFile { get { return Path.Combine(DiscordSettingsStore.Root, "discord-blog-bot.bin"); } }
         /// <summary>
         /// The hashtag queue keeps its own file and gets settings through the BlogDiscordSettings
         /// delegate. Its text is formatted with DiscordText.WithHashtags.
@@ -313,10 +309,7 @@ namespace ThreadsWriter
             if (resume && File.Exists(Path.Combine(DiscordSettingsStore.Root, "discord-blog-queue.json"))) try { EnsureBlogDiscord(); } catch (Exception ex) { discordUiError = ex.Message; }
             discordTimer = new System.Windows.Forms.Timer { Interval = 1000 };
             // The main queue is ticked to completion before the hashtag queue.
-            discordTimer.Tick += async delegate {
-                await TickDiscordSafely(discord); await TickDiscordSafely(discordBlog);
-                if (discordPanelOpen && webReady) PublishDiscord(false);
-            };
+            discordTimer.Tick += delegate { TickDiscordForegroundSafely(); };
             discordTimer.Start();
             Action cleanup = delegate {
                 discordPanelOpen = false;
@@ -329,16 +322,17 @@ namespace ThreadsWriter
         }
         DiscordDispatcher EnsureDiscord() { if (discord == null) discord = discordFactory != null ? discordFactory() : new DiscordDispatcher(null, null, null, null, null, null, null); return discord; }
         /// <summary>
-        /// Works like the Telegram settings dialog, but it checks and pauses only the main queue,
-        /// not the hashtag queue.
+        /// Works like the Telegram settings dialog, but it checks and pauses only the queue of the
+        /// active profile; the blog profile edits the hashtag channel's own settings.
         /// </summary>
         void OpenDiscordSettings() {
             if (discordSettingsOpen || work != null || IsDisposed) return;
-            if (discord != null && discord.Sending) { status.Text = "현재 글의 전송이 끝난 뒤 연결 설정을 변경하세요."; return; }
-            if (discord != null) discord.Pause();
+            DiscordDispatcher engine = discordProfile == "blog" ? discordBlog : discord;
+            if (engine != null && engine.Sending) { status.Text = "현재 글의 전송이 끝난 뒤 연결 설정을 변경하세요."; return; }
+            if (engine != null) engine.Pause();
             discordSettingsOpen = true;
             try {
-                using (DiscordBotSettingsForm form = discordSettingsFactory != null ? discordSettingsFactory() : new DiscordBotSettingsForm()) {
+                using (DiscordBotSettingsForm form = discordSettingsFactory != null ? discordSettingsFactory() : discordProfile == "blog" ? new DiscordBotSettingsForm(BlogDiscordSettings(), null, s => DiscordSettingsStore.Save(s, BlogDiscordFile)) : new DiscordBotSettingsForm()) {
                     form.ShowDialog(this);
                     if (form.WasSaved) status.Text = "디스코드 봇·채널 연결을 저장했어요. 테스트 발송으로 확인하세요.";
                 }

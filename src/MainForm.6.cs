@@ -36,14 +36,16 @@ namespace ThreadsWriter {
         public void ShowUpdateResult(string job) { try { UpdateJob.Check(job); var r = UpdateCore.Json.Deserialize<UpdateReceipt>(File.ReadAllText(Path.Combine(job, "result.json"))); var recovery = UpdateJob.Recovery(job); if (recovery != "") LoadFile(recovery, true); status.Text = r.status == "applied" ? "v" + r.version + " 업데이트 성공 · 작성 중이던 글을 복원했어요." : "업데이트 실패 · " + r.message; PublishWebState(true); } catch (Exception e) { status.Text = "업데이트 결과 확인: " + e.Message; } }
         /// <summary>
         /// Reads the previous instance's process id from parent.pid. That process is closed only if
-        /// it is a different process with the same name whose executable folder matches the job
-        /// path. It gets 10 seconds to exit before it is killed. An ArgumentException from
-        /// GetProcessById, meaning no such process is running, also counts as exited, and in either
-        /// case this form then closes itself.
+        /// it is a different process with the same name whose executable folder is this one's, the
+        /// install folder the update replaces. It gets 10 seconds to exit before it is killed. An
+        /// ArgumentException from GetProcessById, meaning no such process is running, also counts
+        /// as exited, and in either case this form then closes itself, past the tray. When parent.pid
+        /// names this process, the helper is asking the program that handed the job over to finish
+        /// closing, which HandOffUpdate does.
         /// </summary>
-        public async void ExitForExternalUpdate(string job) { try { UpdateJob.Check(job); int pid = int.Parse(File.ReadAllText(Path.Combine(job, "parent.pid"))); var self = Process.GetCurrentProcess(); bool exit = false; try { var old = Process.GetProcessById(pid); if (old.Id != self.Id && old.ProcessName.Equals(self.ProcessName, StringComparison.OrdinalIgnoreCase) && SameUpdateFolder(old, job)) { old.CloseMainWindow(); if (!old.WaitForExit(10000)) { old.Kill(); old.WaitForExit(); } exit = true; } } catch (ArgumentException) { exit = true; } if (exit && !IsDisposed) Close(); } catch (Exception e) { status.Text = "업데이트 종료: " + e.Message; } }
+        public async void ExitForExternalUpdate(string job) { try { UpdateJob.Check(job); int pid = int.Parse(File.ReadAllText(Path.Combine(job, "parent.pid"))); var self = Process.GetCurrentProcess(); if (pid == self.Id) { HandOffUpdate(job); return; } bool exit = false; try { var old = Process.GetProcessById(pid); if (old.Id != self.Id && old.ProcessName.Equals(self.ProcessName, StringComparison.OrdinalIgnoreCase) && SameUpdateFolder(old, Path.GetDirectoryName(self.MainModule.FileName))) { old.CloseMainWindow(); if (!old.WaitForExit(10000)) { old.Kill(); old.WaitForExit(); } exit = true; } } catch (ArgumentException) { exit = true; } if (exit && !IsDisposed) { trayExitRequested = true; Close(); } } catch (Exception e) { status.Text = "업데이트 종료: " + e.Message; } }
         /// <summary>
-        /// Compares the folder of the process's main module with the job path, ignoring case. If
+        /// Compares the folder of the process's main module with path, ignoring case. If
         /// reading the module throws, this returns true, so that process still counts as a match.
         /// </summary>
         static bool SameUpdateFolder(Process p, string path) { try { return Path.GetDirectoryName(p.MainModule.FileName).Equals(path, StringComparison.OrdinalIgnoreCase); } catch { return true; } }
@@ -108,23 +110,6 @@ namespace ThreadsWriter {
                 WebPost(new { kind = "coupangBrowserOpen", account = coupangBrowserAccount, originalUrl = url });
             } catch (Exception e) { WebPost(new { kind = "coupangBrowserOpen", account = "", originalUrl = "" }); PublishCoupangBrowser(e.Message); }
         }
-        async Task CheckCoupangBrowser() {
-            string label = coupangBrowserAccount;
-            try {
-                // Validates the link first, so an invalid URL is reported before any external
-                // check is started.
-                CoupangBrowserPolicy.ProductUrl(link.Text);
-                PublishCoupangBrowser();
-                var result = await CoupangBrowserNative(link.Text, label, true, CancellationToken.None);
-                if (!result.accountVerified) throw new InvalidOperationException("설치한 앱의 쿠팡 로그인을 확인하지 못했어요. 로그인 뒤 다시 확인해 주세요.");
-                // When the check reports a different account, the new one is saved and the Discord
-                // and Telegram panels are republished, since they show the connected account too.
-                if (result.account != coupangBrowserAccount) {
-                    coupangBrowserAccount = result.account; CoupangBrowserStore.Save(coupangBrowserAccount);
-                    PublishCoupangBrowser("연결된 앱 계정: " + coupangBrowserAccount); PublishDiscord(true); PublishTelegram(true);
-                } else PublishCoupangBrowser("연결된 앱 계정: " + coupangBrowserAccount);
-            } catch (Exception e) { PublishCoupangBrowser(e.Message, null); }
-        }
         async Task CreateCoupangDeal(string original) {
             await StartCoupangBrowser(original, "클립보드 쿠팡 링크");
         }
@@ -146,11 +131,6 @@ namespace ThreadsWriter {
             // Setting the field to null makes a second call skip the dispose and Busy(false).
             if (discoveryBatchWork != null) { discoveryBatchWork.Dispose(); discoveryBatchWork = null; if (!IsDisposed) Busy(false); }
             if (!IsDisposed) { status.Text = message; PublishWebState(true); PublishDiscord(true); }
-        }
-        static Task<CoupangBrowserResult> CoupangBrowserNative(string url, string account, bool check, CancellationToken ct) {
-            // A new gateway is created for every call, so no browser state is kept on the form
-            // between calls.
-            return new CoupangBrowserGateway().Run(url, account, check, ct);
         }
         public void ActivateExisting(string[] args) {
             if (IsDisposed) return; RestoreFromTray();

@@ -69,7 +69,7 @@ namespace ThreadsWriter {
         try{switch(action){
           case "coupangBrowserCreate": await CreateCoupangDeal(WebText(m,"originalUrl")); break;
           case "coupangBrowserOpen": OpenCoupangBrowser(); break;
-          case "coupangBrowserCheck": await CheckCoupangBrowser(); break;
+          case "coupangBrowserCheck": await BeginCoupangBrowserFlowAsync(); break;
           case "coupangBrowserClose": coupangBrowserPanelOpen=false; break;
           // Copies only after a link has been issued. The stored link is passed through Logic.Link
           // and its AbsoluteUri is copied.
@@ -102,6 +102,7 @@ namespace ThreadsWriter {
           case "tossIssue": await RegisterTossItem(WebText(m,"itemId"),WebText(m,"name")); break;
           case "tossCopy": UseTossItem(WebText(m,"itemId"),true); break;
           case "tossImport": UseTossItem(WebText(m,"itemId"),false); break;
+          case "tossDeal": await FillSelectedProductAsync(WebText(m,"itemId")); break;
           case "lookup": await LookupProduct(); break;
           case "tossApiSettings": BeginInvoke(new Action(ConfigureTossApi)); break;
           case "tags": await GenerateHashtags(); break;

@@ -68,7 +68,7 @@ namespace ThreadsWriter {
   /// Creating the browser waits for Shown. Cleanup is hooked to both FormClosed and Disposed, and
   /// it nulls webPulse and checks IsDisposed, so running it twice does nothing extra.
   /// </summary>
-  public void EnableWebStudio(bool resumeDiscord=true,bool resumeTelegram=true,bool resumeNaver=true){Text="꿀팁 글공방 v1.76";MinimumSize=new Size(1040,720);ClientSize=new Size(1424,900);var area=Screen.FromControl(this).WorkingArea;Size=new Size(Math.Min(Width,area.Width),Math.Min(Height,area.Height));SetupDiscord(resumeDiscord);SetupTelegram(resumeTelegram);SetupTray();foreach(Control control in Controls)control.Visible=false;webLoading=new Panel{Dock=DockStyle.Fill,BackColor=Color.FromArgb(247,247,250)};var message=new Label{Text="글공방을 열고 있어요…",Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleCenter,Font=new Font("맑은 고딕",16)};webLoading.Controls.Add(message);Controls.Add(webLoading);imagePreview.LoadWhenHidden=true;Shown+=async delegate{await StartWebStudio();};Action cleanup=delegate{if(webPulse!=null){webPulse.Stop();webPulse.Dispose();webPulse=null;}if(webStudio!=null&&!webStudio.IsDisposed)webStudio.Dispose();};FormClosed+=delegate{cleanup();};Disposed+=delegate{cleanup();};}
+  public void EnableWebStudio(bool resumeDiscord=true,bool resumeTelegram=true,bool resumeNaver=true){Text="꿀팁 글공방 v1.76";MinimumSize=new Size(1040,720);ClientSize=new Size(1424,900);var area=Screen.FromControl(this).WorkingArea;Size=new Size(Math.Min(Width,area.Width),Math.Min(Height,area.Height));SetupDiscord(resumeDiscord);SetupTelegram(resumeTelegram);SetupNaver(resumeNaver);SetupTray();foreach(Control control in Controls)control.Visible=false;webLoading=new Panel{Dock=DockStyle.Fill,BackColor=Color.FromArgb(247,247,250)};var message=new Label{Text="글공방을 열고 있어요…",Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleCenter,Font=new Font("맑은 고딕",16)};webLoading.Controls.Add(message);Controls.Add(webLoading);imagePreview.LoadWhenHidden=true;Shown+=async delegate{await StartWebStudio();};Action cleanup=delegate{if(webPulse!=null){webPulse.Stop();webPulse.Dispose();webPulse=null;}if(webStudio!=null&&!webStudio.IsDisposed)webStudio.Dispose();};FormClosed+=delegate{cleanup();};Disposed+=delegate{cleanup();};}
   /// <summary>
   /// Clearing webReady stops WebPost and PublishWebState from sending. The loading panel is reused
   /// with new contents. The continue button hides it and shows every control except the panel and
@@ -180,7 +180,7 @@ namespace ThreadsWriter {
    // The issued link is stored under the product id, replacing any earlier link for that id.
    // ConfigureTossApi clears this map when settings change.
    Busy(true);
-   try{var issued=await tossLinkIssue(id,work.Token);work.Token.ThrowIfCancellationRequested();tossLinks[id]=issued;WebPost(new{kind="tossIssued",id=id,link=issued.url});status.Text="토스 내 링크를 발급했어요.";}
+   try{var issued=await tossLinkIssue(id,work.Token);work.Token.ThrowIfCancellationRequested();tossLinks[id]=issued;WebPost(new{kind="tossIssued",itemId=id,url=issued.url});status.Text="토스 내 링크를 발급했어요.";}
    catch(OperationCanceledException){status.Text="링크 발급을 중단했어요.";}
    catch(Exception ex){status.Text=ex.Message;WebPost(new{kind="tossError",message=ex.Message});}
    finally{if(!IsDisposed)Busy(false);}

@@ -125,7 +125,7 @@ try{
 string sourceText=null;FallcentSelection fallcentSelection=null;
 // A factory-made dialog is used as returned. Automatic selection is enabled only on the
 // default-built one.
-using(var dialog=fallcentFactory==null?new FallcentBrowserForm(FetchDiscoveryProduct,ImportFallcentProduct,message=>MessageBox.Show(message,"폴센트 핫딜",MessageBoxButtons.OK,MessageBoxIcon.Information)):fallcentFactory()){if(fallcentFactory==null)dialog.EnableAutomaticSelection();ConfigureDiscoveryBatch(dialog);dialog.ShowDialog(this);
+using(var dialog=fallcentFactory==null?new FallcentBrowserForm(FetchDiscoveryProduct,ImportFallcentProduct,OpenDiscoveryPage):fallcentFactory()){if(fallcentFactory==null)dialog.EnableAutomaticSelection();ConfigureDiscoveryBatch(dialog);dialog.ShowDialog(this);
 // The results are read after the dialog closes but before it is disposed.
 sourceText=dialog.AutomaticOriginal;fallcentSelection=dialog.AutomaticSelection;
 }
@@ -142,7 +142,7 @@ finally{fallcentBrowserOpen=false;if(!IsDisposed)PublishWebState(true);}
 async void OpenHotdealBrowser(){
 if(work!=null||fallcentBrowserOpen||IsDisposed)return;fallcentBrowserOpen=true;
 try{string sourceText=null;FallcentSelection selection=null;
-using(var dialog=hotdealFactory==null?new FallcentBrowserForm(FetchDiscoveryProduct,ImportHotDealProduct,message=>MessageBox.Show(message,"핫딜집",MessageBoxButtons.OK,MessageBoxIcon.Information),null,null,true):hotdealFactory()){if(hotdealFactory==null)dialog.EnableAutomaticSelection();ConfigureDiscoveryBatch(dialog);dialog.ShowDialog(this);
+using(var dialog=hotdealFactory==null?new FallcentBrowserForm(FetchDiscoveryProduct,ImportHotDealProduct,OpenDiscoveryPage,null,null,true):hotdealFactory()){if(hotdealFactory==null)dialog.EnableAutomaticSelection();ConfigureDiscoveryBatch(dialog);dialog.ShowDialog(this);
 sourceText=dialog.AutomaticOriginal;selection=dialog.AutomaticSelection;
 }
 if(sourceText!=null&&!IsDisposed)await BeginDiscoveryApiDealFlowAsync(sourceText,selection,"핫딜집");

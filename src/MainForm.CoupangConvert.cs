@@ -68,8 +68,10 @@ namespace ThreadsWriter {
             request.installDir = install;
             // The request holds the install folder, the hash of the running executable, this
             // process id and its start time in UTC round-trip format. HandOffUpdate later compares
-            // installDir, parentPid and oldExeHash against the running process.
-            request.oldExeHash = UpdateCore.Hash(current.MainModule.FileName);
+            // installDir, parentPid and oldExeHash against the running process. The executable is
+            // named by its install path, which both HandOffUpdate and the helper hash (under Mono
+            // MainModule is the runtime).
+            request.oldExeHash = UpdateCore.Hash(Path.Combine(install, "ThreadsWriter.exe"));
             request.parentPid = current.Id;
             request.parentStarted = current.StartTime.ToUniversalTime().ToString("o");
             UpdateCore.Write(requestPath, json.Serialize(request));
@@ -278,8 +280,8 @@ namespace ThreadsWriter {
 
         /// <summary>
         /// This is the same account check without a confirmation dialog. It stores the account on
-        /// success. On success, cancel or failure it sends the status text to
-        /// PublishCoupangBrowser, and Busy is cleared in every case.
+        /// success, in memory and in the account file. On success, cancel or failure it sends the
+        /// status text to PublishCoupangBrowser, and Busy is cleared in every case.
         /// </summary>
         private async Task BeginCoupangBrowserFlowAsync() {
             Busy(true); EnsureWritingContext(); status.Text = "Aside의 쿠팡파트너스 계정을 확인하는 중…";
@@ -287,7 +289,7 @@ namespace ThreadsWriter {
                 CoupangBrowserResult account = await coupangBrowserRun("", "", true, work.Token);
                 work.Token.ThrowIfCancellationRequested();
                 CoupangBrowserPolicy.Check(account, "", "", true);
-                coupangBrowserAccount = account.account;
+                coupangBrowserAccount = account.account; coupangBrowserSaveAccount(account.account);
                 status.Text = "Aside 파트너스 계정 확인: " + account.account;
                 PublishCoupangBrowser(status.Text, null);
             } catch (OperationCanceledException) {

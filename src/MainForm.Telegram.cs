@@ -99,7 +99,7 @@ namespace ThreadsWriter {
     // Any profile value other than "blog" selects "main".
     if(action=="discordOpen"){discordProfile=WebText(m,"profile")=="blog"?"blog":"main";discordLastState="";ActiveDiscord();discordPanelOpen=true;PublishDiscord(true);}
     else if(action=="discordClose")discordPanelOpen=false;
-    else if(action=="discordSettings"){if(discordProfile=="blog"){var checkedSettings=await DiscordBotApi.Check(BlogDiscordSettings(),CancellationToken.None);discordUiError="연결 확인: #"+checkedSettings.channelName+" · "+checkedSettings.channelId;}else BeginInvoke((Action)OpenDiscordSettings);}
+    else if(action=="discordSettings")BeginInvoke((Action)OpenDiscordSettings);
     else if(action=="discordPlanSave")ActiveDiscord().SetPlan(WebNumber(m,"minutes"),WebText(m,"at"));
     else if(action=="discordAdd"){var engine=ActiveDiscord();engine.SetPlan(WebNumber(m,"minutes"),WebText(m,"at"));engine.Add(Current(),DiscordText.Kst(WebText(m,"at")),WebText(m,"mode")=="interval",WebNumber(m,"minutes"),null,"");status.Text="디스코드 예약을 저장하고 자동 발송을 시작했어요.";}
     else if(action=="discordStart"){ActiveDiscord().Start();status.Text="디스코드 자동 발송을 시작했어요.";}

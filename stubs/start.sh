@@ -7,6 +7,12 @@ set -e
 root="$(cd "$(dirname "$0")/.." && pwd)"
 dotnet build "$root/src/ThreadsWriter.csproj" -nologo -v q >/dev/null
 export MONO_IOMAP=all
+# Stand-ins for the Windows programs the code starts (explorer.exe, notepad.exe, powershell.exe).
+export PATH="$root/stubs/windows:$PATH"
+# The stand-in AI command-line tool and its sign-in (stubs/codex), found through the program's own setting.
+export THREADS_WRITER_CODEX="$root/stubs/codex/codex.exe"
+# The stand-in Aside browser CLI (stubs/aside), where the program looks for it (LocalApplicationData under Mono).
+install -Dm755 "$root/stubs/aside/aside.js" "${XDG_DATA_HOME:-$HOME/.local/share}/Aside/CLI/current/aside.exe"
 run="$(mktemp -d)"
 python3 "$root/stubs/server/server.py" --data "$root/stubs/server/data.json" --origin-file "$run/origin" >/dev/null &
 server=$!; trap 'kill $server 2>/dev/null' EXIT

@@ -53,6 +53,8 @@ namespace ThreadsWriter.Tests
                 {
                     using (var form = new MainForm())
                     {
+                        form.Show();
+                        Ui.Pump(() => Ui.Field<CancellationTokenSource>(form, "work") == null);
                         form.ActivateExisting(received);
                         Assert.Equal("서랍 칸막이 12개", Ui.Field<TextBox>(form, "product").Text);
                         Assert.Equal("https://link.coupang.com/a/abc123", Ui.Field<TextBox>(form, "link").Text);

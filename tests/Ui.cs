@@ -11,14 +11,26 @@ namespace ThreadsWriter.Tests
 {
     static class Ui
     {
-        /// Runs body on an STA thread with its own message loop, rethrowing its failure.
+        /// Runs body on the tests' one STA thread, rethrowing its failure. One thread for all: Mono's
+        /// WindowsFormsSynchronizationContext posts every await continuation to the thread that first
+        /// made one, so windows on a later thread would never see their awaits finish.
         public static void Run(Action body)
         {
             Exception error = null;
-            var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start(); thread.Join();
+            using (var done = new ManualResetEventSlim())
+            {
+                bodies.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+                done.Wait();
+            }
             if (error != null) throw new Exception(error.Message, error);
+        }
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> bodies = Start();
+        static System.Collections.Concurrent.BlockingCollection<Action> Start()
+        {
+            var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+            var thread = new Thread(() => { foreach (var body in queue.GetConsumingEnumerable()) body(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start();
+            return queue;
         }
 
         /// Pumps window messages until the condition holds (or the time runs out).
