@@ -24,11 +24,16 @@ namespace ThreadsWriter.Tests
         internal static void Set(object o, string name, object value) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
         internal static T Named<T>(Control c, string name) where T : Control => Ui.All(c).OfType<T>().First(x => x.Name == name);
         internal static bool Click(Control c, string button) { Named<Button>(c, button).PerformClick(); return true; }
-        /// Calls step on every tick while a window of type T is shown, until it returns true.
+        /// Calls step on every tick while a window of type T is shown, until it returns true (closes it after 90 s).
         internal static void OnDialog<T>(Func<T, bool> step) where T : Form
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += delegate { var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible); if (f != null && step(f)) timer.Stop(); };
+            var end = DateTime.UtcNow.AddSeconds(90);
+            timer.Tick += delegate
+            {
+                var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible);
+                if (f != null && (step(f) || DateTime.UtcNow > end)) { timer.Stop(); if (DateTime.UtcNow > end) f.Close(); }
+            };
             timer.Start();
         }
         /// The user signs in to ChatGPT (the AI tool writes the hashtags) and to the partners site in the Aside browser.
@@ -66,11 +71,12 @@ namespace ThreadsWriter.Tests
             {
                 using (var form = Open(out _, out _))
                 {
+                    bool tested = false;
                     OnDialog<CoupangApiSettingsForm>(d =>
                     {
-                        if (Named<TextBox>(d, "coupangAccessKey").Text == Access) return Named<Label>(d, "coupangApiStatus").Text.Contains("테스트 링크 발급을 확인했어요") && Click(d, "coupangApiSave");
+                        if (tested) return Named<Label>(d, "coupangApiStatus").Text.Contains("테스트 링크 발급을 확인했어요") && Click(d, "coupangApiSave");
                         Named<TextBox>(d, "coupangAccessKey").Text = Access; Named<TextBox>(d, "coupangSecretKey").Text = " " + Secret + " ";
-                        return !Click(d, "coupangApiTest");
+                        return !(tested = Click(d, "coupangApiTest"));
                     });
                     Ui.Call(form, "ConfigureCoupangApi");
                     Assert.StartsWith("쿠팡파트너스 API 설정을 저장했어요", Ui.Field<Label>(form, "status").Text);

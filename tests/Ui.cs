@@ -13,7 +13,8 @@ namespace ThreadsWriter.Tests
     {
         /// Runs body on the tests' one STA thread, rethrowing its failure. One thread for all: Mono's
         /// WindowsFormsSynchronizationContext posts every await continuation to the thread that first
-        /// made one, so windows on a later thread would never see their awaits finish.
+        /// made one, so windows on a later thread would never see their awaits finish. That thread
+        /// makes the first one and keeps pumping messages between bodies.
         public static void Run(Action body)
         {
             Exception error = null;
@@ -28,8 +29,13 @@ namespace ThreadsWriter.Tests
         static System.Collections.Concurrent.BlockingCollection<Action> Start()
         {
             var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
-            var thread = new Thread(() => { foreach (var body in queue.GetConsumingEnumerable()) body(); }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA); thread.Start();
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); ready.Set();
+                while (true) { Action body; if (queue.TryTake(out body, 20)) body(); else Application.DoEvents(); }
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start(); ready.Wait();
             return queue;
         }
 

@@ -33,7 +33,7 @@ namespace ThreadsWriter.Tests
                     {
                         form.EnableWebStudio(false, false, false);
                         form.Show();
-                        Ui.Pump(() => File.Exists(record) && File.ReadAllText(record).Contains("\"from\":\"play\""), 90000);
+                        Ui.Pump(() => File.Exists(record) && new StreamReader(new FileStream(record, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd().Contains("\"from\":\"play\""), 90000);
                         check(form);
                     }
                 });
