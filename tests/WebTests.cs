@@ -33,7 +33,13 @@ namespace ThreadsWriter.Tests
                     {
                         form.EnableWebStudio(false, false, false);
                         form.Show();
-                        Ui.Pump(() => File.Exists(record) && new StreamReader(new FileStream(record, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd().Contains("\"from\":\"play\""), 90000);
+                        // The stand-in appends to the record while the test reads it, so the read shares write access.
+                        Ui.Pump(() =>
+                        {
+                            if (!File.Exists(record)) return false;
+                            using (var reader = new StreamReader(new FileStream(record, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                                return reader.ReadToEnd().Contains("\"from\":\"play\"");
+                        }, 90000);
                         check(form);
                     }
                 });
