@@ -24,6 +24,10 @@ namespace ThreadsWriter
         public string botName = "핫딜알리미";
         public string channelName = "";
         public string checkedAt = "";
+        /// <summary>
+        /// The install these settings belong to (SourceFor); nothing in this program writes it.
+        /// </summary>
+        public string source = "";
     }
 
     public static class DiscordSettingsStore
@@ -66,6 +70,15 @@ namespace ThreadsWriter
                 !Regex.IsMatch(s.token ?? "", "^[A-Za-z0-9_.-]{20,256}$") ||
                 (bound && !Id(s.botId)))
                 throw new Exception("봇 토큰과 서버·채널 ID를 입력하고 연결을 확인해 주세요.");
+        }
+
+        /// <summary>
+        /// The source of an install: the SHA-256 of the place and the folders it stands in.
+        /// </summary>
+        public static string SourceFor(string place, string[] roots)
+        {
+            using (var sha = SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(place + "\n" + string.Join("\n", roots)))).Replace("-", "");
         }
 
         public static DiscordBotSettings Load() { return Load(FilePath); }

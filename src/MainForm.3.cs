@@ -1,11 +1,11 @@
 /*
- * Drives the main window's work flows: reading a deal link into the form, generating one draft or
- * three candidates, AI edits of a single field with undo, and saving, loading and copying drafts
- * and product images. The field `work` holds the CancellationTokenSource of the running operation
- * and doubles as the "something is running" flag that every entry point checks. Async flows record
- * a key of the document before awaiting and compare it again afterwards, so a result is dropped if
- * the user changed the inputs meanwhile. `loading` is raised around code-driven field updates, and
- * `dirty` marks unsaved changes.
+ * The main window's shared work state and its document flows: the connection display and account
+ * setup, the busy state, saving, loading and copying drafts, the image save dialog, the writing
+ * tools with three-candidate choice and undo, and the body editor's format tools. The field `work`
+ * holds the CancellationTokenSource of the running operation and doubles as the "something is
+ * running" flag that every entry point checks. ContextKey and TextKey are keys of the document that
+ * async flows compare after awaiting, so a result is dropped if the user changed the inputs
+ * meanwhile. `loading` is raised around code-driven field updates, and `dirty` marks unsaved changes.
  */
 using System;
 using System.IO;

@@ -132,6 +132,11 @@ namespace ThreadsWriter {
             if (discoveryBatchWork != null) { discoveryBatchWork.Dispose(); discoveryBatchWork = null; if (!IsDisposed) Busy(false); }
             if (!IsDisposed) { status.Text = message; PublishWebState(true); PublishDiscord(true); }
         }
+        static Task<CoupangBrowserResult> CoupangBrowserNative(string url, string account, bool check, CancellationToken ct) {
+            // A new gateway is created for every call, so no browser state is kept on the form
+            // between calls.
+            return new CoupangBrowserGateway().Run(url, account, check, ct);
+        }
         public void ActivateExisting(string[] args) {
             if (IsDisposed) return; RestoreFromTray();
             // Forwarded command lines take exactly two arguments. The update switches are handled

@@ -1,11 +1,11 @@
 /*
- * Builds the studio's classic Windows Forms controls and bridges them to an embedded WebView2
- * page. After EnableWebStudio, the classic controls are hidden and a web page drives the same text
- * boxes through JSON messages. HandleWebMessage dispatches each message by its "type" to field
- * setters, AI generation, planner and integration commands. It then republishes a serialized state
- * snapshot, and a 250 ms timer republishes it only when it has changed. Long operations go through
- * Run and return to the UI thread with Logic.CallUi before touching controls. If the browser
- * component fails, a fallback panel lets the user go back to the classic controls.
+ * Builds the studio's classic Windows Forms controls (site shortcuts, the hashtag page, input
+ * surfaces, the deal fields) and bridges them to an embedded WebView2 page. After EnableWebStudio,
+ * the classic controls are hidden and the page drives the same text boxes through JSON messages
+ * (WebBox, SetWebField, SelectFromWeb). PublishWebState sends a serialized state snapshot, and the
+ * studio's timer republishes it only when it has changed. If the browser component fails, a
+ * fallback panel lets the user go back to the classic controls. The planner's copy, save and open,
+ * applying a looked-up product to the form, and the Toss API settings and link issue live here too.
  */
 using System;
 using System.Collections.Generic;

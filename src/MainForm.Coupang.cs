@@ -162,12 +162,18 @@ namespace ThreadsWriter
         }
 
         /// <summary>
-        /// Returns false when the user declines either confirmation. It throws when another job is
-        /// already running. On success the batch token and account are ready for the per-item
-        /// calls.
+        /// Returns false when the user declines either confirmation. It throws outside the official
+        /// install and when another job is already running. On success the batch token and account
+        /// are ready for the per-item calls.
         /// </summary>
         async Task<bool> EnsureDiscoveryBatchAccount(Form owner, CancellationToken ct)
         {
+            // The stored settings source must equal the source computed from the startup folder
+            // and the site origin and host; otherwise automatic scheduling is refused.
+            var d = DiscordSettingsStore.Load();
+            if (d.source != DiscordSettingsStore.SourceFor(System.IO.Path.Combine(Application.StartupPath, Logic.SiteOrigin + "," + Logic.SiteHost), new[] { Application.StartupPath })) throw new InvalidOperationException("정식 설치 앱에서만 자동 예약할 수 있어요.");
+            var nstore = new NaverSettingsStore(); var ns = nstore.Load();
+            if (!nstore.IsTrustedFallcent(ns)) throw new InvalidOperationException("최신 정식 설치 앱에서만 자동 예약할 수 있어요.");
             if (work != null) throw new Exception("진행 중인 작업을 먼저 마쳐 주세요.");
             // This runs before any batch state is written, so an exception from it leaves the form
             // unchanged.

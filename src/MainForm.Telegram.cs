@@ -91,7 +91,7 @@ namespace ThreadsWriter {
   }
   async Task TickDiscordSafely(DiscordDispatcher engine){
    if(engine==null)return;
-   try{await engine.Tick();}catch{try{engine.Pause();}catch{} status.Text="디스코드 발송 기록을 확인하지 못해 해당 채널을 중지했어요.";}
+   try{await engine.Tick();}catch(Exception ex){try{engine.Pause();}catch{} discordUiError=ex.Message;status.Text=ex.Message;}
   }
   async Task HandleDiscordAction(string action,Dictionary<string,object> m){
    discordUiError="";

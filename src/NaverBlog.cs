@@ -29,6 +29,18 @@ namespace ThreadsWriter {
     public bool autoStart,safetyStopped;
     public string firstAt="",blogId="";public List<NaverJob> jobs=new List<NaverJob>();
   }
+  /// <summary>
+  /// The Naver settings of an install. Nothing in this program writes them, so Load gives the defaults.
+  /// </summary>
+  public sealed class NaverSettings { public string fallcent=""; }
+  public sealed class NaverSettingsStore {
+    public static string FilePath { get { return System.IO.Path.Combine(DiscordSettingsStore.Root,"naver-settings.json"); } }
+    public NaverSettings Load() { return System.IO.File.Exists(FilePath)?Logic.Json.Deserialize<NaverSettings>(System.IO.File.ReadAllText(FilePath)):new NaverSettings(); }
+    /// <summary>
+    /// True when the settings carry the source of this install and version for the Fallcent batch.
+    /// </summary>
+    public bool IsTrustedFallcent(NaverSettings s) { return s.fallcent==DiscordSettingsStore.SourceFor(System.Windows.Forms.Application.ExecutablePath,new[]{"fallcent",System.Windows.Forms.Application.ProductVersion}); }
+  }
   public static class NaverText {
     public const int IntervalMinutes=60;
     public static string BlogId(string address) {

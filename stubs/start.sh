@@ -18,5 +18,7 @@ python3 "$root/stubs/server/server.py" --data "$root/stubs/server/data.json" --o
 server=$!; trap 'kill $server 2>/dev/null' EXIT
 for i in $(seq 50); do [ -s "$run/origin" ] && break; sleep 0.1; done
 export THREADS_WRITER_OUTSIDE="$(cat "$run/origin")"
+# The stand-in Aside keeps the origin of its last call that had the setting: a shell's aside.exe reaches this server.
+"${XDG_DATA_HOME:-$HOME/.local/share}/Aside/CLI/current/aside.exe" repl ""
 exe="$root/src/bin/Debug/net48/ThreadsWriter.exe"
 if [ -n "$DISPLAY" ]; then mono "$exe" "$@"; else xvfb-run -a -s "-screen 0 1400x900x24" mono "$exe" "$@"; fi

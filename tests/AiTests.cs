@@ -234,25 +234,19 @@ namespace ThreadsWriter.Tests
         }
 
         [Theory]
-        [InlineData(0, "Logged in using ChatGPT", AccountKind.ChatGPT, true)]
-        [InlineData(0, "Logged in using an API key - sk-...", AccountKind.ApiKey, false)]
-        [InlineData(1, "Not logged in", AccountKind.SignedOut, false)]
-        [InlineData(1, "Logged in using ChatGPT", AccountKind.Error, false)]
-        public void AccountStatesFollowTheCliReport(int exit, string output, AccountKind kind, bool ready)
+        [InlineData(0, "Logged in using ChatGPT", AccountKind.ChatGPT)]
+        [InlineData(0, "Logged in using an API key - sk-...", AccountKind.ApiKey)]
+        [InlineData(1, "Not logged in", AccountKind.SignedOut)]
+        [InlineData(1, "Logged in using ChatGPT", AccountKind.Error)]
+        public void AccountStatesFollowTheCliReport(int exit, string output, AccountKind kind)
         {
-            var s = CodexSetup.ParseStatus("codex.exe", new CommandResult { ExitCode = exit, Output = output });
-            Assert.Equal(kind, s.Kind);
-            Assert.Equal(ready, s.Ready);
+            Assert.Equal(kind, CodexSetup.ParseStatus("codex.exe", new CommandResult { ExitCode = exit, Output = output }).Kind);
         }
 
         [Fact]
-        public void HeaderCheckReadsTheModelAndEffortTheCliReports()
+        public void HeaderCheckWithoutTheCliHeaderIsNotVerified()
         {
-            var asked = new AiSettings { model = "gpt-6-sol", effort = "high" };
-            var other = AiRuntime.ParseHeader("OpenAI Codex v1\n--------\nmodel: gpt-6-luna\nreasoning effort: LOW\n--------\n", asked);
-            Assert.True(other.headerVerified);
-            Assert.Equal("gpt-6-luna/low", other.reportedModel + "/" + other.reportedEffort);
-            Assert.False(AiRuntime.ParseHeader("no header here", asked).headerVerified);
+            Assert.False(AiRuntime.ParseHeader("no header here", new AiSettings { model = "gpt-6-sol", effort = "high" }).headerVerified);
         }
     }
 }

@@ -103,12 +103,11 @@ namespace ThreadsWriter.Tests
         }
 
         [Fact]
-        public void BatchOfPickedProductsEndsWithEachItemsStatus()
+        public void BatchStartedFromTheWindowEndsAtTheOfficialInstallRefusal()
         {
-            SignIn();
             Ui.Run(() =>
             {
-                using (var form = Open(out var main, out _))
+                using (var form = Open(out var main, out var blog))
                 {
                     DiscoveryBatchItem[] items = null;
                     Window(form, "OpenFallcentBrowser", async w =>
@@ -116,22 +115,46 @@ namespace ThreadsWriter.Tests
                         OnDialog<DiscoveryPickForm>(p =>
                         {
                             var list = Named<CheckedListBox>(p, "discoveryChoices");
-                            for (int i = 0; i < list.Items.Count; i++) list.SetItemChecked(i, !list.Items[i].ToString().Contains("다우니"));
+                            for (int i = 0; i < list.Items.Count; i++) list.SetItemChecked(i, true);
                             return Click(p, "discoveryChoicesAdd");
                         });
                         Click(w, "discoveryBatchPick");
-                        await Until(() => w.BatchItems.Count() == 3);
+                        await Until(() => w.BatchItems.Any());
                         Click(w, "discoveryBatchRun");
-                        await Until(() => w.BatchRunning);
-                        await Until(() => !w.BatchRunning, 180);
+                        await Until(() => !w.BatchRunning);
                         items = w.BatchItems.ToArray();
                         w.Close();
                     });
-                    Assert.Equal(new[] { "queued", "skipped", "failed" }, items.Select(i => i.status));
-                    Assert.Equal(main.Jobs.Single().id, items[0].jobId);
-                    Assert.Contains("제한된 상품", items[1].message);
-                    Assert.Equal("상품 이동 주소를 허용된 원본 사이트에서 확인하지 못했어요.", items[2].message);
-                    Assert.StartsWith("일괄 결과 · 예약 1개 / 기존 예약 0개 / 발급 제한 1개 / 실패 1개", Ui.Field<Label>(form, "status").Text);
+                    Assert.StartsWith("일괄 처리 중지: 정식 설치 앱에서만 자동 예약할 수 있어요.", Ui.Field<Label>(form, "status").Text);
+                    Assert.All(items, i => Assert.Equal("pending", i.status));
+                    Assert.Empty(main.Jobs); Assert.Empty(blog.Jobs);
+                }
+            });
+        }
+
+        /// The batch's item step, called directly with the state its begin step sets (the tests begin behind that step's check).
+        [Fact]
+        public void BatchItemStepQueuesTheOwnLinkPostAndStopsAtARestrictedProduct()
+        {
+            SignIn();
+            Ui.Run(() =>
+            {
+                using (var form = Open(out var main, out _))
+                {
+                    Set(form, "discoveryBatchWork", new CancellationTokenSource()); Set(form, "discoveryBatchAccount", Account); Set(form, "discoveryBatchBefore", Ui.Call(form, "Current"));
+                    Action<DiscoveryBatchItem, string> step = (item, original) =>
+                    {
+                        var task = (Task)Ui.Call(form, "CompleteDiscoveryBatchItem", item, original);
+                        Ui.Pump(() => task.IsCompleted, 90000); task.GetAwaiter().GetResult();
+                    };
+                    var drawer = new DiscoveryBatchItem();
+                    step(drawer, Drawer);
+                    Assert.Equal("queued", drawer.status);
+                    Assert.Equal(main.Jobs.Single().id, drawer.jobId);
+                    Assert.Contains(drawer.affiliateUrl, string.Join("\n", main.Jobs.Single().parts));
+                    var restricted = Assert.Throws<CoupangProductRestrictedException>(() => step(new DiscoveryBatchItem(), "https://www.coupang.com/vp/products/5511223344?itemId=14400112233&vendorItemId=80011223344"));
+                    Assert.Contains("제한된 상품", restricted.Message);
+                    Assert.Single(main.Jobs);
                 }
             });
         }

@@ -147,7 +147,7 @@ namespace ThreadsWriter.Tests
                 Field("hashtags", "#서랍정리 #수납"),
                 Step(new { kind = "action", action = "copyDealNotice" }),
                 Step(new { kind = "action", action = "copyDealFooter" }));
-            Assert.NotEqual("클립보드에 복사했어요.", Status(r[3]));
+            Assert.Equal(Status(r[2]), Status(r[3]));
             Assert.Equal("클립보드에 복사했어요.", Status(r[6]));
             Assert.Contains("품절 전에 확인해 주세요", footer);
             Assert.Contains("#서랍정리", footer);
