@@ -123,7 +123,7 @@ namespace ThreadsWriter {
             MarkBody(action=="bold"?"**":"*"); break;
           // Uses the rich document's HTML when one exists; otherwise it renders the plain body
           // text.
-          case "preview": WebPost(new{kind="preview",html=bodyStyle==null?BodyFormatting.HtmlFragment(body.Text):RichBody.Html(bodyStyle)}); break;
+          case "preview": WebPost(new{kind="preview",html=bodyStyle==null?BodyFormatting.HtmlFragment(body.Text):RichBody.Html(RichBody.Marks(bodyStyle))}); break;
           case "copy": {
             string field=WebText(m,"field");
             var box=WebBox(field);if(box==null||!new[]{"body","title","linkReply","conversationReply","hashtags"}.Contains(field))throw new ArgumentException("복사 대상을 확인해 주세요.");

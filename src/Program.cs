@@ -62,7 +62,7 @@ namespace ThreadsWriter
                 string source = DealPost.Applies(Current()) ? DealFooter.MainText(Current()) : body.Text;
                 // If Remap returns null, the plain source text goes through the BodyFormatting
                 // helpers instead.
-                RichDocument rich = RichBody.Remap(bodyStyle, source);
+                RichDocument rich = RichBody.Marks(RichBody.Remap(bodyStyle, source));
                 if (rich != null) {
                     string html = RichBody.Html(rich);
                     if (htmlOnly) Clipboard.SetText(html);

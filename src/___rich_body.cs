@@ -68,6 +68,12 @@ namespace ThreadsWriter
         /// </summary>
         static RichRun Copy(RichRun r, string text) { return new RichRun { text = text, bold = r.bold, italic = r.italic, underline = r.underline, size = r.size, color = r.color }; }
         /// <summary>
+        /// Reads the emphasis marks inside each run as BodyFormatting.Runs does (MarkBody's "**" and
+        /// "*"): a marked run becomes runs without the asterisks that add bold or italic to its own
+        /// style. Null stays null.
+        /// </summary>
+        public static RichDocument Marks(RichDocument d) { return d == null ? null : new RichDocument { paragraphs = d.paragraphs.Select(p => new RichParagraph { align = p.align, runs = p.runs.SelectMany(r => BodyFormatting.Runs(r.text).Select(x => { var c = Copy(r, x.Text); c.bold |= x.Bold; c.italic |= x.Italic; return c; })).ToArray() }).ToArray() }; }
+        /// <summary>
         /// Keeps formatting after the text changes by matching the unchanged prefix and suffix.
         /// Example: before "abcXdef" and new text "abcYYdef" give prefix 3 and suffix 3. New
         /// characters at 0–2 copy the style of characters 0–2. New characters at 5–7 map to

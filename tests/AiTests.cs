@@ -1,4 +1,4 @@
-// J9, J10, J13-J16 on the classic screen and J3, J5-J7 from the command line, with the stand-in AI
+// J9, J10, J13-J17 on the classic screen and J3, J5-J7 from the command line, with the stand-in AI
 // command-line tool (stubs/codex, THREADS_WRITER_CODEX); then the checks that refuse an answer,
 // the account states and the header check these jobs rest on.
 using System;
@@ -143,6 +143,39 @@ namespace ThreadsWriter.Tests
                     Assert.Equal(before.Replace(line, ""), body.Text.Replace(body.Text.Split('\n')[1].TrimEnd('\r'), ""));
                     Click(form, "되돌리기");
                     Assert.Equal(before, body.Text);
+                }
+            });
+        }
+
+        [Fact]
+        public void BoldOnAGeneratedBodyReachesTheHtmlCopy()
+        {
+            SignIn();
+            Ui.Run(() =>
+            {
+                using (var form = Written(Drawer, DrawerName))
+                {
+                    TextBox body = Box(form, "body"); string line = body.Text.Split('\n')[0].TrimEnd('\r');
+                    body.Select(0, line.Length); Click(form, "서식 도구 펼치기"); Click(form, "굵게"); Click(form, "티스토리 HTML 복사");
+                    string html = Clipboard.GetText();
+                    Assert.Matches("font-weight:700;[^>]*>" + System.Text.RegularExpressions.Regex.Escape(System.Net.WebUtility.HtmlEncode(line)) + "</span>", html);
+                    Assert.DoesNotContain("*", html);
+                }
+            });
+        }
+
+        [Fact]
+        public void WholeBodyEditOfAMarkedBodyIsAccepted()
+        {
+            SignIn();
+            Ui.Run(() =>
+            {
+                using (var form = Written(Drawer, DrawerName))
+                {
+                    TextBox body = Box(form, "body"); body.SelectAll(); Click(form, "서식 도구 펼치기"); Click(form, "굵게");
+                    string before = body.Text; body.Select(0, 0);
+                    Click(form, "짧게");
+                    Assert.True(body.Text.Length < before.Length, Status(form));
                 }
             });
         }
