@@ -18,6 +18,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -50,11 +51,12 @@ namespace ThreadsWriter.UpdaterHelper {
   }
   /// <summary>
   /// True once the program that asked for the update has exited (a process under its id that
-  /// started at another time is not it); false when the program cancelled the hand-off.
+  /// started more than a second apart is not it: Mono reads one start time a few ms differently
+  /// in each process); false when the program cancelled the hand-off.
   /// </summary>
   static bool WaitForParent(Request r,string job,string exe) {
-   string cancel=Path.Combine(job,"cancel-handoff.json");Process p=null;bool asked=false;
-   try{p=Process.GetProcessById(r.parentPid);if(p.StartTime.ToUniversalTime().ToString("o")!=r.parentStarted)p=null;}catch(ArgumentException){}catch(InvalidOperationException){}
+   string cancel=Path.Combine(job,"cancel-handoff.json");Process p=null;bool asked=false;DateTime started;
+   try{p=Process.GetProcessById(r.parentPid);if(!DateTime.TryParse(r.parentStarted,null,DateTimeStyles.RoundtripKind,out started)||Math.Abs((p.StartTime.ToUniversalTime()-started).TotalSeconds)>1)p=null;}catch(ArgumentException){}catch(InvalidOperationException){}
    for(DateTime start=DateTime.UtcNow;p!=null&&!p.WaitForExit(200);) {
     if(File.Exists(cancel))return false;
     if(!asked&&DateTime.UtcNow>start.AddSeconds(30)){asked=true;Start(exe,"--update-exit \""+job+"\"",r.installDir).Dispose();}

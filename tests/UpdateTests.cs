@@ -136,6 +136,25 @@ namespace ThreadsWriter.Tests
         }
 
         [Fact]
+        public void HelperWaitsWhileItsParentRunsAndGoesOnWhenItExits()
+        {
+            using (var gate = new SingleInstanceGate("main"))
+            using (var parent = Process.Start(new ProcessStartInfo("sleep", "90") { UseShellExecute = false }))
+            {
+                var received = new System.Collections.Concurrent.ConcurrentQueue<string[]>();
+                gate.Listen(received.Enqueue);
+                string job = null;
+                Ui.Run(() => { using (var old = new MainForm()) job = HandOff(old, null, parent)[1]; });
+                for (int i = 0; i < 450 && received.IsEmpty; i++) Thread.Sleep(100);
+                Assert.Equal(new[] { "--update-exit", job }, received.Single());
+                Assert.False(File.Exists(Path.Combine(job, "result.json")));
+                parent.Kill(); parent.WaitForExit();
+                for (int i = 0; i < 600 && received.Count < 2; i++) Thread.Sleep(100);
+                Assert.Equal(new[] { "--update-result", job }, received.Last());
+            }
+        }
+
+        [Fact]
         public void UpdateExitReachingTheHandingOffWindowSavesDraftAndCloses() => Ui.Run(() =>
         {
             string job = Path.Combine(UpdateDownload.JobsRoot, Guid.NewGuid().ToString("N")), install = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
