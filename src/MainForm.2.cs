@@ -133,7 +133,7 @@ public partial class MainForm : Form
         foreach (var deal in DealBoxes()) deal.TextChanged += (_, _) => { if (!loading) { dirty = true; ClearWritingState(); } };
         imageAddress.TextChanged += (_, _) => imagePreview.SetUrl(imageAddress.Text);
         // The account is checked once the window is shown.
-        Shown += async (_, _) => await CheckAccount();
+        Shown += async (_, _) => await CheckAccount(true);
         // Closing hides to the tray, or asks about unsaved changes and stops running work first.
         FormClosing += OnMainFormClosing;
         // Inputs that shape the post call MarkTagsStale, while a direct edit of the hashtag box

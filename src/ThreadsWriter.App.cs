@@ -154,15 +154,17 @@ namespace ThreadsWriter
             // waiting to close.
             if (generated && !IsDisposed && !closePending) PickCandidate();
         }
-        async Task CheckAccount()
+        async Task CheckAccount(bool startup = false)
         {
             if (work != null) return;
             // The connection display switches to checking before the await, and every failure path
-            // below resets it to the error state.
+            // below resets it to the error state. The start-up check keeps a status line written
+            // while it ran (the --update-result line).
+            string shown = status.Text; Action<string> say = text => { if (!startup || status.Text == shown) status.Text = text; };
             Busy(true); ConnectionChecking();
-            try { AccountStatus account = await checkConnection(work.Token); if (IsDisposed) return; ShowConnection(account); status.Text = account.Message; }
-            catch (OperationCanceledException) { ShowConnection(new AccountStatus { Kind = AccountKind.Error }); status.Text = "계정 확인을 중단했어요."; }
-            catch (Exception error) { ShowConnection(new AccountStatus { Kind = AccountKind.Error }); status.Text = error.Message; }
+            try { AccountStatus account = await checkConnection(work.Token); if (IsDisposed) return; ShowConnection(account); say(account.Message); }
+            catch (OperationCanceledException) { ShowConnection(new AccountStatus { Kind = AccountKind.Error }); say("계정 확인을 중단했어요."); }
+            catch (Exception error) { ShowConnection(new AccountStatus { Kind = AccountKind.Error }); say(error.Message); }
             finally { if (!IsDisposed) Busy(false); }
         }
     }

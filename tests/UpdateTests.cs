@@ -155,6 +155,21 @@ namespace ThreadsWriter.Tests
         }
 
         [Fact]
+        public void UpdateResultStaysOnStatusAfterStartUpAccountCheck() => Ui.Run(() =>
+        {
+            string job = Path.Combine(UpdateDownload.JobsRoot, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(job);
+            UpdateCore.Write(Path.Combine(job, "result.json"), UpdateCore.Json.Serialize(new UpdateReceipt { status = "failed", message = "점검 실패." }));
+            using (var form = new MainForm())
+            {
+                form.Shown += delegate { form.ShowUpdateResult(job); };
+                Func<string> connection = () => Ui.Field<Label>(form, "connectionState").Text;
+                form.Show(); Ui.Pump(() => connection().StartsWith("●") && !connection().Contains("확인 중") && Ui.Field<CancellationTokenSource>(form, "work") == null);
+                Assert.Equal("업데이트 실패 · 점검 실패.", Ui.Field<Label>(form, "status").Text);
+            }
+        });
+
+        [Fact]
         public void UpdateExitReachingTheHandingOffWindowSavesDraftAndCloses() => Ui.Run(() =>
         {
             string job = Path.Combine(UpdateDownload.JobsRoot, Guid.NewGuid().ToString("N")), install = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
