@@ -276,8 +276,8 @@ public sealed class DiscordDispatcher:IDisposable{
   var j=jobs.Where(x=>x.status=="queued" && DateTimeOffset.Parse(x.scheduledAt)<=now && (x.retryAt=="" || DateTimeOffset.Parse(x.retryAt)<=now)).OrderBy(x=>DateTimeOffset.Parse(x.scheduledAt)).FirstOrDefault();
   if(j==null)return;
   // A job that was never started and is more than 90 seconds late becomes missed, so 10:00 ticked
-  // at 10:02 is not sent. Started jobs, such as rate-limit retries, are exempt.
-  if(j.startedAt=="" && (now-DateTimeOffset.Parse(j.scheduledAt)).TotalSeconds>90) {j.status="missed";j.error="PC 절전·지연 등으로 예약 시각이 지났어요. 새 시각을 지정하세요.";Save();return;}
+  // at 10:02 is not sent. Started jobs and rate-limit retries are exempt.
+  if(j.startedAt=="" && j.retryAt=="" && (now-DateTimeOffset.Parse(j.scheduledAt)).TotalSeconds>90) {j.status="missed";j.error="PC 절전·지연 등으로 예약 시각이 지났어요. 새 시각을 지정하세요.";Save();return;}
   await Deliver(j);
  }
  /// <summary>

@@ -52,9 +52,9 @@ namespace ThreadsWriter
             // Mode index 1 is moved back to index 0 before filling, so the product fields land in
             // the default mode.
             if (contentMode.SelectedIndex == 1) contentMode.SelectedIndex = 0;
-            // Clearing bodyStyle and every generated field here keeps text written for the
-            // previous product out of the new draft.
-            link.Text = issued.url; bodyStyle = null; body.Clear(); recommendedTitle.Clear(); reply.Clear(); conversation.Clear(); hashtags.Clear();
+            // Clearing bodyStyle, every generated field, the candidates and the undo state here
+            // keeps text written for the previous product out of the new draft.
+            link.Text = issued.url; bodyStyle = null; body.Clear(); recommendedTitle.Clear(); reply.Clear(); conversation.Clear(); hashtags.Clear(); ClearWritingState();
             // The item id serves as SelectedOption and is also written into PriceConditions.
             // Description stays empty because the list data has none.
             ApplyProduct(new ProductInfo { Name = item.name, Source = item.productUrl, ImageUrl = item.image, ImageSourceType = "토스 인기상품 API 제공 썸네일", Description = "", RegularPrice = item.regularPrice, SalePrice = item.salePrice, DiscountRate = item.discount, UnitPrice = item.unitPrice, UnitPriceSource = item.unitPriceSource, SelectedOption = item.id, CheckedAt = item.checkedAt, CommerceSource = "토스 인기상품 API", PriceConditions = "목록 표시 가격 · 옵션 ID " + item.id, CommerceStatus = "선택한 옵션의 상품 정보와 본인 발급 링크를 가져왔어요. 가격은 게시 전 다시 확인해 주세요." });

@@ -54,7 +54,7 @@ bool sameDetail=selectedGroup!=""&&selectedGroup==detailGroup;
 // The sold-out status from the detail is trusted only for a confirmed same product.
 if(sameDetail&&(detail.CommerceStatus??"").StartsWith("품절 상태",StringComparison.Ordinal))throw new Exception("상품 상세 조회에서 품절로 표시돼 자동 작성을 중단했어요.");
 if(detail!=null&&!sameDetail)detailWarning="상세 상품 일치를 확인하지 못해 선택한 인기상품 목록 정보만 사용했어요.";
-if(sameDetail&&new[]{"실패","찾지 못","확인하지 못"}.Any(part=>detail.CommerceStatus.Contains(part)))detailWarning="상세 상품 정보가 일부 확인되지 않아 선택한 인기상품 목록 정보를 사용했어요. "+detail.CommerceStatus;
+if(sameDetail&&new[]{"실패","찾지 못","확인하지 못"}.Any(part=>(detail.CommerceStatus??"").Contains(part)))detailWarning="상세 상품 정보가 일부 확인되지 않아 선택한 인기상품 목록 정보를 사용했어요. "+detail.CommerceStatus;
 // Prices, the image and the option always come from the list item. The detail only supplies the
 // description, and only when the products match.
 var selected=new ProductInfo{Name=item.name,Source=item.productUrl,Description=sameDetail?(detail.Description??""):"",ImageUrl=item.image,ImageSourceType="토스 인기상품 API 제공 썸네일",RegularPrice=item.regularPrice,SalePrice=item.salePrice,DiscountRate=item.discount,UnitPrice=item.unitPrice,UnitPriceSource=item.unitPriceSource,SelectedOption=item.id,CheckedAt=item.checkedAt,CommerceSource="토스 인기상품 API",PriceConditions="선택 옵션 목록 표시 가격 · 옵션 ID "+item.id,CommerceStatus="선택한 옵션의 목록 가격 기준 · 조회 시각 "+item.checkedAt+" · 게시 전 가격을 다시 확인하세요."+(detailWarning==""?"":" "+detailWarning)};

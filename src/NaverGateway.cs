@@ -48,7 +48,7 @@ UpdateCore.NoLinks(path);return path;
 public static void OpenLogin(string blogId){
 var id=NaverText.BlogId("https://blog.naver.com/"+blogId);
 if(!File.Exists(AsidePath))throw new Exception("Aside 브라우저를 먼저 설치해 주세요.");
-Process.Start(new ProcessStartInfo(AsidePath,Logic.Quote("https://blog.naver.com/"+id+"/postwrite")){UseShellExecute=false,CreateNoWindow=true});
+using(Process.Start(new ProcessStartInfo(AsidePath,Logic.Quote("https://blog.naver.com/"+id+"/postwrite")){UseShellExecute=false,CreateNoWindow=true})){}
 }
 /// <summary>
 /// Returns the result only when result.json reports kind "scheduled" with cleanup verified.

@@ -160,8 +160,8 @@ namespace ThreadsWriter
               // "넣어둬".
               var core=Regex.Replace(line, "[\\s;,.!~…ㅋㅎㅠㅜ\\p{So}\\p{Cs}\\uFE0F]+$", "");
               // The pattern is anchored at the line end, so an ending such as 담아 or 하지 마 fails
-              // only when it closes the line.
-              if(Regex.IsMatch(core,"(?:나눠|나눠둬|나눠봐|잡아줘|비워둬|해봐|해둬|해 둬|넣어둬|모아둬|정해둬|정해줘|놓아둬|옮겨봐|꺼내봐|담아|묶어|접어|붙여|옮겨|비워|모아|펼쳐|맞춰|놓아|넣어|꺼내|정해|나누세요|담으세요|놓으세요|해보세요|채우지 마|하지 마|넣지 마|들지 마|하면 돼|하는 게 포인트야|두는 거야|정하는 거야|쓰임이야|용도네)$"))
+              // only when it closes the line. 정해 after 단 or 일 is a describing word (단정해, 일정해).
+              if(Regex.IsMatch(core,"(?:나눠|나눠둬|나눠봐|잡아줘|비워둬|해봐|해둬|해 둬|넣어둬|모아둬|정해둬|정해줘|놓아둬|옮겨봐|꺼내봐|담아|묶어|접어|붙여|옮겨|비워|모아|펼쳐|맞춰|놓아|넣어|꺼내|(?<![단일])정해|나누세요|담으세요|놓으세요|해보세요|채우지 마|하지 마|넣지 마|들지 마|하면 돼|하는 게 포인트야|두는 거야|정하는 거야|쓰임이야|용도네)$"))
                  return "독자에게 지시하는 문장을 빼라. 제품의 확인된 쓰임에 친구처럼 반응하는 짧은 수다로 다시 써라. 명령어를 다른 권유 표현으로 바꾸는 것으로 끝내지 마라.";
             }
             return "";

@@ -254,10 +254,10 @@ namespace ThreadsWriter
             // The earliest scheduled queued job whose time and any retry wait have both passed.
             TelegramJob j = jobs.Where(x => x.status == "queued" && DateTimeOffset.Parse(x.scheduledAt) <= clock() && (x.retryAt == "" || DateTimeOffset.Parse(x.retryAt) <= clock())).OrderBy(x => DateTimeOffset.Parse(x.scheduledAt)).FirstOrDefault();
             if (j == null) return;
-            // The 90-second grace applies only to jobs never started. Example: scheduled 10:00 and
-            // checked at 10:02 gives 120 seconds, so the job becomes missed. A job resumed after a
-            // rate-limit wait keeps going.
-            if (j.startedAt == "" && (clock() - DateTimeOffset.Parse(j.scheduledAt)).TotalSeconds > 90) { j.status = "missed"; j.error = "예약 시각이 지났어요. 새 시각을 지정하세요."; Save(); return; }
+            // The 90-second grace applies only to jobs never started or retried. Example: scheduled
+            // 10:00 and checked at 10:02 gives 120 seconds, so the job becomes missed. A job
+            // resumed after a rate-limit wait keeps going.
+            if (j.startedAt == "" && j.retryAt == "" && (clock() - DateTimeOffset.Parse(j.scheduledAt)).TotalSeconds > 90) { j.status = "missed"; j.error = "예약 시각이 지났어요. 새 시각을 지정하세요."; Save(); return; }
             await Deliver(j);
         }
         public async Task Test()

@@ -111,12 +111,12 @@ public static class DealPost {
     var doc = RichBody.Plain(text); string unit = (d.unitPrice ?? "").Trim();
     foreach(var p in doc.paragraphs) {
       // Only the first run's text is tested, and the first matching branch wins. The price line is
-      // split at " : " into label and amount runs, which relies on Build's "↳ label : price"
-      // format.
+      // split at " : " into label and amount runs in Build's "↳ label : price" format; an arrow
+      // line without " : " gets no price style.
       string t = p.runs[0].text; var r = p.runs[0]; r.size=19;
       if (t == "✅ "+d.product.Trim()) { r.size=24; r.bold=true; }
       else if (t.StartsWith("정상가 : ")) p.align="center";
-      else if (t.StartsWith("↳ ")) { p.align="center"; int mid=t.IndexOf(" : ", StringComparison.Ordinal); p.runs=new RichRun[]{new RichRun{text="↳ ",bold=true,size=19},new RichRun{text=t.Substring(2,mid-2),bold=true,size=19,color="#ff0000"},new RichRun{text=" : ",size=19},new RichRun{text=t.Substring(mid+3),bold=true,italic=true,underline=true,size=24,color="#2f00ff"}}; }
+      else if (t.StartsWith("↳ ") && t.Contains(" : ")) { p.align="center"; int mid=t.IndexOf(" : ", StringComparison.Ordinal); p.runs=new RichRun[]{new RichRun{text="↳ ",bold=true,size=19},new RichRun{text=t.Substring(2,mid-2),bold=true,size=19,color="#ff0000"},new RichRun{text=" : ",size=19},new RichRun{text=t.Substring(mid+3),bold=true,italic=true,underline=true,size=24,color="#2f00ff"}}; }
       else if (t.StartsWith("(") && t.EndsWith("% 할인된 가격❗)")) { p.align="center"; r.size=24; r.bold=true; r.color="#2f00ff"; }
       else if (t==TossBanner || (unit!="" && t==unit)) { p.align="center"; r.bold=true; }
       else if (t.StartsWith("✱ ")) { p.align="center"; r.size=13; }

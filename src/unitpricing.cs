@@ -40,7 +40,7 @@ namespace ThreadsWriter
             // refused.
             if (Regex.IsMatch(text, @"[+~∼～/]|\d\s*[-–]\s*\d|선택|랜덤|혼합|증정|이상|최대|(?:\d\s*[xX×*])|[gGlL개매포봉팩]\s*[xX×*]\s*\d")) return "";
             if (Regex.IsMatch(text, @"\d+\s*(?:봉지|상자|묶음|매입|포입|병입|캔입|팩입|EA|ea|종|인분|회분|정|캡슐|알)(?![가-힣])")) return "";
-            Match[] counts = Regex.Matches(text, @"(?<![\dA-Za-z가-힣.])(?<n>\d+)\s*(?<u>개입|개|매|장|포|봉|병|캔|롤|팩|입|구|세트|박스|통)(?![A-Za-z가-힣\d])").Cast<Match>().ToArray();
+            Match[] counts = Regex.Matches(text, @"(?<![\dA-Za-z가-힣.,])(?<n>\d+(?:,\d{3})*)\s*(?<u>개입|개|매|장|포|봉|병|캔|롤|팩|입|구|세트|박스|통)(?![A-Za-z가-힣\d])").Cast<Match>().ToArray();
             // This second pattern has no lookbehind. A count glued to preceding letters or digits
             // therefore changes the total, and the name is refused.
             if (Regex.Matches(text, @"\d+\s*(?:개입|개|매|장|포|봉|병|캔|롤|팩|입|구|세트|박스|통)(?![A-Za-z가-힣\d])").Count != counts.Length) return "";
@@ -51,19 +51,19 @@ namespace ThreadsWriter
                 // Two counts pass only as an item count followed by a single outer container. For
                 // example, "30개 1박스" divides by 30.
                 if (counts.Length == 2 && !(counts[1].Groups["n"].Value == "1" && Regex.IsMatch(counts[1].Groups["u"].Value, "^(세트|박스|팩|통)$") && !Regex.IsMatch(counts[0].Groups["u"].Value, "^(세트|박스|팩|통)$"))) return "";
-                decimal parsed; if (!decimal.TryParse(counts[0].Groups["n"].Value, out parsed) || parsed <= 0 || parsed > 1000000) return "";
+                decimal parsed; if (!decimal.TryParse(counts[0].Groups["n"].Value.Replace(",", ""), out parsed) || parsed <= 0 || parsed > 1000000) return "";
                 quantity = parsed; qunit = counts[0].Groups["u"].Value; qunit = qunit == "개입" || qunit == "입" ? "개" : qunit; sample = counts[0].Value;
             }
             if (quantity == 0)
             {
                 // 포장 단위가 없을 때만 용량·중량을 읽는다. 텀블러·냄비 같은 용기 용량은 제품 수량이 아니다.
                 if (Regex.IsMatch(text, @"용기|텀블러|물병|보틀|공병|냄비|프라이팬|계량|디스펜서|보온병|휴지통|도시락통|밥솥|냉장고|오븐|주전자|러닝화|운동화|배터리|충전기")) return "";
-                Match[] sizes = Regex.Matches(text, @"(?<![\dA-Za-z가-힣.])(?<n>\d+(?:\.\d+)?)\s*(?<u>kg|g|ml|l|리터)(?![A-Za-z가-힣\d])", RegexOptions.IgnoreCase).Cast<Match>().ToArray();
+                Match[] sizes = Regex.Matches(text, @"(?<![\dA-Za-z가-힣.,])(?<n>\d+(?:,\d{3})*(?:\.\d+)?)\s*(?<u>kg|g|ml|l|리터)(?![A-Za-z가-힣\d])", RegexOptions.IgnoreCase).Cast<Match>().ToArray();
                 // Exactly one size is required. Kilograms and litres are scaled to grams and
                 // millilitres and then counted in hundreds: 1.5kg at 9,000원 gives quantity 15 and
                 // "100g당 600원".
                 if (sizes.Length != 1) return "";
-                decimal size; if (!decimal.TryParse(sizes[0].Groups["n"].Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out size) || size <= 0 || size > 1000000) return "";
+                decimal size; if (!decimal.TryParse(sizes[0].Groups["n"].Value.Replace(",", ""), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out size) || size <= 0 || size > 1000000) return "";
                 string u = sizes[0].Groups["u"].Value.ToLowerInvariant();
                 if (u == "kg" || u == "l" || u == "리터") size *= 1000;
                 quantity = size / 100; qunit = u == "g" || u == "kg" ? "100g" : "100ml"; sample = sizes[0].Value;

@@ -99,6 +99,8 @@ namespace ThreadsWriter.Tests
                     Click(form, "간단 게시글 만들기");
                     Assert.Contains("9,900원", Box(form, "body").Text);
                     Assert.Contains("#칸막이", Box(form, "hashtags").Text);
+                    Box(form, "unitPrice").Text = "↳ 오늘만 특가"; Click(form, "간단 게시글 만들기"); // an arrow line without " : "
+                    Assert.Contains("↳ 오늘만 특가", Box(form, "body").Text);
                 }
             });
         }

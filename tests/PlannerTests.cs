@@ -97,6 +97,8 @@ namespace ThreadsWriter.Tests
             };
             foreach (var c in cases)
                 Assert.Equal(c.tool + ": " + c.message, c.tool + ": " + ThreadsPlanner.ResultError(Input(c.tool), c.result, false));
+            // A last comment near the cap still takes the disclosure and the link after it.
+            Assert.EndsWith(Drawer, ThreadsPlanner.FinalizeResult(Input("flow"), Items("본글|서랍 열 때마다 한숨", "댓글|" + new string('가', 450) + " [링크]")).items[1].text);
         }
     }
 }

@@ -124,6 +124,11 @@ namespace ThreadsWriter.Tests
             Assert.Contains("김자반", Ui.Field<TextBox>(form, "facts").Text); // from the product page the link leads to
             var job = Assert.Single(Ui.Field<DiscordDispatcher>(form, "discord").Jobs);
             Assert.Equal("https://shopping.toss.im/image/100101.png", job.imageSource);
+            // The same product's detail without a status still gives the post.
+            CoupangTests.Set(form, "tossReplaceConfirm", (Func<bool>)(() => true));
+            CoupangTests.Set(form, "productFetch", (Func<string, CancellationToken, Task<ProductInfo>>)(async (u, ct) => { var p = await Logic.FetchWithBrowser(u, ct); p.CommerceStatus = null; return p; }));
+            Route(form, "tossDeal", "itemId", "500102");
+            Assert.StartsWith("간단 상품 게시글을 만들었어요.", Status(form));
         });
 
         [Fact]
