@@ -1,4 +1,4 @@
-// The web studio's jobs of the main window (issue 5): the page's messages played into the real
+// The web studio's jobs of the main window: the page's messages played into the real
 // window through the WebView2 stand-in's play mode (StartWebStudio -> OnWebMessage), read back
 // from what the form posts to the page.
 using System;
