@@ -151,7 +151,7 @@ namespace ThreadsWriter
             CommandResult result = await RunAsync(current.Executable, "login", ct, 300); if (result.ExitCode != 0) return new AccountStatus { Kind=AccountKind.Error, Executable=current.Executable, Message="로그인을 완료하지 못했어요. 브라우저 인증을 마친 뒤 다시 시도해 주세요." };
             // The message is overwritten unless the recheck is ready or ApiKey, so ApiKey keeps
             // its own prompt.
-            AccountStatus checked_ = await CheckAsync(ct); if (!checked_.Ready && checked_.Kind != AccountKind.ApiKey) checked_.Message = "로그인 후 연결 확인이 끝나지 않았어요. 설치·계정 다시 확인을 눌러 주세요."; return checked_;
+            AccountStatus recheck = await CheckAsync(ct); if (!recheck.Ready && recheck.Kind != AccountKind.ApiKey) recheck.Message = "로그인 후 연결 확인이 끝나지 않았어요. 설치·계정 다시 확인을 눌러 주세요."; return recheck;
         }
         public static void OpenGuide(string url)
         { if (url != InstallGuide && url != AuthGuide) throw new Exception("지원하지 않는 안내 주소예요."); Process.Start(new ProcessStartInfo(url) { UseShellExecute=true }); }
