@@ -198,7 +198,7 @@ namespace ThreadsWriter
         /// flow.
         /// </summary>
         private string SiteName { get { return hotdeal ? "핫딜집" : "폴센트"; } }
-        private string Home { get { return hotdeal ? "https://hotdeal.zip/쿠팡최저가" : "https://fallcent.com/product/recommend/?from=gnb"; } }
+        private string Home { get { return hotdeal ? HotdealPolicy.Home : FallcentPolicy.Home; } }
         private bool IsPage(string uri) { return hotdeal ? HotdealPolicy.IsPage(uri) : FallcentPolicy.IsPage(uri); }
         private string[] Sections { get { return hotdeal ? HotdealPolicy.Sections : FallcentPolicy.Sections; } }
         public WebView2 Browser { get { return browser; } }
@@ -846,9 +846,8 @@ namespace ThreadsWriter
             capturing = true;
             try
             {
-                const string script = "(()=>{const a=[...document.querySelectorAll('a[href]')].find(a=>new URL(a.href).pathname==='/coupang_link_converter.php'&&a.textContent.includes('쿠팡에서 구매하기'));const h=document.querySelector('h1');if(!a||!h)return null;const box=a.closest('.cpv-card-info')||a.parentElement.parentElement;const price=box.querySelector('#cpvCurrentPrice')?.textContent.trim()||[...box.querySelectorAll('*')].filter(e=>e.getClientRects().length).map(e=>(e.innerText||'').trim()).find(s=>/^[0-9][0-9,]*원$/.test(s))||box.innerText.split(/\\r?\\n/).map(s=>s.trim()).find(s=>/^[0-9][0-9,]*원$/.test(s));return {name:h.innerText,image:'',price:price||'',source:location.href,discoveryUrl:location.href,purchaseUrl:a.href,vendorItemId:new URL(a.href).searchParams.get('vendorItemId')||''};})()";
                 string origin = browser.CoreWebView2.Source;
-                FallcentSelection parsed = HotdealPolicy.Read(await browser.CoreWebView2.ExecuteScriptAsync(script), origin);
+                FallcentSelection parsed = HotdealPolicy.Read(await browser.CoreWebView2.ExecuteScriptAsync(HotdealPolicy.DetailScript), origin);
                 // The source address is compared before and after the script, so a page change
                 // during the await discards the result.
                 if (closing || origin != browser.CoreWebView2.Source) return;
@@ -1391,8 +1390,7 @@ namespace ThreadsWriter
                 // The outer token is checked again because the linked timeout alone does not say
                 // whether the user stopped.
                 ct.ThrowIfCancellationRequested();
-                const string script = "(()=>{const a=[...document.querySelectorAll('a[href]')].find(a=>new URL(a.href).pathname==='/coupang_link_converter.php'&&a.textContent.includes('쿠팡에서 구매하기'));const h=document.querySelector('h1');if(!a||!h)return null;const box=a.closest('.cpv-card-info')||a.parentElement.parentElement;const price=box.querySelector('#cpvCurrentPrice')?.textContent.trim()||[...box.querySelectorAll('*')].filter(e=>e.getClientRects().length).map(e=>(e.innerText||'').trim()).find(s=>/^[0-9][0-9,]*원$/.test(s))||box.innerText.split(/\\r?\\n/).map(s=>s.trim()).find(s=>/^[0-9][0-9,]*원$/.test(s));return {name:h.innerText,image:'',price:price||'',source:location.href,discoveryUrl:location.href,purchaseUrl:a.href,vendorItemId:new URL(a.href).searchParams.get('vendorItemId')||''};})()";
-                FallcentSelection selection = HotdealPolicy.Read(await browser.CoreWebView2.ExecuteScriptAsync(script), browser.CoreWebView2.Source);
+                FallcentSelection selection = HotdealPolicy.Read(await browser.CoreWebView2.ExecuteScriptAsync(HotdealPolicy.DetailScript), browser.CoreWebView2.Source);
                 // A different option on the detail page fails this item rather than posting the
                 // wrong product.
                 if (selection.vendorItemId != choice.vendorItemId) throw new Exception("담은 상품의 옵션과 상세 옵션이 달라요.");
