@@ -828,10 +828,9 @@ namespace ThreadsWriter
                 string result = await browser.CoreWebView2.ExecuteScriptAsync(expression);
                 // ExecuteScriptAsync returns JSON, so a JavaScript true arrives as the text
                 // "true".
-                string found = result;
                 if (closing) return;
-                browserStatus.Text = found == "true" ? section + " 위치로 이동했어요." : "해당 목록을 아직 찾지 못했어요. 화면 로딩 후 다시 누르거나 원문에서 확인해 주세요.";
-                if (found == "true") foreach (Button b in navigation) { var active = Convert.ToString(b.Tag) == section; b.BackColor = active ? StudioTheme.Soft : Color.White; b.ForeColor = active ? StudioTheme.Accent : StudioTheme.Ink; }
+                browserStatus.Text = result == "true" ? section + " 위치로 이동했어요." : "해당 목록을 아직 찾지 못했어요. 화면 로딩 후 다시 누르거나 원문에서 확인해 주세요.";
+                if (result == "true") foreach (Button b in navigation) { var active = Convert.ToString(b.Tag) == section; b.BackColor = active ? StudioTheme.Soft : Color.White; b.ForeColor = active ? StudioTheme.Accent : StudioTheme.Ink; }
             }
             catch (Exception exc) { if (!closing) browserStatus.Text = exc.Message; }
         }
@@ -917,8 +916,7 @@ namespace ThreadsWriter
             try
             {
                 const string script = "(()=>{const a=[...document.querySelectorAll('a[href]')].filter(a=>a.getClientRects().length&&a.textContent.trim()==='쿠팡 바로가기');const h=document.querySelector('h1');return {name:h?.innerText||'',option:h?.nextElementSibling?.tagName==='P'?h.nextElementSibling.innerText:'',href:a.length===1?a[0].href:''};})()";
-                System.Web.Script.Serialization.JavaScriptSerializer json = Logic.Json;
-                Dictionary<string, string> result = json.Deserialize<Dictionary<string, string>>(
+                Dictionary<string, string> result = Logic.Json.Deserialize<Dictionary<string, string>>(
                     await browser.CoreWebView2.ExecuteScriptAsync(script));
                 // After the await, the resolution must still be the same unfinished one on the
                 // same page, or the result is dropped.
