@@ -107,7 +107,7 @@ public sealed class DiscordDispatcher:IDisposable{
    if(jobs==null||jobs.Count>10000||jobs.Any(j=>j==null||!Regex.IsMatch(j.id??"","^[a-f0-9]{32}$")||j.parts==null||j.parts.Length<1||j.parts.Any(p=>string.IsNullOrEmpty(p)||p.Length>2000)||j.messageIds==null||j.messageIds.Any(id=>!DiscordSettingsStore.Id(id))||j.nextPart<0||j.nextPart>j.parts.Length||!DiscordSettingsStore.Id(j.guildId)||!DiscordSettingsStore.Id(j.channelId)||!DiscordSettingsStore.Id(j.botId)))throw new Exception("목록 형식 오류");
    // A scheduledAt that does not parse throws and aborts the load. A job still marked sending
    // means the process ended mid-send, so it becomes unknown and is never resent automatically.
-   bool unresolved=false;var scheduleFormat=CultureInfo.InvariantCulture;foreach(var j in jobs) {DateTimeOffset.Parse(j.scheduledAt,scheduleFormat);if(j.status=="sending") {j.status="unknown";j.error="이전 실행에서 전송이 중단됐어요. 디스코드에서 실제 게시 여부를 확인하세요. 자동 재전송하지 않습니다.";unresolved=true;} else if (j.status=="unverified") unresolved=true;}
+   bool unresolved=false;foreach(var j in jobs) {DateTimeOffset.Parse(j.scheduledAt,CultureInfo.InvariantCulture);if(j.status=="sending") {j.status="unknown";j.error="이전 실행에서 전송이 중단됐어요. 디스코드에서 실제 게시 여부를 확인하세요. 자동 재전송하지 않습니다.";unresolved=true;} else if (j.status=="unverified") unresolved=true;}
    // Files without a safetyStopped key infer it: they are stopped when not auto-starting and a job
    // is waiting for review.
    if ((legacy || !DiscordFiles.Json.Deserialize<Dictionary<string,object>>(raw).ContainsKey("safetyStopped")) && !autoStart && jobs.Any(j => j.status=="unknown" || j.status=="unverified")) SafetyStopped=true;
@@ -177,12 +177,12 @@ public sealed class DiscordDispatcher:IDisposable{
   // Only sent jobs with a hash count, so test messages, which have no hash, never shift the
   // schedule. A sentAt that does not parse throws rather than being guessed.
   DateTimeOffset lastSent=default(DateTimeOffset);DateTimeOffset sentAt;foreach(var j in currentJobs.Where(j=>j.status=="sent" && !string.IsNullOrEmpty(j.hash))){if(!DateTimeOffset.TryParse(j.sentAt,out sentAt))throw new Exception("발송 기록의 시각을 확인할 수 없어요. 디스코드 발송 목록을 확인해 주세요.");if(sentAt>lastSent)lastSent=sentAt;}
-  DateTimeOffset next2=default(DateTimeOffset);
-  if(FirstAt!=""){var first=DiscordText.Kst(FirstAt);if(first>now)next2=first;}
+  DateTimeOffset candidate=default(DateTimeOffset);
+  if(FirstAt!=""){var first=DiscordText.Kst(FirstAt);if(first>now)candidate=first;}
   // The later candidate wins. Sent at 10:00 with an interval of 60, now 10:30 and FirstAt 10:45
   // gives 11:00.
-  if(lastSent!=default(DateTimeOffset) && lastSent.AddMinutes(IntervalMinutes)>now) {var after=lastSent.AddMinutes(IntervalMinutes);if(next2==default(DateTimeOffset) || after>next2)next2=after;}
-  return next2==default(DateTimeOffset)?now.AddMinutes(IntervalMinutes):next2;
+  if(lastSent!=default(DateTimeOffset) && lastSent.AddMinutes(IntervalMinutes)>now) {var after=lastSent.AddMinutes(IntervalMinutes);if(candidate==default(DateTimeOffset) || after>candidate)candidate=after;}
+  return candidate==default(DateTimeOffset)?now.AddMinutes(IntervalMinutes):candidate;
  }
  /// <summary>
  /// Any status except cancelled counts, sent and failed included. An empty key or null settings

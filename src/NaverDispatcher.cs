@@ -70,7 +70,7 @@ public sealed class NaverDispatcher : IDisposable {
             // before Save runs. The existing file is therefore never overwritten with a rejected
             // state.
             state=File.Exists(path) ? DiscordFiles.Json.Deserialize<NaverQueueState>(File.ReadAllText(path,Encoding.UTF8)) : new NaverQueueState();
-            if(state==null || state.version!=1 || state.intervalMinutes!=60 || state.jobs==null || state.jobs.Count>2000) throw new Exception("네이버 예약 목록 형식 오류");
+            if(state==null || state.version!=1 || state.intervalMinutes!=NaverText.IntervalMinutes || state.jobs==null || state.jobs.Count>2000) throw new Exception("네이버 예약 목록 형식 오류");
             foreach(NaverJob j in state.jobs){
                 if(j==null || !Regex.IsMatch(j.id??"","^[a-f0-9]{32}$") || j.publication==null || j.draft==null ||
                     !Regex.IsMatch(j.blogId??"","^[A-Za-z0-9_-]{1,40}$") || !new[]{"public","private"}.Contains(j.visibility) ||

@@ -77,7 +77,7 @@ ct.ThrowIfCancellationRequested();await Task.WhenAny(finishedTask,Task.Delay(100
 var progress=Path.Combine(folder,"progress.json");
 // Progress for another job id is ignored, and a failed read or parse (a half-written file, a
 // missing key) is skipped and retried on the next tick.
-if(Progress!=null&&File.Exists(progress)){try{var p0=Logic.Json.Deserialize<System.Collections.Generic.Dictionary<string,string>>(File.ReadAllText(progress,Encoding.UTF8));if(p0["jobId"]==job.id&&p0.TryGetValue("stage",out var st)&&st!=stage){stage=st;Progress(job.id,st);}}catch{}}
+if(Progress!=null&&File.Exists(progress)){try{var reported=Logic.Json.Deserialize<System.Collections.Generic.Dictionary<string,string>>(File.ReadAllText(progress,Encoding.UTF8));if(reported["jobId"]==job.id&&reported.TryGetValue("stage",out var st)&&st!=stage){stage=st;Progress(job.id,st);}}catch{}}
 if(!commit&&File.Exists(Path.Combine(folder,"commit-request.json"))){ct.ThrowIfCancellationRequested();beforeCommit();File.WriteAllText(ack,Logic.Json.Serialize(new{jobId=job.id,allow=true}),new UTF8Encoding(false));commit=true;}
 }
 bool finished=await finishedTask;

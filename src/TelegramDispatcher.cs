@@ -274,7 +274,7 @@ namespace ThreadsWriter
         {
             // Captures arming and the pause count before awaiting, so a pause during the send can
             // be detected afterwards.
-            Sending = true; bool arm = Armed; int serial = pauseSerial; bool delivered = false;
+            Sending = true; bool arm = Armed; int serial = pauseSerial; bool submitting = false;
             try
             {
                 TelegramSettings s = settings(); Match(j, s);
@@ -288,11 +288,11 @@ namespace ThreadsWriter
                 {
                     // True only while a post is in flight; a throw there makes the outcome
                     // uncertain unless the API error is definitive.
-                    delivered = true;
+                    submitting = true;
                     string id = await post(s, j.parts[i], stop.Token);
                     // Progress is saved after each part, so a retry resumes at nextPart instead of
                     // repeating earlier parts.
-                    j.messageIds.Add(id); j.nextPart = i + 1; Save(); delivered = false;
+                    j.messageIds.Add(id); j.nextPart = i + 1; Save(); submitting = false;
                 }
                 j.status = "sent"; j.sentAt = clock().ToString("o"); j.retryAt = ""; Save(); Notice = "텔레그램이 발송을 승인했어요: " + j.label;
             }
@@ -300,7 +300,7 @@ namespace ThreadsWriter
             {
                 Armed = false;
                 TelegramApiException te = ex as TelegramApiException;
-                if (delivered && (te == null || !te.definitive)) { j.status = "unknown"; j.error = "전송 결과가 불확실해요. 텔레그램에서 확인하세요. 자동 재전송하지 않습니다."; }
+                if (submitting && (te == null || !te.definitive)) { j.status = "unknown"; j.error = "전송 결과가 불확실해요. 텔레그램에서 확인하세요. 자동 재전송하지 않습니다."; }
                 else if (te != null && te.retryAfter > 0 && ++j.attempts <= 3 && !disposed)
                 {
                     // Example: retryAfter 30 pauses every job for 30 seconds. A fourth rate-limit
