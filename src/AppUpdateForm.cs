@@ -50,7 +50,7 @@ namespace ThreadsWriter {
       Func<string,UpdateManifest> verifier=null,string currentVersion=null) {
       // When no version is passed, the dialog reports 1.76. VersionOf runs here before any control
       // is built, and its result is discarded.
-      runningVersion=currentVersion??"1.76";UpdateCore.VersionOf(runningVersion);
+      runningVersion=currentVersion??UpdateDownload.CurrentVersion;UpdateCore.VersionOf(runningVersion);
       verify=verifier??(e=>UpdateCore.Verify(e,null));ready=readiness??(()=>"");launch=install;
       fetch=read??UpdateDownload.ReadEnvelope;
       // Default staging passes Report as its progress callback, which may run off the UI thread;

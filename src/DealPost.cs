@@ -85,7 +85,7 @@ public static class DealPost {
     lines.Add("✱ "+Logic.DisclosureFor(url)); lines.Add(url);
     // The title is cut to 100 characters. Only a null dealNotice falls back to the three closing
     // lines; an empty string is kept as it is.
-    return new Dictionary<string,string>{{"title", d.product.Trim().Substring(0,Math.Min(100,d.product.Trim().Length))},{"body",String.Join("\n",lines)},{"unitPrice",d.unitPrice??""},{"unitPriceSource",d.unitPriceSource??""},{"linkReply",""},{"conversationReply",""},{"practicalAction",""},{"hashtags",d.hashtags??""},{"dealNotice",d.dealNotice ?? ClosingFirst+"\n\n"+ClosingMiddle+"\n\n"+ClosingLast}};
+    return new Dictionary<string,string>{{"title", d.product.Trim().Substring(0,Math.Min(100,d.product.Trim().Length))},{"body",String.Join("\n",lines)},{"unitPrice",d.unitPrice??""},{"unitPriceSource",d.unitPriceSource??""},{"linkReply",""},{"conversationReply",""},{"practicalAction",""},{"hashtags",d.hashtags??""},{"dealNotice",d.dealNotice ?? DealFooter.DefaultNotice}};
   }
   public static string WithHashtags(string text, string tags) {
     string body = (text ?? "").Replace("\r\n", "\n").TrimEnd();
