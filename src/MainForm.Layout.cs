@@ -73,13 +73,13 @@ namespace ThreadsWriter {
       siteLinkPanel.Controls.AddRange(siteLinkButtons);
       header.Controls.Add(siteLinkPanel, 0, 1);
       page.Controls.Add(header, 0, 0);
-      TableLayoutPanel body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = new Padding(0) };
-      body.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 380));
-      body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-      body.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-      page.Controls.Add(body, 0, 1);
+      TableLayoutPanel cards = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = new Padding(0) };
+      cards.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 380));
+      cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+      cards.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+      page.Controls.Add(cards, 0, 1);
       StudioPanel inputCard = new StudioPanel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(16), Margin = new Padding(0, 0, 20, 0) };
-      body.Controls.Add(inputCard, 0, 0);
+      cards.Controls.Add(inputCard, 0, 0);
       TableLayoutPanel input = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, Margin = new Padding(0) }; input.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); input.RowStyles.Add(new RowStyle(SizeType.Absolute, 114));
       inputCard.Controls.Add(input);
       inputTabs = new StudioTabs { Dock = DockStyle.Fill, AccessibleName = "입력 설정 탭", Padding = new Point(14, 8) };
@@ -163,7 +163,7 @@ namespace ThreadsWriter {
       // TableLayoutPanel whose second row holds the toolbar. A WinForms control has only one
       // parent, so adding generate, cancel, the toolbar and folder to other containers later moves
       // them out of this wrapper. The wrapper is disposed only at the very end, after those moves.
-      FlowLayoutPanel actions = ButtonRow(generate, cancel, new Panel(), folder); Control writing = WithWritingTools(actions); Control toolbar = ((TableLayoutPanel)writing).GetControlFromPosition(0,1);
+      FlowLayoutPanel actions = ButtonRow(generate, cancel, new Panel(), folder); Control writingTools = WithWritingTools(actions); Control toolbar = ((TableLayoutPanel)writingTools).GetControlFromPosition(0,1);
       TableLayoutPanel buttonPanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount=2, RowCount=2, Margin=new Padding(0), Padding=new Padding(0,10,0,0) };
       // The fixed 65 px column holds the cancel button, and generate takes the rest of the width.
       buttonPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); buttonPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,65));
@@ -177,7 +177,7 @@ namespace ThreadsWriter {
       buttonPanel.Controls.Add(batchButton,0,1); buttonPanel.SetColumnSpan(batchButton,2);
       input.Controls.Add(buttonPanel, 0, 1);
       StudioPanel outputCard = new StudioPanel { Dock = DockStyle.Fill, Padding = new Padding(12), Margin = new Padding(0) };
-      body.Controls.Add(outputCard, 1, 0);
+      cards.Controls.Add(outputCard, 1, 0);
       // The output area has three rows: a 44 px heading, an 86 px toolbar row, and the editing
       // tabs filling the rest.
       TableLayoutPanel output = new TableLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(0), ColumnCount=1, RowCount=3, Margin=new Padding(0) }; output.RowStyles.Add(new RowStyle(SizeType.Absolute,44)); output.RowStyles.Add(new RowStyle(SizeType.Absolute, 86)); output.RowStyles.Add(new RowStyle(SizeType.Percent,100));
@@ -260,7 +260,7 @@ namespace ThreadsWriter {
       // The emptied wrapper is disposed only after its useful children have been moved elsewhere.
       // UpdateModeUI runs once every mode-dependent control exists, and ResumeLayout(true)
       // performs the single deferred layout pass.
-      writing.Dispose(); UpdateModeUI(); ResumeLayout(true);
+      writingTools.Dispose(); UpdateModeUI(); ResumeLayout(true);
     }
 
 
