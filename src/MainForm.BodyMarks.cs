@@ -96,7 +96,7 @@ namespace ThreadsWriter
             input.Dock = DockStyle.Fill; input.Margin = new Padding(0, 0, 0, 7);
             if (input is ComboBox box) { box.FlatStyle = FlatStyle.Flat; box.BackColor = Color.White; }
             // InputSurface is told whether the input is a multiline TextBox.
-            stack.Controls.Add(InputSurface(input, input is TextBox box2 && box2.Multiline), 0, 1);
+            stack.Controls.Add(InputSurface(input, input is TextBox textBox && textBox.Multiline), 0, 1);
             return stack;
         }
         FlowLayoutPanel ButtonRow(params Control[] controls) {

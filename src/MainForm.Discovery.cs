@@ -172,11 +172,11 @@ namespace ThreadsWriter {
         /// </summary>
         void OnContentModeChanged(object sender, EventArgs e) {
             if (!loading) {
-                bool conversationMode = contentMode.SelectedIndex == 1;
+                bool empathy = contentMode.SelectedIndex == 1;
                 // Mode index 2 forces format index 1.
                 if (contentMode.SelectedIndex == 2) format.SelectedIndex = 1;
                 hashtags.Clear();
-                if (conversationMode || contentMode.SelectedIndex == 2) reply.Clear();
+                if (empathy || contentMode.SelectedIndex == 2) reply.Clear();
                 else { try { reply.Text = Logic.Link(link.Text) == null ? "" : Logic.Reply(Current()); } catch { reply.Clear(); } }
                 dirty = true; ClearWritingState();
             }

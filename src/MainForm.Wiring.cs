@@ -43,8 +43,8 @@ public partial class MainForm : Form
         {
             // CRLF becomes LF before remapping, so bodyStyle positions match the LF-only body that
             // Current stores; "a\r\nb" is four characters in the box but three after the replace.
-            var now = body.Text.Replace("\r\n", "\n");
-            bodyStyle = RichBody.Remap(bodyStyle, now);
+            var text = body.Text.Replace("\r\n", "\n");
+            bodyStyle = RichBody.Remap(bodyStyle, text);
         };
         category.SelectedIndexChanged += (_, _) =>
         {
