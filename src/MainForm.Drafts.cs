@@ -202,13 +202,13 @@ namespace ThreadsWriter {
       // `operation` is copied inside the loop so each button's handler keeps its own operation.
       for(int i=0;i<labels.Length;i++){ string operation=operations[i]; Button button=Button(labels[i], async(o,e)=>await EditWriting(operation)); button.Width=widths[i]; rewrite.Controls.Add(button); editButtons.Add(button); }
       undoButton=Button("되돌리기", (o,e)=>UndoWriting()); undoButton.Width=85; rewrite.Controls.Add(undoButton);
-      // The tooltip is kept in componentsForWriting so Dispose can release it.
-      ToolTip guide=new ToolTip(); componentsForWriting=guide; guide.SetToolTip(editTarget,"수정할 칸을 선택하세요. 그 칸에서 문장을 드래그해 두면 선택한 부분만 바꿔요. 댓글 1은 제휴 고지를 보존해요.");
+      // The tooltip is kept in writingToolTip so Dispose can release it.
+      ToolTip guide=new ToolTip(); writingToolTip=guide; guide.SetToolTip(editTarget,"수정할 칸을 선택하세요. 그 칸에서 문장을 드래그해 두면 선택한 부분만 바꿔요. 댓글 1은 제휴 고지를 보존해요.");
       foreach(Button button in editButtons) guide.SetToolTip(button,"선택 범위가 있으면 그 부분만, 없으면 선택한 칸 전체를 수정해요. 줄바꿈은 AI 없이 처리해요.");
       TableLayoutPanel panel=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=2,Margin=new Padding(0)}; panel.RowStyles.Add(new RowStyle(SizeType.Absolute,46f)); panel.RowStyles.Add(new RowStyle(SizeType.Percent,100f));
       panel.Controls.Add(actions,0,0); panel.Controls.Add(rewrite,0,1); WritingBusy(false); return panel;
     }
-    protected override void Dispose(bool disposing) { if(disposing && componentsForWriting!=null) componentsForWriting.Dispose(); base.Dispose(disposing); }
+    protected override void Dispose(bool disposing) { if(disposing && writingToolTip!=null) writingToolTip.Dispose(); base.Dispose(disposing); }
     /// <summary>
     /// Installs a WinForms synchronization context when none is present, so awaits resume on the UI
     /// thread.

@@ -213,7 +213,7 @@ public partial class MainForm : Form
                 : "댓글 1은 링크와 고지, 댓글 2는 독자와 나눌 이야기예요.\n각 댓글의 복사 버튼으로 따로 가져갈 수 있어요.";
         if (replyTitle is not null) replyTitle.Text = empathy ? "댓글 1 · 공감 한마디" : "댓글 1 · 제휴 링크와 수수료 고지";
         if (reply is not null) reply.AccessibleName = empathy ? "댓글 1 · 공감 한마디" : "댓글 1 · 제휴 링크와 수수료 고지";
-        if (editTarget is not null && componentsForWriting is not null) componentsForWriting.SetToolTip(editTarget,
+        if (editTarget is not null && writingToolTip is not null) writingToolTip.SetToolTip(editTarget,
             empathy ? "수정할 칸을 선택하세요. 댓글 1·2 모두 제휴 링크 없이 관리해요." : "수정할 칸을 선택하세요. 그 칸에서 문장을 드래그해 두면 선택한 부분만 바꿔요. 댓글 1의 제휴 고지는 보존해요.");
         if (lookup is not null) lookup.Enabled = !empathy && work is null;
         // Visibility follows the mode at once, but Enabled is left untouched while work is

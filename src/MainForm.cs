@@ -78,7 +78,7 @@ namespace ThreadsWriter
         private Button compareButton;
         private Button undoButton;
         private readonly Func<WritingCandidate[], bool, WritingCandidate> chooseCandidate;
-        private ToolTip componentsForWriting;
+        private ToolTip writingToolTip;
         private FlowLayoutPanel formatTools;
         private RowStyle formatToolsRow;
         private Button formatToggle;
