@@ -134,7 +134,7 @@ namespace ThreadsWriter
                 // Without web/index.html next to the executable, the fallback view is shown
                 // instead of a blank page.
                 if (!File.Exists(Path.Combine(appRoot, "index.html"))) throw new IOException("압축파일을 폴더째 풀어 실행해 주세요. web 폴더가 필요해요.");
-                webStudio = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.FromArgb(247, 247, 250) };
+                webStudio = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = StudioTheme.Canvas };
                 Controls.Add(webStudio);
                 webStudio.BringToFront();
                 // The browser profile lives under the app's data folder, so WebView2 state stays

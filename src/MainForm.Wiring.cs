@@ -156,7 +156,7 @@ public partial class MainForm : Form
         Font = new Font("맑은 고딕", 10), Text = text, Width = 140, Height = 40,
         FlatStyle = FlatStyle.Flat, BackColor = Color.White,
         Margin = new Padding(0, 4, 8, 4), Cursor = Cursors.Hand, AccessibleName = text
-    }.With(b => { b.FlatAppearance.BorderColor = Color.FromArgb(210, 217, 228); b.Click += action; });
+    }.With(b => { b.FlatAppearance.BorderColor = StudioTheme.Border; b.Click += action; });
     /// <summary>
     /// Returns early while titlePanel is null. Only format index 1 shows the title row, at 48
     /// pixels tall or collapsed to 0. The format tools expand only when the title is visible and
