@@ -111,11 +111,11 @@ namespace ThreadsWriter
                 UpdateHashtagHint();
                 dirty = true; status.Text = "완료! 본문과 AI 강조를 확인해 주세요. 서식은 직접 수정할 수 있어요.";
             }
-            catch (AccountRequiredException importantError)
+            catch (AccountRequiredException error)
             {
                 connectionShown = true;
                 ShowConnection(new AccountStatus { Kind = AccountKind.Error });
-                status.Text = importantError.Message;
+                status.Text = error.Message;
             }
             catch (OperationCanceledException) { status.Text = "생성을 중단했어요. 기존 내용은 유지돼요."; if (connectionState.Text.Contains("확인 중")) ShowConnection(new AccountStatus { Kind = AccountKind.Error }); }
             catch (Exception error) { status.Text = "생성하지 못했어요."; MessageBox.Show(error.Message, "생성 확인", MessageBoxButtons.OK, MessageBoxIcon.Information); }

@@ -234,8 +234,8 @@ namespace ThreadsWriter
         {
             var token = discoveryBatchWork.Token;
             token.ThrowIfCancellationRequested();
-            string item_auto_key = "coupang-discovery:" + discoveryBatchAccount + ":" + original;
-            if (EnsureDiscord().HasAutomaticKey(item_auto_key))
+            string automaticKey = "coupang-discovery:" + discoveryBatchAccount + ":" + original;
+            if (EnsureDiscord().HasAutomaticKey(automaticKey))
             {
                 item.status = "duplicate";
                 item.message = "같은 계정·상품·옵션이 이미 발송 목록에 있어요.";
@@ -283,9 +283,9 @@ namespace ThreadsWriter
             if (image == null) throw new Exception("상품 이미지를 확인하지 못했어요. 이 항목은 예약하지 않았어요.");
             item.stage = "디스코드 예약 저장";
             coupangBrowserSaveAccount(discoveryBatchAccount);
-            var job = EnsureDiscord().AddAutomatic(composed, image, item_auto_key);
+            var job = EnsureDiscord().AddAutomatic(composed, image, automaticKey);
             item.jobId = job.id; item.scheduledAt = job.scheduledAt; item.status = "queued";
-            var hashtagDeal = RegisterHashtagDeal(composed, image, item_auto_key, "");
+            var hashtagDeal = RegisterHashtagDeal(composed, image, automaticKey, "");
             item.hashtagJobId = hashtagDeal.jobId;
             item.hashtagScheduledAt = hashtagDeal.scheduledAt;
             // Queued takes precedence over duplicate, and anything else counts as failed.
