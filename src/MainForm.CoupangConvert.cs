@@ -63,7 +63,6 @@ namespace ThreadsWriter {
             File.Copy(Path.Combine(job, "package", "UpdaterHelper.exe.config"), Path.Combine(helper, "UpdaterHelper.exe.config"), false);
             Process current = Process.GetCurrentProcess();
             string requestPath = Path.Combine(job, "request.json");
-            JavaScriptSerializer json = UpdateCore.Json;
             UpdateRequest request = new UpdateRequest();
             request.installDir = install;
             // The request holds the install folder, the hash of the running executable, this
@@ -74,7 +73,7 @@ namespace ThreadsWriter {
             request.oldExeHash = UpdateCore.Hash(Path.Combine(install, "ThreadsWriter.exe"));
             request.parentPid = current.Id;
             request.parentStarted = current.StartTime.ToUniversalTime().ToString("o");
-            UpdateCore.Write(requestPath, json.Serialize(request));
+            UpdateCore.Write(requestPath, UpdateCore.Json.Serialize(request));
             // The value 20000 is passed to StartHelper as its time limit. The using block only
             // releases the Process handle after WaitReady returns; it does not end the helper.
             using (Process process = await UpdateJob.StartHelper(Path.Combine(helper, "UpdaterHelper.exe"), job, null, 20000)) {

@@ -37,7 +37,7 @@ namespace ThreadsWriter {
         // change the body during one. The document goes through RichBody.Check before its text is
         // used. Newlines become CRLF, the rich document is kept in bodyStyle for preview, and the
         // draft is marked dirty.
-        if(kind=="richBody"){if(work!=null||webCommand)return;RichDocument rich=RichBody.Check(Logic.Json.Deserialize<RichDocument>(WebText(m,"document")));string plainRich=RichBody.Text(rich);body.Text=plainRich.Replace("\n","\r\n");bodyStyle=rich;dirty=true;return;}
+        if(kind=="richBody"){if(work!=null||webCommand)return;RichDocument rich=RichBody.Check(Logic.Json.Deserialize<RichDocument>(WebText(m,"document")));body.Text=RichBody.Text(rich).Replace("\n","\r\n");bodyStyle=rich;dirty=true;return;}
         if(kind!="action")return;
         string action=WebText(m,"action");
         // Cancel is checked before any busy test, so it can reach work that is already running.
