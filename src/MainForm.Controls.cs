@@ -166,7 +166,7 @@ namespace ThreadsWriter {
    // is cut to 1200 characters. sourceLink comes from the link box at apply time, not from info.
    // unitPriceAuto is true only when the unit-price source starts with the computed-value prefix,
    // and a null source becomes empty.
-   UnitPricing.Enrich(info);product.Text=info.Name;facts.Text=info.Description.Length>1200?info.Description.Substring(0,1200):info.Description;source=info.Source;sourceLink=link.Text.Trim();imageAddress.Text=info.ImageUrl;imageKind=info.ImageSourceType;regularPrice.Text=info.RegularPrice;salePrice.Text=info.SalePrice;discountRate.Text=info.DiscountRate;unitPrice.Text=info.UnitPrice;shippingInfo.Text=info.ShippingInfo;dealNote.Text=ProductCommerce.Note(info);unitPriceSource=info.UnitPriceSource??"";unitPriceAuto=unitPriceSource.StartsWith("계산: ");commerceStatus=info.CommerceStatus;commerceCheckedAt=info.CheckedAt;
+   UnitPricing.Enrich(info);product.Text=info.Name;facts.Text=info.Description.Length>1200?info.Description.Substring(0,1200):info.Description;source=info.Source;sourceLink=link.Text.Trim();imageAddress.Text=info.ImageUrl;imageKind=info.ImageSourceType;regularPrice.Text=info.RegularPrice;salePrice.Text=info.SalePrice;discountRate.Text=info.DiscountRate;unitPrice.Text=info.UnitPrice;shippingInfo.Text=info.ShippingInfo;dealNote.Text=ProductCommerce.Note(info);unitPriceSource=info.UnitPriceSource??"";unitPriceAuto=unitPriceSource.StartsWith(UnitPricing.Calculated);commerceStatus=info.CommerceStatus;commerceCheckedAt=info.CheckedAt;
   }
   void ConfigureTossApi()
   {

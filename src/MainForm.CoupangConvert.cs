@@ -47,7 +47,7 @@ namespace ThreadsWriter {
             UpdateManifest manifest = UpdateCore.Verify(manifestText, null);
             // The test is less-or-equal, so a manifest whose version equals 1.76 is rejected as
             // well as an older one.
-            if (UpdateCore.VersionOf(manifest.version) <= UpdateCore.VersionOf("1.76"))
+            if (UpdateCore.VersionOf(manifest.version) <= UpdateCore.VersionOf(UpdateDownload.CurrentVersion))
                 throw new Exception("현재 버전보다 새로운 업데이트가 아니에요.");
             // Package files are checked against the verified manifest before anything is written
             // or copied.
@@ -212,7 +212,7 @@ namespace ThreadsWriter {
                             // For example, with 30 jobs it lists jobs 30 down to 11 and carries
                             // only status fields, not post text.
                             var report = new {
-                                appVersion = "1.76",
+                                appVersion = UpdateDownload.CurrentVersion,
                                 asideInstalled = File.Exists(NaverGateway.AsidePath),
                                 blogId = NaverText.BlogId(siteLinkSettings.NaverUrl),
                                 armed = dispatcher.Armed,
