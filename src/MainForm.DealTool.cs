@@ -72,7 +72,7 @@ namespace ThreadsWriter
             finally { if (busy && !IsDisposed) Busy(false); }
         }
 
-        private async Task LoadTossPlanner(string link)
+        private async Task LoadPlannerProduct(string link)
         {
             // The link is normalized before Busy(true), so a bad link throws without touching the
             // busy state.

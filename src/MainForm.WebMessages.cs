@@ -75,7 +75,7 @@ namespace ThreadsWriter {
           // and its AbsoluteUri is copied.
           case "coupangBrowserCopy": if(!string.IsNullOrEmpty(coupangBrowserLastLink)){Clipboard.SetText(Logic.Link(coupangBrowserLastLink).AbsoluteUri);status.Text="발급한 본인 쿠팡 링크를 복사했어요.";} break;
           case "plannerGenerate": await GeneratePlan(WebText(m,"input")); break;
-          case "plannerLookup": await LoadTossPlanner(WebText(m,"link")); break;
+          case "plannerLookup": await LoadPlannerProduct(WebText(m,"link")); break;
           case "plannerCopy": PlannerCopy(WebText(m,"document"),WebNumber(m,"index")); break;
           case "plannerSave": PlannerSave(WebText(m,"document")); break;
           case "plannerOpen": PlannerOpen(); break;
