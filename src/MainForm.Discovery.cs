@@ -162,7 +162,7 @@ namespace ThreadsWriter {
         /// The ingredients box is enabled only when no job is running and the category is "냉장고에 남은
         /// 재료 활용".
         /// </summary>
-        void OnCategoryChanged(object sender, EventArgs e) { ingredients.Enabled = work == null && category.Text == "냉장고에 남은 재료 활용"; if (!loading) { dirty = true; ClearWritingState(); } }
+        void OnCategoryChanged(object sender, EventArgs e) { ingredients.Enabled = work == null && category.Text == CategoryWriting.FridgeCategory; if (!loading) { dirty = true; ClearWritingState(); } }
         void OnDraftSettingChanged(object sender, EventArgs e) { if (!loading) { dirty = true; ClearWritingState(); } }
         void OnBodyTextChanged(object sender, EventArgs e) { UpdateTitleVisibility(); Counts(); if (!loading) dirty = true; }
         void OnTextEdited(object sender, EventArgs e) { if (!loading) dirty = true; }

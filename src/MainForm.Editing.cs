@@ -155,7 +155,7 @@ namespace ThreadsWriter
                 core.Settings.IsZoomControlEnabled = false;
                 // With Deny, only documents from the mapped host can load files from the web
                 // folder.
-                core.SetVirtualHostNameToFolderMapping("studio.threads-writer.example", appRoot, CoreWebView2HostResourceAccessKind.Deny);
+                core.SetVirtualHostNameToFolderMapping(Logic.SiteHost, appRoot, CoreWebView2HostResourceAccessKind.Deny);
                 // Every navigation except the exact studio address is cancelled, so the view
                 // cannot leave the studio page.
                 core.NavigationStarting += (_, e) => { if (!string.Equals(e.Uri, StudioUrl, StringComparison.OrdinalIgnoreCase)) e.Cancel = true; };

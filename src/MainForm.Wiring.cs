@@ -50,7 +50,7 @@ public partial class MainForm : Form
         {
             // The ingredients box is enabled only while no work is running and the category text
             // equals the one fixed value compared here.
-            ingredients.Enabled = work is null && category.Text == "냉장고에 남은 재료 활용";
+            ingredients.Enabled = work is null && category.Text == CategoryWriting.FridgeCategory;
             if (!loading) { dirty = true; ClearWritingState(); }
         };
         ingredients.TextChanged += (_, _) => { if (!loading) { dirty = true; ClearWritingState(); } };
