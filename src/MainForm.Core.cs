@@ -43,11 +43,11 @@ if(detail==null)throw new Exception("상품 조회 결과가 비어 있어요.")
 }
 catch(OperationCanceledException){throw;}
 catch(Exception exception){detailWarning="상세 조회를 완료하지 못해 인기상품 목록 정보를 사용했어요: "+exception.Message;}
-// Ownership is checked again after each awaited stage (here and at 46 and 56), because the account
+// Ownership is checked again after each awaited stage (here, after the hashtags and after the image), because the account
 // can change while an await is pending.
 work.Token.ThrowIfCancellationRequested();if(!tossOwnLinkCheck(issued))throw new Exception("토스 API 계정이 바뀌었어요. 현재 계정으로 링크를 다시 발급해 주세요.");
 // Group ids are compared only when both are non-empty. For example, a selected id of "" and a
-// detail id of "A" neither aborts nor counts as a match, so only the warning at 33 applies.
+// detail id of "A" neither aborts nor counts as a match, so only the unconfirmed-detail warning applies.
 string selectedGroup=TossShareLinkApi.ProductGroupId(item.productUrl),detailGroup=detail!=null?TossShareLinkApi.ProductGroupId(detail.Source):"";
 if(selectedGroup!=""&&detailGroup!=""&&selectedGroup!=detailGroup)throw new Exception("발급 링크의 상품과 선택한 상품이 달라 자동 작성을 중단했어요.");
 bool sameDetail=selectedGroup!=""&&selectedGroup==detailGroup;
@@ -63,7 +63,7 @@ var selected=new ProductInfo{Name=item.name,Source=item.productUrl,Description=s
 if(!string.IsNullOrWhiteSpace(selected.DiscountRate)&&(string.IsNullOrWhiteSpace(selected.RegularPrice)||string.IsNullOrWhiteSpace(selected.SalePrice))){selected.DiscountRate="";selected.CommerceStatus+=" 정상가 또는 판매가가 없어 할인율은 제외했어요.";}
 if(selected.ImageUrl==""&&sameDetail){selected.ImageUrl=detail.ImageUrl??"";selected.ImageSourceType=detail.ImageSourceType??"";}
 UnitPricing.Enrich(selected);
-// Works on a clone, so the visible form stays untouched until ApplyWriting at 58.
+// Works on a clone, so the visible form stays untouched until ApplyWriting below.
 var current=WritingService.Clone(Current());current.contentMode="deal";current.format="blog";current.link=issued.url;current.product=selected.Name;current.facts=selected.Description;current.source=selected.Source;current.imageUrl=selected.ImageUrl;current.imageSourceType=selected.ImageSourceType;current.regularPrice=selected.RegularPrice;current.salePrice=selected.SalePrice;current.discountRate=selected.DiscountRate;current.unitPrice=selected.UnitPrice;current.unitPriceSource=selected.UnitPriceSource;current.shippingInfo=selected.ShippingInfo;current.dealNote=ProductCommerce.Note(selected);current.commerceStatus=selected.CommerceStatus;current.commerceCheckedAt=selected.CheckedAt;
 current.body="";current.title="";current.linkReply="";current.conversationReply="";current.hashtags="";current.hashtagsNeedRefresh=true;
 // Build also overwrites the unit price fields with its own values.
